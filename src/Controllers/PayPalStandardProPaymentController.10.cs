@@ -1,0 +1,205 @@
+using MelveVo.Plugin.Payments.PayPalStandardPro.Models;
+using MelveVo.Plugin.Payments.PayPalStandardPro.Services;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Web.Framework.Controllers;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Attributes;
+
+namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
+{
+    public partial class PayPalStandardProPaymentController : BasePaymentController
+    {
+        #region Fields
+        #region Plugin Required
+
+        private readonly ICustomerService _customerService;
+        private readonly IAddressService _addressService;
+        private readonly IOrderService _orderService;
+        private readonly IOrderProcessingService _orderProcessingService;
+        private readonly IOrderTotalCalculationService _orderTotalCalculationService;
+        private readonly ILocalizationService _localizationService;
+        private readonly IPayPalService _paypalService;
+        private readonly IGenericAttributeService _genericAttributeService;
+        private readonly ICurrencyService _currencyService;
+        private readonly IShoppingCartService _shoppingCartService;
+        private readonly IPriceFormatter _priceFormatter;
+        private readonly IWorkContext _workContext;
+        private readonly IStoreContext _storeContext;
+        private readonly ILogger _logger;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly PayPalStandardProPaymentSettings _paypalPaymentSettings;
+        private readonly ShoppingCartSettings _shoppingCartSettings;
+        private readonly AddressSettings _addressSettings;
+        private readonly CustomerSettings _customerSettings;
+        private readonly OrderSettings _orderSettings;
+
+        #endregion
+        private bool showDebugInfo;
+        private readonly ZENDATRALogger _ZENDATRALog;
+
+        #endregion
+        #region Ctor
+
+        public PayPalStandardProPaymentController(
+            ICustomerService customerService,
+            IAddressService addressService,
+            IOrderService orderService,
+            IOrderProcessingService orderProcessingService,
+            IOrderTotalCalculationService orderTotalCalculationService,
+            ILocalizationService localizationService,
+            IPayPalService paypalService,
+            IGenericAttributeService genericAttributeService,
+            ICurrencyService currencyService,
+            IShoppingCartService shoppingCartService,
+            IPriceFormatter priceFormatter, IWorkContext workContext, IStoreContext storeContext,
+            ILogger logger, IHttpContextAccessor httpContextAccessor,
+            PayPalStandardProPaymentSettings paypalPaymentSettings,
+            ShoppingCartSettings shoppingCartSettings,
+            AddressSettings addressSettings,
+            CustomerSettings customerSettings,
+            OrderSettings orderSettings
+            )
+        {
+            this._customerService = customerService;
+            this._addressService = addressService;
+            this._orderService = orderService;
+            this._orderProcessingService = orderProcessingService;
+            this._orderTotalCalculationService = orderTotalCalculationService;
+            this._localizationService = localizationService;
+            this._paypalService = paypalService;
+            this._genericAttributeService = genericAttributeService;
+            this._currencyService = currencyService;
+            this._shoppingCartService = shoppingCartService;
+            this._priceFormatter = priceFormatter;
+            this._workContext = workContext;
+            this._storeContext = storeContext;
+            this._logger = logger;
+            this._httpContextAccessor = httpContextAccessor;
+            this._paypalPaymentSettings = paypalPaymentSettings;
+            this._shoppingCartSettings = shoppingCartSettings;
+            this._addressSettings = addressSettings;
+            this._customerSettings = customerSettings;
+            this._orderSettings = orderSettings;
+            showDebugInfo = _paypalPaymentSettings.showDebugInfo;
+            _ZENDATRALog = new ZENDATRALogger(showDebugInfo);
+        }
+
+        #endregion
+        #region Utilities
+
+        private async Task SendDebugEmailAsync(string message)
+        {
+            if (showDebugInfo)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Gets the view name based on the provided value.
+        /// </summary>
+        /// <param name="viewname">The view name.</param>
+        /// <returns>The full view name.</returns>
+        protected string GetViewName(string viewname)
+        {
+            return $"Plugins/Payments.PayPalStandardPro/Views/{viewname}.cshtml";
+        }
+
+        private async Task<decimal?> GetShoppingCartTotalAsync(IList<ShoppingCartItem> shoppingCart)
+        {
+            var cultureInfo = CultureInfo.InvariantCulture;
+            var cartTotal = (await _orderTotalCalculationService
+                   .GetShoppingCartTotalAsync(shoppingCart, true, true)).shoppingCartTotal.ToString("0.00", cultureInfo);
+            return Decimal.TryParse(cartTotal, out decimal value) ? value : null;
+        }
+
+        /// <summary>
+        /// Gets the shipping fee for a customer.
+        /// </summary>
+        /// <param name="addressId1">The ID of the first address.</param>
+        /// <param name="addressId2">The ID of the second address.</param>
+        /// <returns>The shipping fee address.</returns>
+        private async Task<Address> GetShippingFeeAsync(int? addressId1, int? addressId2)
+        {
+            var ddlAddresses = await _addressService.GetAddressesByIdsAsync(new[] { (int)addressId1, (int)addressId2 });
+            return ddlAddresses.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Gets the total price of the shopping cart items.
+        /// </summary>
+        /// <param name="shoppingCart">The list of shopping cart items.</param>
+        /// <returns>The total price of the shopping cart items.</returns>
+        private async Task<decimal?> GetShoppingCartItemsAsync(IList<ShoppingCartItem> shoppingCart)
+        {
+            var cultureInfo = CultureInfo.InvariantCulture;
+            var cartItems = (await _orderTotalCalculationService
+                   .GetShoppingCartSubTotalAsync(shoppingCart, true)).subTotalWithoutDiscount.ToString("0.00", cultureInfo);
+            return decimal.TryParse(cartItems, out decimal value) ? value : (decimal?)null;
+        }
+
+        private PayPalConfirmModel PreparePayPalConfirmModel(IList<ShoppingCartItem> shoppingCart)
+        {
+
+            var model = new PayPalConfirmModel
+            {
+                TermsOfServiceOnOrderConfirmPage = _orderSettings.TermsOfServiceOnOrderConfirmPage
+            };
+            return model;
+        }
+
+        #endregion
+        #region PayPal ERROR
+        public IActionResult ErrorMessage(ErrorMessageModel model)
+        {
+            return View(GetViewName("ErrorPaymentInfo"), model);
+        }
+
+        public async Task<IActionResult> ErrorMessage(string errorMessage, Exception exc = null)
+        {
+            // Log error for sys admin
+            await _logger.WarningAsync(errorMessage, exc);
+
+            // Inform user about error
+            ErrorMessageModel errorModel = new()
+            {
+
+            };
+            errorModel.Warnings.Add(errorMessage);
+
+            // Send a debug email to store manager
+            if (showDebugInfo)
+            {
+                var message = new StringBuilder();
+                message.AppendLine(errorMessage);
+                if (exc != null)
+                {
+                    message.AppendLine($"Exception: {exc.Message}");
+                }
+                await SendDebugEmailAsync(message.ToString());
+            }
+            return ErrorMessage(errorModel);
+        }
+
+        #endregion
+    }
+}

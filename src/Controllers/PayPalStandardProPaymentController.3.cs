@@ -1,0 +1,158 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using System.Text;
+using MelveVo.Plugin.Payments.PayPalStandardPro.Models;
+using MelveVo.Plugin.Payments.PayPalStandardPro.PayPal;
+using MelveVo.Plugin.Payments.PayPalStandardPro.Services;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Http.Extensions;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Filters;
+using ErrorMessageModel = MelveVo.Plugin.Payments.PayPalStandardPro.Models.ErrorMessageModel;
+
+namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers;
+
+/// <summary>
+/// Represents a payment controller
+/// </summary>
+public partial class PayPalStandardProPaymentController : BasePaymentController
+{
+    /// <summary>
+    /// Process confirmation then return to the checkout on complete
+    /// </summary>
+    public async Task<IActionResult> ConfirmOrder(string paymentID, string token, string payerID)
+    {
+        if (x)
+        {
+            await DebugLogAsync(string.Format(
+                "PayPalStandard secure | ConfirmOrder | 01. _PaymentID={0} _token={1} _payerID={2} _orderId={3}",
+                paymentID, token, payerID, string.IsNullOrWhiteSpace(paymentID) ? token : paymentID));
+        }
+        var orderId = string.IsNullOrWhiteSpace(paymentID) ? token : paymentID;
+        if (string.IsNullOrWhiteSpace(orderId))
+        {
+            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.Token.Tag");
+            return await PartialConfirmOrderAfterPost(txtResX2, null);
+        }
+
+        if (string.IsNullOrWhiteSpace(payerID))
+        {
+            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.PayerID.Tag");
+            return await PartialConfirmOrderAfterPost(txtResX2, null);
+        }
+
+        var customer = await aff.GetCurrentCustomerAsync();
+        var store = await n.GetCurrentStoreAsync();
+
+        var cart = await afc.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        if (!cart.Any())
+        {
+            return RedirectToRoute("ShoppingCart");
+        }
+
+        var result = await aez.GetPaymentAsync(store.Id, orderId);
+        if (!result.Success)
+        {
+            var modelError = new ErrorMessageModel();
+            modelError.Warnings.Add(await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
+            modelError.Warnings.Add(string.Format("PayPal Order={0} PayerID={1}", orderId, payerID));
+
+            var sbError = new StringBuilder();
+            sbError.AppendLine(await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
+            sbError.AppendLine(string.Format("PayPal Order={0} PayerID={1}", orderId, payerID));
+            foreach (var sError in result.Errors)
+            {
+                sbError.AppendLine(string.Format("Error: {0}", sError));
+                modelError.Warnings.Add(string.Format("Error {0}", sError));
+            }
+            await o.WarningAsync(sbError.ToString());
+            if (x)
+            {
+                await DebugLogAsync(sbError.ToString());
+            }
+            return ConfirmOrderView(modelError);
+        }
+
+        if (!await SaveSelectedPaymentMethodAsync(customer, store.Id, result.OrderGuid))
+            return await ConfirmOrderRedirectToPaymentInfoPage();
+
+        await afa.SaveAttributeAsync(customer,
+            NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            PluginLog.SystemName, store.Id);
+
+        var orderTotal = await GetShoppingCartTotalAsync(cart);
+        if (!orderTotal.HasValue)
+        {
+            var txtResX3 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Controller.Exception");
+            return await PartialConfirmOrderAfterPost(string.Format(txtResX3), null);
+        }
+
+        if (!result.OrderTotal.Equals(orderTotal.Value))
+        {
+            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Exception.Error7");
+            return await PartialConfirmOrderAfterPost(string.Format(txtResX2, result.OrderTotal, orderTotal.Value), null);
+        }
+
+        var returnCurrencyCode = result.CurrencyCode;
+        var currencyCode = await aez.GetCartCurrencyCodeAsync(store.Id);
+        if (!(String.Equals(returnCurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase)))
+        {
+            return await ConfirmOrderRedirectToPaymentInfoPage();
+        }
+
+        var payPalStandardProInfo = new PayPalStandardProInfo
+        {
+            PaymentMethodSystemName = PluginLog.SystemName,
+            PaymentID = orderId,
+            PayerID = payerID,
+            Token = token,
+            OrderGuid = result.OrderGuid,
+            OrderTotal = result.OrderTotal,
+            OrderSubTotal = result.OrderSubTotal,
+            CurrencyCode = result.CurrencyCode
+        };
+
+        await p.HttpContext.Session
+            .SetAsync("PayPalSecureInfo", payPalStandardProInfo);
+
+        if (!q.ShowConfirmPage)
+        {
+            return await ConfirmOrderPOST();
+        }
+
+        var model = PrepareConfirmModel(cart);
+
+        return View(GetViewName("Confirm"), model);
+    }
+
+    /// <summary>
+    /// Cancel the order when the order is cancelled from PayPal
+    /// </summary>
+    public async Task<IActionResult> CancelOrder(string token)
+    {
+        await DebugLogAsync(string.Format("PayPalStandard secure | CancelOrder Called | {0}", token));
+        return RedirectToRoute("CheckoutPaymentInfo");
+    }
+
+    /// <summary>
+    /// Handle the cancellation request for recurring payment from PayPal and redirect to profile page
+    /// </summary>
+    public async Task<IActionResult> CancelRecurringPayment(string token)
+    {
+        await DebugLogAsync(string.Format("PayPalStandard secure | CancelRecurringPayment | {0}", token));
+        return RedirectToRoute("CustomerProfile");
+    }
+}
