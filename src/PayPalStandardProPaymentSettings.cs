@@ -87,5 +87,15 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         /// Gets or sets a serial number
         /// </summary>
         public string SerialNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the base URL of the PayPal REST API; empty means PayPal's own (sandbox or live)
+        /// </summary>
+        public string PayPalApiUrl { get; set; }
+
+        /// <summary>
+        /// Gets or sets the base URL of the licence server
+        /// </summary>
+        public string LicenseServerUrl { get; set; }
     }
 }

@@ -47,7 +47,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                 paypalPaymentSettings.ClientId,
                 paypalPaymentSettings.ClientSecret,
                 paypalPaymentSettings.UseSandbox,
-                logger);
+                logger,
+                paypalPaymentSettings.PayPalApiUrl);
         }
 
         public static bool IsValidId(string id)

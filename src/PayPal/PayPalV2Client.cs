@@ -44,14 +44,14 @@ public class PayPalV2Client
     private readonly string _cacheKey;
     private readonly Func<string, Task> _logAsync;
 
-    public PayPalV2Client(string clientId, string clientSecret, bool useSandbox, Func<string, Task> logAsync = null)
+    public PayPalV2Client(string clientId, string clientSecret, bool useSandbox, Func<string, Task> logAsync = null, string baseUrl = null)
     {
         _clientId = clientId;
         _logAsync = logAsync;
 
         _clientSecret = clientSecret;
 
-        _baseUrl = useSandbox
+        _baseUrl = !string.IsNullOrEmpty(baseUrl) ? baseUrl.TrimEnd('/') : useSandbox
             ? "https://api-m.sandbox.paypal.com"
             : "https://api-m.paypal.com";
 
