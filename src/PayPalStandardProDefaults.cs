@@ -1,0 +1,9 @@
+namespace MelveVo.Plugin.Payments.PayPalStandardPro
+{
+    /// <summary>
+    /// Represents plugin constants
+    /// </summary>
+    public static class PayPalStandardProDefaults
+    {
+    }
+}
