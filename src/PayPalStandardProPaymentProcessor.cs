@@ -23,6 +23,7 @@ using MelveVo.Plugin.Payments.PayPalStandardPro.Components;
 using MelveVo.Plugin.Payments.PayPalStandardPro.Services;
 using MelveVo.Plugin.Payments.PayPalStandardPro.Domain;
 using MelveVo.Plugin.Payments.PayPalStandardPro.PayPal;
+using OrderItem = Nop.Core.Domain.Orders.OrderItem;
 
 namespace MelveVo.Plugin.Payments.PayPalStandardPro
 {
@@ -190,7 +191,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
 
             var order = postProcessPaymentRequest.Order;
 
-            var payer = new PayPalPaymentRequest { OrderId = order.Id };
+            var payer = new PayPalPaymentRequest { OrderId = order.Id, CustomerId = order.CustomerId, StoreId = order.StoreId, OrderGuid = order.OrderGuid, OrderTotal = order.OrderTotal };
                //payment request
 
             if (_showDebugInfo)
@@ -464,7 +465,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         /// <returns>Configuration page URL</returns>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/PayPalStandardPro/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/PayPalStandardProSettings/Configure";
         }
 
         /// <summary>

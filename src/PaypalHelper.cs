@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
     /// <summary>
     /// Represents paypal helper
     /// </summary>
-    public class PaypalHelper
+    public static class PaypalHelper
     {
         #region Field
 
@@ -29,6 +29,14 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         #region Constants
 
         public const string OrderGuidAttribute = "PayPalStandardPro.OrderGuid";
+
+        public const string PaypalAccessTokenAttribute = "PayPalStandardPro.AccessToken";
+
+        public const string PAY_PAL_AUTH_ALGO_HEADER = "PAYPAL-AUTH-ALGO";
+        public const string PAY_PAL_CERT_URL_HEADER = "PAYPAL-CERT-URL";
+        public const string PAY_PAL_TRANSMISSION_ID = "PAYPAL-TRANSMISSION-ID";
+        public const string PAY_PAL_TRANSMISSION_SIG = "PAYPAL-TRANSMISSION-SIG";
+        public const string PAY_PAL_TRANSMISSION_TIME = "PAYPAL-TRANSMISSION-TIME";
 
         #endregion
 
@@ -65,7 +73,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
             return Math.Round(amount, decimals);
         }
 
-        public static string FormatAmount(decimal amount, string currencyCode)
+        public static string FormatAmount(this decimal amount, string currencyCode)
         {
             var rounded = RoundAmount(amount, currencyCode);
             var format = IsZeroDecimalCurrency(currencyCode) ? "0" : "0.00";

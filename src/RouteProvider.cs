@@ -10,8 +10,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         {
             //webhook
             endpointRouteBuilder.MapControllerRoute("MelveVo.Plugin.Payments.PayPalStandardPro.Webhook",
-                 "Plugins/paymentpaypalstandardpro/Webhook/",
-                 new { controller = "PayPalStandardProPayment", action = "WebhookEventsHandler" }
+                 "Plugins/PayPalStandardPro/Webhook/",
+                 new { controller = "PayPalStandardProPayment", action = "Webhook" }
                 );
 
             endpointRouteBuilder.MapControllerRoute("MelveVo.Plugin.Payments.PayPalStandardPro.ConfirmOrder",

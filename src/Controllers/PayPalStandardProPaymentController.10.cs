@@ -29,87 +29,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 {
     public partial class PayPalStandardProPaymentController : BasePaymentController
     {
-        #region Fields
-        #region Plugin Required
-
-        private readonly ICustomerService _customerService;
-        private readonly IAddressService _addressService;
-        private readonly IOrderService _orderService;
-        private readonly IOrderProcessingService _orderProcessingService;
-        private readonly IOrderTotalCalculationService _orderTotalCalculationService;
-        private readonly ILocalizationService _localizationService;
-        private readonly IPayPalService _paypalService;
-        private readonly IGenericAttributeService _genericAttributeService;
-        private readonly ICurrencyService _currencyService;
-        private readonly IShoppingCartService _shoppingCartService;
-        private readonly IPriceFormatter _priceFormatter;
-        private readonly IWorkContext _workContext;
-        private readonly IStoreContext _storeContext;
-        private readonly ILogger _logger;
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly PayPalStandardProPaymentSettings _paypalPaymentSettings;
-        private readonly ShoppingCartSettings _shoppingCartSettings;
-        private readonly AddressSettings _addressSettings;
-        private readonly CustomerSettings _customerSettings;
-        private readonly OrderSettings _orderSettings;
-
-        #endregion
-        private bool showDebugInfo;
-        private readonly ZENDATRALogger _ZENDATRALog;
-
-        #endregion
-        #region Ctor
-
-        public PayPalStandardProPaymentController(
-            ICustomerService customerService,
-            IAddressService addressService,
-            IOrderService orderService,
-            IOrderProcessingService orderProcessingService,
-            IOrderTotalCalculationService orderTotalCalculationService,
-            ILocalizationService localizationService,
-            IPayPalService paypalService,
-            IGenericAttributeService genericAttributeService,
-            ICurrencyService currencyService,
-            IShoppingCartService shoppingCartService,
-            IPriceFormatter priceFormatter, IWorkContext workContext, IStoreContext storeContext,
-            ILogger logger, IHttpContextAccessor httpContextAccessor,
-            PayPalStandardProPaymentSettings paypalPaymentSettings,
-            ShoppingCartSettings shoppingCartSettings,
-            AddressSettings addressSettings,
-            CustomerSettings customerSettings,
-            OrderSettings orderSettings
-            )
-        {
-            this._customerService = customerService;
-            this._addressService = addressService;
-            this._orderService = orderService;
-            this._orderProcessingService = orderProcessingService;
-            this._orderTotalCalculationService = orderTotalCalculationService;
-            this._localizationService = localizationService;
-            this._paypalService = paypalService;
-            this._genericAttributeService = genericAttributeService;
-            this._currencyService = currencyService;
-            this._shoppingCartService = shoppingCartService;
-            this._priceFormatter = priceFormatter;
-            this._workContext = workContext;
-            this._storeContext = storeContext;
-            this._logger = logger;
-            this._httpContextAccessor = httpContextAccessor;
-            this._paypalPaymentSettings = paypalPaymentSettings;
-            this._shoppingCartSettings = shoppingCartSettings;
-            this._addressSettings = addressSettings;
-            this._customerSettings = customerSettings;
-            this._orderSettings = orderSettings;
-            showDebugInfo = _paypalPaymentSettings.showDebugInfo;
-            _ZENDATRALog = new ZENDATRALogger(showDebugInfo);
-        }
-
-        #endregion
         #region Utilities
 
         private async Task SendDebugEmailAsync(string message)
         {
-            if (showDebugInfo)
+            if (_showDebugInfo)
             {
             }
         }
@@ -121,15 +45,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         /// <returns>The full view name.</returns>
         protected string GetViewName(string viewname)
         {
-            return $"Plugins/Payments.PayPalStandardPro/Views/{viewname}.cshtml";
-        }
-
-        private async Task<decimal?> GetShoppingCartTotalAsync(IList<ShoppingCartItem> shoppingCart)
-        {
-            var cultureInfo = CultureInfo.InvariantCulture;
-            var cartTotal = (await _orderTotalCalculationService
-                   .GetShoppingCartTotalAsync(shoppingCart, true, true)).shoppingCartTotal.ToString("0.00", cultureInfo);
-            return Decimal.TryParse(cartTotal, out decimal value) ? value : null;
+            return $"~/Plugins/Payments.PayPalStandardPro/Views/{viewname}.cshtml";
         }
 
         /// <summary>
@@ -187,7 +103,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             errorModel.Warnings.Add(errorMessage);
 
             // Send a debug email to store manager
-            if (showDebugInfo)
+            if (_showDebugInfo)
             {
                 var message = new StringBuilder();
                 message.AppendLine(errorMessage);

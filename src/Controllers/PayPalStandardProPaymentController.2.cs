@@ -30,10 +30,10 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
     [HttpPost]
     public async Task<IActionResult> GetApprovalUrl()
     {
-        var license = await w.GetLicenseStatusAsync();
+        var license = await _testDataPlugin.GetLicenseStatusAsync();
         if (license == LicenseStatus.Expired || license == LicenseStatus.TrialExpired)
         {
-            var message = await w.GetMessageAboutLicenceAsync();
+            var message = await _testDataPlugin.GetMessageAboutLicenceAsync();
             return Json(new
             {
                 success = false,
@@ -41,15 +41,15 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             });
         }
 
-        if (x)
+        if (_showDebugInfo)
         {
             await LogAsync("GetApprovalUrl");
 
         }
         //process payment
-        var customer = await aff.GetCurrentCustomerAsync();
-        var store = await n.GetCurrentStoreAsync();
-        var cart = await afc.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             return Json(new
@@ -67,18 +67,18 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 message = "No address in customer portfolio"
             });
         }
-        if (t.FirstNameEnabled && t.FirstNameRequired && string.IsNullOrWhiteSpace(billingAddress.FirstName))
+        if (_customerSettings.FirstNameEnabled && _customerSettings.FirstNameRequired && string.IsNullOrWhiteSpace(billingAddress.FirstName))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.FirstName.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.FirstName.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (t.LastNameEnabled && t.LastNameRequired && string.IsNullOrWhiteSpace(billingAddress.LastName))
+        if (_customerSettings.LastNameEnabled && _customerSettings.LastNameRequired && string.IsNullOrWhiteSpace(billingAddress.LastName))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.LastName.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.LastName.Required");
             return Json(new
             {
                 success = false,
@@ -87,7 +87,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         if (string.IsNullOrWhiteSpace(billingAddress.Email))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Email.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Email.Required");
             return Json(new
             {
                 success = false,
@@ -96,88 +96,88 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         if (!CommonHelper.IsValidEmail(billingAddress.Email))
         {
-            var required = await aey.GetResourceAsync("Common.WrongEmail");
+            var required = await _localizationService.GetResourceAsync("Common.WrongEmail");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.CountryEnabled && (!billingAddress.CountryId.HasValue || billingAddress.CountryId == 0))
+        if (_addressSettings.CountryEnabled && (!billingAddress.CountryId.HasValue || billingAddress.CountryId == 0))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Country.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Country.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.CompanyEnabled && s.CompanyRequired && string.IsNullOrWhiteSpace(billingAddress.Company))
+        if (_addressSettings.CompanyEnabled && _addressSettings.CompanyRequired && string.IsNullOrWhiteSpace(billingAddress.Company))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Company.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Company.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.CountyEnabled && s.CountyRequired && string.IsNullOrWhiteSpace(billingAddress.County))
+        if (_addressSettings.CountyEnabled && _addressSettings.CountyRequired && string.IsNullOrWhiteSpace(billingAddress.County))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.CountryName.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.CountryName.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.ZipPostalCodeEnabled && s.ZipPostalCodeRequired && string.IsNullOrWhiteSpace(billingAddress.ZipPostalCode))
+        if (_addressSettings.ZipPostalCodeEnabled && _addressSettings.ZipPostalCodeRequired && string.IsNullOrWhiteSpace(billingAddress.ZipPostalCode))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Zip.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Zip.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.CityEnabled && s.CityRequired && string.IsNullOrWhiteSpace(billingAddress.City))
+        if (_addressSettings.CityEnabled && _addressSettings.CityRequired && string.IsNullOrWhiteSpace(billingAddress.City))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.City.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.City.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.StreetAddressEnabled && s.StreetAddressRequired && string.IsNullOrWhiteSpace(billingAddress.Address1))
+        if (_addressSettings.StreetAddressEnabled && _addressSettings.StreetAddressRequired && string.IsNullOrWhiteSpace(billingAddress.Address1))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.StreetAddress.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.StreetAddress.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.StreetAddress2Enabled && s.StreetAddress2Required && string.IsNullOrWhiteSpace(billingAddress.Address2))
+        if (_addressSettings.StreetAddress2Enabled && _addressSettings.StreetAddress2Required && string.IsNullOrWhiteSpace(billingAddress.Address2))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.StreetAddress2.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.StreetAddress2.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.PhoneEnabled && s.PhoneRequired && string.IsNullOrWhiteSpace(billingAddress.PhoneNumber))
+        if (_addressSettings.PhoneEnabled && _addressSettings.PhoneRequired && string.IsNullOrWhiteSpace(billingAddress.PhoneNumber))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Phone.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Phone.Required");
             return Json(new
             {
                 success = false,
                 message = "No address in customer portfolio: " + required,
             });
         }
-        if (s.FaxEnabled && s.FaxRequired && string.IsNullOrWhiteSpace(billingAddress.FaxNumber))
+        if (_addressSettings.FaxEnabled && _addressSettings.FaxRequired && string.IsNullOrWhiteSpace(billingAddress.FaxNumber))
         {
-            var required = await aey.GetResourceAsync("Account.Fields.Fax.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.Fax.Required");
             return Json(new
             {
                 success = false,
@@ -185,7 +185,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             });
         }
 
-        var orderTotal = await GetOrderTotal(cart);
+        var orderTotal = await GetTotalAsync(cart);
         if (orderTotal == null)
         {
             return Json(new
@@ -195,7 +195,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             });
         }
 
-        var error = await CheckPendingRefund(cart);
+        var error = await ValidateMinOrderAmountsAsync(cart);
         if (!string.IsNullOrEmpty(error))
         {
             return Json(new
@@ -217,16 +217,16 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         try
         {
             PayPalPaymentResult result = null;
-            if (await afc.ShoppingCartIsRecurringAsync(cart))
+            if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
             {
-                var (error1, recurringCycleLength, recurringCyclePeriod, recurringTotalCycles) = await afc.GetRecurringCycleInfoAsync(cart);
+                var (error1, recurringCycleLength, recurringCyclePeriod, recurringTotalCycles) = await _shoppingCartService.GetRecurringCycleInfoAsync(cart);
                 if (!string.IsNullOrEmpty(error1))
                     throw new NopException(error1);
 
                 req.RecurringCycleLength = recurringCycleLength;
                 req.RecurringCyclePeriod = recurringCyclePeriod;
                 req.RecurringTotalCycles = recurringTotalCycles;
-                result = await aez.CreateRecurringPaymentAsync(req);
+                result = await _paypalService.CreateRecurringPaymentAsync(req);
             }
             else
             {
@@ -238,7 +238,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                         approvalurl = string.Empty
                     });
                 }
-                result = await aez.CreatePaymentAsync(req);
+                result = await _paypalService.CreatePaymentAsync(req);
             }
             if (result != null)
             {
@@ -246,11 +246,11 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 if (!result.Success)
                 {
                     foreach (var error2 in result.Errors)
-                        model.Warnings.Add(string.Format(await aey.GetResourceAsync("Nop.Plugin.Payments.PayPalStandardPro.PaymentError"), error2));
+                        model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Nop.Plugin.Payments.PayPalStandardPro.PaymentError"), error2));
                 }
                 else
                 {
-                    await afa.SaveAttributeAsync(customer, "PayPalStandardPro.OrderGuid", req.OrderGuid.ToString(), store.Id);
+                    await _genericAttributeService.SaveAttributeAsync(customer, "PayPalStandardPro.OrderGuid", req.OrderGuid.ToString(), store.Id);
                 }
             }
 
@@ -261,9 +261,9 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
 
         if (string.IsNullOrWhiteSpace(model.ApprovalUrl) && !model.Warnings.Any())
-            model.Warnings.Add(await aey.GetResourceAsync("Nop.Plugin.Payments.PayPalStandardPro.NoApprovalUrl"));
+            model.Warnings.Add(await _localizationService.GetResourceAsync("Nop.Plugin.Payments.PayPalStandardPro.NoApprovalUrl"));
 
-        if (x)
+        if (_showDebugInfo)
         {
             var builder = new StringBuilder();
             if (model.Warnings.Any())

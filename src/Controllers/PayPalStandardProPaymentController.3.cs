@@ -35,79 +35,79 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
     /// </summary>
     public async Task<IActionResult> ConfirmOrder(string paymentID, string token, string payerID)
     {
-        if (x)
+        if (_showDebugInfo)
         {
-            await DebugLogAsync(string.Format(
+            await LogAsync(string.Format(
                 "PayPalStandard secure | ConfirmOrder | 01. _PaymentID={0} _token={1} _payerID={2} _orderId={3}",
                 paymentID, token, payerID, string.IsNullOrWhiteSpace(paymentID) ? token : paymentID));
         }
         var orderId = string.IsNullOrWhiteSpace(paymentID) ? token : paymentID;
         if (string.IsNullOrWhiteSpace(orderId))
         {
-            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.Token.Tag");
-            return await PartialConfirmOrderAfterPost(txtResX2, null);
+            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.Token.Tag");
+            return await ErrorMessage(txtResX2, null);
         }
 
         if (string.IsNullOrWhiteSpace(payerID))
         {
-            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.PayerID.Tag");
-            return await PartialConfirmOrderAfterPost(txtResX2, null);
+            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.PayerID.Tag");
+            return await ErrorMessage(txtResX2, null);
         }
 
-        var customer = await aff.GetCurrentCustomerAsync();
-        var store = await n.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        var cart = await afc.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             return RedirectToRoute("ShoppingCart");
         }
 
-        var result = await aez.GetPaymentAsync(store.Id, orderId);
+        var result = await _paypalService.GetPaymentAsync(store.Id, orderId);
         if (!result.Success)
         {
             var modelError = new ErrorMessageModel();
-            modelError.Warnings.Add(await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
+            modelError.Warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
             modelError.Warnings.Add(string.Format("PayPal Order={0} PayerID={1}", orderId, payerID));
 
             var sbError = new StringBuilder();
-            sbError.AppendLine(await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
+            sbError.AppendLine(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Customer.Message"));
             sbError.AppendLine(string.Format("PayPal Order={0} PayerID={1}", orderId, payerID));
             foreach (var sError in result.Errors)
             {
                 sbError.AppendLine(string.Format("Error: {0}", sError));
                 modelError.Warnings.Add(string.Format("Error {0}", sError));
             }
-            await o.WarningAsync(sbError.ToString());
-            if (x)
+            await _logger.WarningAsync(sbError.ToString());
+            if (_showDebugInfo)
             {
-                await DebugLogAsync(sbError.ToString());
+                await LogAsync(sbError.ToString());
             }
-            return ConfirmOrderView(modelError);
+            return ErrorMessage(modelError);
         }
 
-        if (!await SaveSelectedPaymentMethodAsync(customer, store.Id, result.OrderGuid))
+        if (!await IsOrderGuidValidAsync(customer, store.Id, result.OrderGuid))
             return await ConfirmOrderRedirectToPaymentInfoPage();
 
-        await afa.SaveAttributeAsync(customer,
+        await _genericAttributeService.SaveAttributeAsync(customer,
             NopCustomerDefaults.SelectedPaymentMethodAttribute,
             PluginLog.SystemName, store.Id);
 
-        var orderTotal = await GetShoppingCartTotalAsync(cart);
+        var orderTotal = await GetTotalAsync(cart);
         if (!orderTotal.HasValue)
         {
-            var txtResX3 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Controller.Exception");
-            return await PartialConfirmOrderAfterPost(string.Format(txtResX3), null);
+            var txtResX3 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Controller.Exception");
+            return await ErrorMessage(string.Format(txtResX3), null);
         }
 
         if (!result.OrderTotal.Equals(orderTotal.Value))
         {
-            var txtResX2 = await aey.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Exception.Error7");
-            return await PartialConfirmOrderAfterPost(string.Format(txtResX2, result.OrderTotal, orderTotal.Value), null);
+            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Exception.Error7");
+            return await ErrorMessage(string.Format(txtResX2, result.OrderTotal, orderTotal.Value), null);
         }
 
         var returnCurrencyCode = result.CurrencyCode;
-        var currencyCode = await aez.GetCartCurrencyCodeAsync(store.Id);
+        var currencyCode = await _paypalService.GetCartCurrencyCodeAsync(store.Id);
         if (!(String.Equals(returnCurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase)))
         {
             return await ConfirmOrderRedirectToPaymentInfoPage();
@@ -125,15 +125,15 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             CurrencyCode = result.CurrencyCode
         };
 
-        await p.HttpContext.Session
-            .SetAsync("PayPalSecureInfo", payPalStandardProInfo);
+        await _httpContextAccessor.HttpContext.Session
+            .SetAsync(PayPalStandardProDefaults.PayPalPaymentInfoSessionValue, payPalStandardProInfo);
 
-        if (!q.ShowConfirmPage)
+        if (!_paypalPaymentSettings.ShowConfirmPage)
         {
             return await ConfirmOrderPOST();
         }
 
-        var model = PrepareConfirmModel(cart);
+        var model = PrepareConfirmOrderModel(cart);
 
         return View(GetViewName("Confirm"), model);
     }
@@ -143,7 +143,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
     /// </summary>
     public async Task<IActionResult> CancelOrder(string token)
     {
-        await DebugLogAsync(string.Format("PayPalStandard secure | CancelOrder Called | {0}", token));
+        await LogAsync(string.Format("PayPalStandard secure | CancelOrder Called | {0}", token));
         return RedirectToRoute("CheckoutPaymentInfo");
     }
 
@@ -152,7 +152,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
     /// </summary>
     public async Task<IActionResult> CancelRecurringPayment(string token)
     {
-        await DebugLogAsync(string.Format("PayPalStandard secure | CancelRecurringPayment | {0}", token));
+        await LogAsync(string.Format("PayPalStandard secure | CancelRecurringPayment | {0}", token));
         return RedirectToRoute("CustomerProfile");
     }
 }

@@ -26,10 +26,10 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers;
 
 public partial class PayPalStandardProPaymentController : BasePaymentController
 {
-    public async Task<IActionResult> Return()
+    public async Task<IActionResult> ConfirmOrderPOST()
     {
-        if (isDebug)
-            await DebugLogAsync("Return Started..");
+        if (_showDebugInfo)
+            await LogAsync("Return Started..");
 
         var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
@@ -40,15 +40,15 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
         var warnings = new StringBuilder();
 
-        var orderTotal = await GetOrderTotalAsync(cart);
+        var orderTotal = await GetTotalAsync(cart);
 
         if (orderTotal is null)
-            return await DisplayMessageAsync(string.Format(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalTotalCalculationError")), null);
+            return await ErrorMessage(string.Format(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalTotalCalculationError")), null);
 
         if (await _customerService.IsGuestAsync(customer, true) && !_orderSettings.AnonymousCheckoutAllowed)
             return Challenge();
         
-        var model = PrepareConfirmModel(cart);
+        var model = PrepareConfirmOrderModel(cart);
         PayPalPaymentResult paymentInfo = null;
 
         try
@@ -58,25 +58,25 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 await _httpContextAccessor.HttpContext.Session.GetAsync<PayPalStandardProInfo>(PayPalStandardProDefaults.PayPalPaymentInfoSessionValue);
 
             if (payPalPaymentInfo == null)
-                return await DisplayMessageAsync(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorPP"), null);
+                return await ErrorMessage(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorPP"), null);
 
             if (string.IsNullOrWhiteSpace(payPalPaymentInfo.PaymentID))
-                return await DisplayMessageAsync(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorPID"), null);
+                return await ErrorMessage(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorPID"), null);
 
             if (string.IsNullOrWhiteSpace(payPalPaymentInfo.PayerID))
-                return await DisplayMessageAsync(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorEP"), null);
+                return await ErrorMessage(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalErrorEP"), null);
 
             if (!payPalPaymentInfo.OrderTotal.Equals(orderTotal.Value))
-                return await DisplayMessageAsync(string.Format(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalOrderAmountMatch"),
+                return await ErrorMessage(string.Format(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalOrderAmountMatch"),
                     payPalPaymentInfo.OrderTotal, orderTotal.Value), null);
 
-            var isPaymentVerificationRequired = await IsPaymentVerificationRequiredAsync(customer, store.Id, payPalPaymentInfo.OrderGuid);
+            var isPaymentVerificationRequired = await IsOrderGuidValidAsync(customer, store.Id, payPalPaymentInfo.OrderGuid);
 
             if (!isPaymentVerificationRequired ||
-                !string.Equals(payPalPaymentInfo.CurrencyCode, await _payPalPaymentValidator.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
-                return await ConfirmPaymentAsync();
+                !string.Equals(payPalPaymentInfo.CurrencyCode, await _paypalService.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
+                return await ConfirmOrderRedirectToPaymentInfoPage();
 
-            var warningMessages = await ValidateShoppingCartAsync(customer, store.Id, cart);
+            var warningMessages = await GetCartWarningsAsync(customer, store.Id, cart);
 
             if (warningMessages.Any())
             {
@@ -85,10 +85,10 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 foreach (var warning in warningMessages)
                     errorModelWarnings.Warnings.Add(warning);
 
-                return OpcDisplayErrors(errorModelWarnings);
+                return ErrorMessage(errorModelWarnings);
             }
 
-            var paymentResult = await _payPalPaymentValidator.ExecutePaymentAsync(new PayPalPaymentRequest
+            var paymentResult = await _paypalService.ExecutePaymentAsync(new PayPalPaymentRequest
             {
                 StoreId = store.Id,
                 CustomerId = customer.Id,
@@ -111,7 +111,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                     model.Warnings.Add(error);
                 }
 
-                await DebugLogAsync(warnings.ToString());
+                await LogAsync(warnings.ToString());
                 await _logger.ErrorAsync(warnings.ToString());
                 return View(GetViewName("Confirm"), model);
             }
@@ -133,13 +133,13 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
             var billingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
 
-            if (isDebug)
-                await DebugLogAsync($"Billing address. Id = {billingAddress?.Id}, Email = {billingAddress?.Email}");
+            if (_showDebugInfo)
+                await LogAsync($"Billing address. Id = {billingAddress?.Id}, Email = {billingAddress?.Email}");
 
             if (billingAddress != null && !CommonHelper.IsValidEmail(billingAddress.Email) && !string.IsNullOrEmpty(paymentResult.Email))
             {
-                if (isDebug)
-                    await DebugLogAsync($"Billing address email '{billingAddress.Email}' is replaced with PayPal email '{paymentResult.Email}'.");
+                if (_showDebugInfo)
+                    await LogAsync($"Billing address email '{billingAddress.Email}' is replaced with PayPal email '{paymentResult.Email}'.");
 
                 billingAddress.Email = paymentResult.Email;
                 await _addressService.UpdateAddressAsync(billingAddress);
@@ -147,13 +147,13 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
             var shippingAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
 
-            if (isDebug)
-                await DebugLogAsync($"Shipping address. Id = {shippingAddress?.Id}, Email = {shippingAddress?.Email}");
+            if (_showDebugInfo)
+                await LogAsync($"Shipping address. Id = {shippingAddress?.Id}, Email = {shippingAddress?.Email}");
 
             if (shippingAddress != null && !CommonHelper.IsValidEmail(shippingAddress.Email) && !string.IsNullOrEmpty(paymentResult.Email))
             {
-                if (isDebug)
-                    await DebugLogAsync($"Shipping address email '{shippingAddress.Email}' is replaced with PayPal email '{paymentResult.Email}'.");
+                if (_showDebugInfo)
+                    await LogAsync($"Shipping address email '{shippingAddress.Email}' is replaced with PayPal email '{paymentResult.Email}'.");
 
                 shippingAddress.Email = paymentResult.Email;
                 await _addressService.UpdateAddressAsync(shippingAddress);
@@ -200,7 +200,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
                 var customerOrderTotal = order.OrderTotal;
 
-                if (_payPalStandardProSettings.SupportMultiCurrency)
+                if (_paypalPaymentSettings.SupportMultiCurrency)
                 {
                     customerOrderTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(customerOrderTotal, await _workContext.GetWorkingCurrencyAsync());
 
@@ -232,7 +232,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             }
 
             if (paymentInfo != null)
-                return await OpcDisplayErrorsWithPayPalOrderCancelAsync(customer, store.Id, paymentInfo, placeOrderResult.Errors);
+                return await RedirectOnSuccessAsync(store.Id, paymentInfo, placeOrderResult.Errors, customer);
 
             var errorModel = new ErrorMessageModel();
             errorModel.Warnings.Add(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalPlaceOrderError"));
@@ -255,17 +255,17 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
             await _logger.WarningAsync(warnings.ToString());
 
-            if (isDebug)
-                await DebugLogAsync(warnings.ToString());
+            if (_showDebugInfo)
+                await LogAsync(warnings.ToString());
 
-            return OpcDisplayErrors(errorModel);
+            return ErrorMessage(errorModel);
         }
         catch (Exception exc)
         {
             if (paymentInfo != null)
-                return await OpcDisplayErrorsWithPayPalOrderCancelAsync(customer, store.Id, paymentInfo, new[] { exc.Message });
+                return await RedirectOnSuccessAsync(store.Id, paymentInfo, new[] { exc.Message }, customer);
 
-            return await DisplayMessageAsync(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalPlaceOrderError"), exc);
+            return await ErrorMessage(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalPlaceOrderError"), exc);
         }
     }
 }

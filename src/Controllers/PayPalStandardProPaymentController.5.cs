@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers;
 
 public partial class PayPalStandardProPaymentController : BasePaymentController
 {
-    public async Task<IActionResult> PDTHandler(string guid, string token = null, string subscription_id = null)
+    public async Task<IActionResult> ConfirmRecurringPayment(string guid, string token = null, string subscription_id = null)
     {
         var tx = !string.IsNullOrWhiteSpace(subscription_id) ? subscription_id : token;
         await LogAsync(string.Format("PayPal handler begins, guid: {0}, token: {1}, subscription_id: {2}, tx: {3}", guid, token, subscription_id, tx));
@@ -56,7 +56,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         if (!PaypalHelper.IsValidId(tx))
         {
             string errorMessage = await _localizationService.GetResourceAsync("Payment.PDTStatus.StatusUnknown");
-            return await Error(errorMessage, null);
+            return await ErrorMessage(errorMessage, null);
         }
         Guid.TryParse(guid, out var oGuid);
         var pdtRequest = new PayPalPaymentRequest()
@@ -67,7 +67,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             Token = tx
         };
         
-        var pdtResult = await _payPalHttpClient.ExecuteBillingAgreementAsync(pdtRequest);
+        var pdtResult = await _paypalService.ExecuteBillingAgreementAsync(pdtRequest);
         if (!pdtResult.Success)
         {
             var errorMessage = new ErrorMessageModel();
@@ -82,30 +82,30 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 errorMessage.Warnings.Add(error);
             }
 
-            if (_printLog)
+            if (_showDebugInfo)
                 await LogAsync(sb.ToString());
 
             await _logger.ErrorAsync(sb.ToString());
 
-            return DisplayPdtError(errorMessage);
+            return ErrorMessage(errorMessage);
         }
 
         if (pdtResult.OrderGuid != oGuid || !await IsOrderGuidValidAsync(customer, store.Id, pdtResult.OrderGuid))
         {
-            return await Error();
+            return await ConfirmOrderRedirectToPaymentInfoPage();
         }
 
-        var cartTotal = await GetCartTotalAsync(cart);
+        var cartTotal = await GetTotalAsync(cart);
         if (!cartTotal.HasValue || pdtResult.OrderTotal != cartTotal.Value
-            || !string.Equals(pdtResult.CurrencyCode, await _payPalHttpClient.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
+            || !string.Equals(pdtResult.CurrencyCode, await _paypalService.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
         {
-            return await Error(customer, store.Id, pdtResult,
-                new[] { string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalStandardPro.Errors.TotalOrCurrencyDoesntMatch"), pdtResult.OrderTotal, cartTotal) });
+            return await RedirectOnSuccessAsync(store.Id, pdtResult,
+                new[] { string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalStandardPro.Errors.TotalOrCurrencyDoesntMatch"), pdtResult.OrderTotal, cartTotal) }, customer);
         }
 
         var cartErrors = await GetCartWarningsAsync(customer, store.Id, cart);
         if (cartErrors.Any())
-            return await Error(customer, store.Id, pdtResult, cartErrors);
+            return await RedirectOnSuccessAsync(store.Id, pdtResult, cartErrors, customer);
 
         await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
@@ -117,9 +117,9 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             OrderGuid = pdtResult.OrderGuid
         };
 
-        await _httpContextAccessor.HttpContext.Session.SetAsync("OrderPaymentInfo", pdtResult);
+        await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalStandardProDefaults.PayPalPaymentResultSessionValue, pdtResult);
         var billingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId.GetValueOrDefault());
-        if (_printLog)
+        if (_showDebugInfo)
         {
             await LogAsync($"Before - PDT Billing Address ID: {billingAddress?.Id}, Email: {billingAddress?.Email}");
         }
@@ -129,13 +129,13 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             await _addressService.UpdateAddressAsync(billingAddress);
         }
         var shippingAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId.GetValueOrDefault());
-        if (_printLog)
+        if (_showDebugInfo)
         {
             await LogAsync($"Before - PDT Shipping Address ID: {shippingAddress?.Id}, Email: {shippingAddress?.Email}");
         }
         if (shippingAddress is not null && CommonHelper.IsValidEmail(shippingAddress.Email) == false && string.IsNullOrEmpty(pdtResult.Email) == false)
         {
-            if (_printLog)
+            if (_showDebugInfo)
             {
                 await LogAsync($"Changing PDT Shipping Address Email - Old Shipping Address Email: {shippingAddress.Email}, New Shipping Address Email: {pdtResult.Email}.");
             }
@@ -149,11 +149,11 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         catch (Exception ex)
         {
-            return await Error(customer, store.Id, pdtResult, new[] { ex.Message });
+            return await RedirectOnSuccessAsync(store.Id, pdtResult, new[] { ex.Message }, customer);
         }
 
         if (result.PlacedOrder == null)
-            return await Error(customer, store.Id, pdtResult, result.Errors);
+            return await RedirectOnSuccessAsync(store.Id, pdtResult, result.Errors, customer);
 
         if (result.Success)
         {
@@ -187,9 +187,9 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         await _logger.WarningAsync(sb2.ToString());
 
-        if (_printLog)
+        if (_showDebugInfo)
             await LogAsync(sb2.ToString());
 
-        return DisplayPdtError(errorMessage2);
+        return ErrorMessage(errorMessage2);
     }
 }

@@ -74,7 +74,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         if (!total.HasValue)
             return null;
 
-        if (_payPalSettings.SupportMultiCurrency)
+        if (_paypalPaymentSettings.SupportMultiCurrency)
         {
             // The cart total is computed in the primary store currency, so it is converted to the
             // shopper's working currency before being sent.
@@ -100,7 +100,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         // Messages are written only when debug info is enabled and a logger is present; otherwise
         // they are dropped silently.
         if (_showDebugInfo && _logger != null)
-            await _logger.LogMessageAsync(message);
+            await _fnslogger.LogMessageAsync(message);
     }
 
     #endregion

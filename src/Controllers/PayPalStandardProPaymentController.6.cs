@@ -45,19 +45,10 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 debugInfo.AppendLine(errorMessage);
                 if (exc != null)
                     debugInfo.AppendLine(string.Format("", exc.Message));
-                await LogDebugInfoAsync(debugInfo.ToString());
+                await LogAsync(debugInfo.ToString());
             }
 
-            return ErrorView(model);
-        }
-
-        private async Task<Address> GetAddressAsync(int? addressId1, int? addressId2)
-        {
-            var address = await _addressService.GetAddressByIdAsync(addressId1.GetValueOrDefault());
-            if (address == null)
-                address = await _addressService.GetAddressByIdAsync(addressId2.GetValueOrDefault());
-
-            return address;
+            return ErrorMessage(model);
         }
 
         private async Task<IList<string>> GetCartWarningsAsync(Customer customer, int storeId, IList<ShoppingCartItem> cart)
@@ -85,24 +76,18 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
             {
                 var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, await _workContext.GetWorkingCurrencyAsync());
-                return string.Format(await _localizationService.GetResourceAsync(""),
+                return string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderSubtotalAmount"),
                     await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false));
             }
 
             if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
             {
                 var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, await _workContext.GetWorkingCurrencyAsync());
-                return string.Format(await _localizationService.GetResourceAsync(""),
+                return string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderTotalAmount"),
                     await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false));
             }
 
             return string.Empty;
-        }
-
-        private async Task<decimal?> GetShoppingCartTotalAsync(IList<ShoppingCartItem> shoppingCart)
-        {
-            var cartTotal = await _orderTotalCalculationService.GetShoppingCartTotalAsync(shoppingCart, null, true);
-            return cartTotal.Item1;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
         private async Task<IActionResult> RedirectOnSuccessAsync(int storeId, PayPalPaymentResult payment, IEnumerable<string> errors, Customer customer) 
         {
-            var paid = await _paypalPaymentService.ReversePaymentAsync(storeId, payment);
+            var paid = await _paypalService.ReversePaymentAsync(storeId, payment);
             await _logger.ErrorAsync(
                 $@"{nameof(PayPalStandardProPaymentController)} - {nameof(RedirectOnSuccessAsync)}. " +
                 $@"{(paid ? "Paid" : "Not paid")}, {nameof(PayPalPaymentResult.CaptureTransactionId)}: {payment.CaptureTransactionId}, " +

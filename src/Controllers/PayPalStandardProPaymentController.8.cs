@@ -35,12 +35,12 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         {
             var paypalVerificationRequest = new VerifyWebhookSignatureRequest
             {
-                AuthAlgo = Request.Headers[PayPalHelper.PAY_PAL_AUTH_ALGO_HEADER],
-                CertUrl = Request.Headers[PayPalHelper.PAY_PAL_CERT_URL_HEADER],
-                TransmissionId = Request.Headers[PayPalHelper.PAY_PAL_TRANSMISSION_ID],
-                TransmissionSig = Request.Headers[PayPalHelper.PAY_PAL_TRANSMISSION_SIG],
-                TransmissionTime = Request.Headers[PayPalHelper.PAY_PAL_TRANSMISSION_TIME],
-                WebhookId = _payPalStandardProSettings.WebhookId
+                AuthAlgo = Request.Headers[PaypalHelper.PAY_PAL_AUTH_ALGO_HEADER],
+                CertUrl = Request.Headers[PaypalHelper.PAY_PAL_CERT_URL_HEADER],
+                TransmissionId = Request.Headers[PaypalHelper.PAY_PAL_TRANSMISSION_ID],
+                TransmissionSig = Request.Headers[PaypalHelper.PAY_PAL_TRANSMISSION_SIG],
+                TransmissionTime = Request.Headers[PaypalHelper.PAY_PAL_TRANSMISSION_TIME],
+                WebhookId = _paypalPaymentSettings.WebhookId
             };
 
             if (string.IsNullOrWhiteSpace(paypalVerificationRequest.WebhookId))
@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             try
             {
-                var payPalHelper = PaypalHelper.GetApiClient(_payPalStandardProSettings);
+                var payPalHelper = PaypalHelper.GetApiClient(_paypalPaymentSettings);
                 var paypalVerificationResponse = await payPalHelper.PostAsync<VerifyWebhookSignatureResponse>("v1/notifications/verify-webhook-signature", paypalVerificationRequest);
                 if (VerificationStatuses.Success.Equals(paypalVerificationResponse?.VerificationStatus, StringComparison.OrdinalIgnoreCase))
                     return true;

@@ -27,11 +27,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
     {
         public async Task<IActionResult> Webhook()
         {
-            var webhooklog = $"WEBHOOK RECEIVED SUCCESSFULLY {_paypalStandardProSettings.WebhookId}";
+            var webhooklog = $"WEBHOOK RECEIVED SUCCESSFULLY {_paypalPaymentSettings.WebhookId}";
 
-            if (DebugLoggingEnabled)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync(webhooklog);
+                await LogAsync(webhooklog);
             }
 
             try
@@ -41,26 +41,26 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 {
                     body = await reader.ReadToEndAsync();
                 }
-                if (!await ValidateWebhookAsync(body))
+                if (!await VerifyPayPalSignatureAsync(body))
                 {
                     return BadRequest();
                 }
 
-                if (DebugLoggingEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogDebugAsync($"WEBHOOK DATA {body}");
+                    await LogAsync($"WEBHOOK DATA {body}");
                 }
 
-                if (DebugLoggingEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogDebugAsync("WEBHOOK PROCESSING");
+                    await LogAsync("WEBHOOK PROCESSING");
                 }
 
                 var webhookEvent = JsonConvert.DeserializeObject<PayPalWebhookEvent>(body);
 
-                if (DebugLoggingEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogDebugAsync($"WEBHOOK EVENT {webhookEvent?.ResourceType} {webhookEvent?.EventType}");
+                    await LogAsync($"WEBHOOK EVENT {webhookEvent?.ResourceType} {webhookEvent?.EventType}");
                 }
 
                 var resourceType = webhookEvent?.ResourceType?.ToLowerInvariant() ?? string.Empty;
@@ -69,13 +69,13 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 {
                     var capture = ((JToken)webhookEvent.Resource)?.ToObject<CaptureWebhookResource>();
 
-                    if (DebugLoggingEnabled)
+                    if (_showDebugInfo)
                     {
-                        await LogDebugAsync($"WEBHOOK CAPTURE: Id={capture?.Id}, Status={capture?.Status}, InvoiceId={capture?.InvoiceId}");
+                        await LogAsync($"WEBHOOK CAPTURE: Id={capture?.Id}, Status={capture?.Status}, InvoiceId={capture?.InvoiceId}");
                     }
 
                     var invoiceNumber = !string.IsNullOrWhiteSpace(capture?.CustomId) ? capture.CustomId : capture?.InvoiceId;
-                    var order = await _paypalStandardProService.GetOrderByInvoiceNumberAsync(invoiceNumber);
+                    var order = await _paypalService.GetOrderByInvoiceNumberAsync(invoiceNumber);
 
                     if (order != null)
                     {
@@ -86,14 +86,14 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                             decimal.TryParse(capture.Amount.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out amount);
                         }
 
-                        if (DebugLoggingEnabled)
+                        if (_showDebugInfo)
                         {
-                            await LogDebugAsync($"WEBHOOK CAPTURE AMOUNT: AMOUNT={amount}, RESOURCESTATUS={capture?.Status}");
+                            await LogAsync($"WEBHOOK CAPTURE AMOUNT: AMOUNT={amount}, RESOURCESTATUS={capture?.Status}");
                         }
 
                         if ("completed".Equals(capture?.Status, StringComparison.OrdinalIgnoreCase))
                         {
-                            var (convertedAmount, currencyCode) = await _paypalStandardProService.GetOrderAmountAsync(order, order.OrderTotal);
+                            var (convertedAmount, currencyCode) = await _paypalService.GetOrderAmountAsync(order, order.OrderTotal);
 
                             if (PaypalHelper.RoundAmount(amount, currencyCode).Equals(convertedAmount) &&
                                 string.Equals(capture?.Amount?.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase))
@@ -147,21 +147,21 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 {
                     var sale = ((JToken)webhookEvent.Resource)?.ToObject<SaleWebhookResource>();
 
-                    if (DebugLoggingEnabled)
+                    if (_showDebugInfo)
                     {
-                        await LogDebugAsync($"WEBHOOK SALE: Id={sale?.Id}, State={sale?.State}, BillingAgreementId={sale?.BillingAgreementId}");
+                        await LogAsync($"WEBHOOK SALE: Id={sale?.Id}, State={sale?.State}, BillingAgreementId={sale?.BillingAgreementId}");
                     }
 
                     if (PaypalHelper.IsValidId(sale?.BillingAgreementId))
                     {
-                        if (DebugLoggingEnabled)
+                        if (_showDebugInfo)
                         {
-                            await LogDebugAsync($"WEBHOOK PROCESSING RECURRING PAYMENT FOR {sale!.BillingAgreementId}");
+                            await LogAsync($"WEBHOOK PROCESSING RECURRING PAYMENT FOR {sale!.BillingAgreementId}");
                         }
 
                         Order order = null;
 
-                        var apiClient = PaypalHelper.GetApiClient(_paypalStandardProSettings, null);
+                        var apiClient = PaypalHelper.GetApiClient(_paypalPaymentSettings, null);
                         var subscription = await apiClient.GetAsync<SubscriptionDetail>(PayPalRESTSubscriptionConstant.SubscriptionGetEndpoint + sale.BillingAgreementId);
 
                         if (!string.IsNullOrWhiteSpace(subscription?.CustomId) && Guid.TryParse(subscription.CustomId, out var orderGuid))
@@ -171,9 +171,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
                         if (order != null)
                         {
-                            if (DebugLoggingEnabled)
+                            if (_showDebugInfo)
                             {
-                                await LogDebugAsync($"WEBHOOK CUSTOMID: Order Was Found For Guid {order.Id}");
+                                await LogAsync($"WEBHOOK CUSTOMID: Order Was Found For Guid {order.Id}");
                             }
 
                             var _payType = await _orderService.SearchRecurringPaymentsAsync(0, 0, order.Id, null, 0, int.MaxValue);
@@ -188,12 +188,12 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
                                     if (!recurringPaymentHistories.Any())
                                     {
-                                        if (DebugLoggingEnabled)
+                                        if (_showDebugInfo)
                                         {
-                                            await LogDebugAsync("WEBHOOK INITIAL RECURRING PAYMENT");
+                                            await LogAsync("WEBHOOK INITIAL RECURRING PAYMENT");
                                         }
 
-                                        var (convertedAmount, currencyCode) = await _paypalStandardProService.GetOrderAmountAsync(order, order.OrderTotal);
+                                        var (convertedAmount, currencyCode) = await _paypalService.GetOrderAmountAsync(order, order.OrderTotal);
                                         decimal.TryParse(sale.Amount?.Total, NumberStyles.Any, CultureInfo.InvariantCulture, out var amount);
 
                                         if (!PaypalHelper.RoundAmount(amount, currencyCode).Equals(convertedAmount) || !string.Equals(sale.Amount?.Currency, currencyCode, StringComparison.OrdinalIgnoreCase))
@@ -230,9 +230,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                                     }
                                     else
                                     {
-                                        if (DebugLoggingEnabled)
+                                        if (_showDebugInfo)
                                         {
-                                            await LogDebugAsync("WEBHOOK SUBSEQUENT RECURRING PAYMENT");
+                                            await LogAsync("WEBHOOK SUBSEQUENT RECURRING PAYMENT");
                                         }
 
                                         var existingOrders = await _orderService.GetOrdersByIdsAsync(recurringPaymentHistories.Select(rph => rph.OrderId).ToArray());
@@ -262,7 +262,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                     }
                     else if (!string.IsNullOrWhiteSpace(sale?.InvoiceNumber))
                     {
-                        var order = await _paypalStandardProService.GetOrderByInvoiceNumberAsync(sale.InvoiceNumber);
+                        var order = await _paypalService.GetOrderByInvoiceNumberAsync(sale.InvoiceNumber);
 
                         if (order != null && "completed".Equals(sale.State, StringComparison.OrdinalIgnoreCase) && _orderProcessingService.CanMarkOrderAsPaid(order))
                         {
@@ -279,9 +279,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             }
             catch (Exception e)
             {
-                if (DebugLoggingEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogDebugAsync($"WEBHOOK EXCEPTION {e.Message}");
+                    await LogAsync($"WEBHOOK EXCEPTION {e.Message}");
                 }
 
                 await _logger.ErrorAsync("WEBHOOK ERROR", e);

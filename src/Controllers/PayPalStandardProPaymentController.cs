@@ -124,16 +124,6 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
     #region Utilities
 
-    private async Task ExtrLog(string message)
-    {
-        await _fnslogger.Info($"[{PayPalHelper.GetClassAndMethodName()}] " + message);
-    }
-
-    protected string GetViewName(string viewname)
-    {
-        return PayPalHelper.PaymentPluginSystemName + "/Views/" + viewname + ".cshtml";
-    }
-
     private async Task<decimal?> GetProductAmountCalculationSummaryAsync(IList<ShoppingCartItem> shoppingCart)
     {
         decimal productAmountCalculation = 0;
@@ -196,65 +186,6 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         return null;
     }
 
-    private async Task<string> PreparePaymentDataToForm(IList<ShoppingCartItem> cart)
-    {
-        // establishing protocol, host, port, path and url address
-        string UrlStr;
-        if (string.IsNullOrWhiteSpace(_paypalPaymentSettings.url) || _paypalPaymentSettings.url.Equals(global::d.a("Ʌ", 61156)))
-        {
-            var store = await _storeContext.GetCurrentStoreAsync();
-            UrlStr = store.Url.TrimEnd('/') + Url.RouteUrl(PayPalStandardProPaymentDefaults.PaymentInfoRouteName);
-        }
-        else
-        {
-            UrlStr = _paypalPaymentSettings.url;
-        }
-
-        var post_cdue = await _genericAttributeService.GetAttributeAsync<string>(await _workContext.GetCurrentCustomerAsync(), PayPalHelper.AMOUNT_CDUE);
-
-        #region CreatePayment
-
-        if (post_cdue == null)
-        {
-            return global::d.a("ɸ", 58685);
-        }
-
-        var InvoiceNumber = Guid.NewGuid().ToString("N");
-
-        // Verifica se todos os itens do carrinho são virtuais
-        bool allItemsVirtual = !await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
-
-        // Busca a moeda pelo código configurado
-        var currency = await _currencyService.GetCurrencyByCodeAsync(_paypalPaymentSettings.CurrencyCode);
-
-        if (currency is null)
-        {
-            return "Moeda selecionada inválida";
-        }
-
-        // CreateOrder (post)
-        var transactionInfo = await ProcessTransactionAsync(InvoiceNumber, allItemsVirtual == false || await _customerService.IsRegisteredAsync(await _workContext.GetCurrentCustomerAsync()));
-
-        if (transactionInfo.error_msg.Length > 0)
-        {
-            return global::d.a("ι", 60309) + transactionInfo.error_msg;
-        }
-
-        var response_json_2 = transactionInfo.resp_txt;
-
-        var responseObject_erro_api = new
-        {
-            status = transactionInfo.status,
-            debug_id = transactionInfo.debug_id,
-            details = transactionInfo.details,
-            message = response_json_2,
-        };
-
-        return responseObject_erro_api.ToString()!;
-
-        #endregion
-    }
-
     private PayPalConfirmModel PrepareConfirmOrderModel(IList<ShoppingCartItem> cart)
     {
         var model = new PayPalConfirmModel
@@ -266,66 +197,16 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         return model;
     }
 
-    private IActionResult ErrorMessage(ErrorMessageModel model)
+    private async Task<bool> IsOrderGuidValidAsync(Customer customer, int storeId, Guid orderGuid)
     {
-        return View(GetViewName(global::d.a("ϴ", 60501)), model);
+        var savedOrderGuid = await _genericAttributeService.GetAttributeAsync<string>(customer, PaypalHelper.OrderGuidAttribute, storeId);
+        return Guid.TryParse(savedOrderGuid, out var guid) && guid == orderGuid;
     }
 
-    private async Task<IActionResult> ReportError(string errorMessage, Exception exc = null)
+    private Task<IActionResult> ConfirmOrderRedirectToPaymentInfoPage()
     {
-        if (exc is not null)
-            await _logger.ErrorAsync(errorMessage, exc);
-
-        var errormodel = new ErrorMessageModel
-        {
-            InlineErrorMessage = errorMessage
-        };
-
-        return ErrorMessage(errormodel);
+        return Task.FromResult<IActionResult>(RedirectToRoute("CheckoutPaymentInfo"));
     }
-    #endregion
-
-    #region Common
-
-    private async Task<bool> ValidateIpnHttpPostAsync(string requestBody)
-    {
-        return await Task.FromResult(true);
-    }
-
-    [HttpPost]
-    public async Task<IActionResult> WebhookEventsHandler()
-    {
-        // Lê o corpo da requisição
-        using var reader = new StreamReader(Request.Body);
-        string requestBody = await reader.ReadToEndAsync();
-
-        await ExtrLog(requestBody);
-
-        var hasValidSignature = await this.ValidateIpnHttpPostAsync
-            (requestBody
-                    ?? throw new Exception(global::d.a("͌", 60860))
-                );
-
-        if (hasValidSignature) // requestBody Aceite E Confirmacao
-        {
-            var transactionInfo = await ProcessTransactionAsync(requestBody);
-
-            if(transactionInfo.error_msg.Length > 0)
-            {
-                return await ReportError(global::d.a("ɥ", 61046) + transactionInfo.error_msg);
-            }
-        }
-
-        // Respostas Padrão PayPal
-        return Ok(
-                $"{{" +
-                $"\"responseObject\":\"TypeString\"," +
-                $"\"responseStatus\":{true.ToString().ToLowerInvariant()}," +
-                $"\"requestStatus\":0" +
-                $"}}"
-            );
-    }
-
     #endregion
 
     #endregion

@@ -33,6 +33,7 @@ using Newtonsoft.Json;
 
 namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 {
+    [Area(AreaNames.ADMIN)]
     public class PayPalStandardProSettingsController : BaseAdminController
     {
         private readonly ISettingService _settingService;
@@ -170,7 +171,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 Nop.Core.Domain.Stores.Store store = storeScope > 0
                     ? await this._storeService.GetStoreByIdAsync(storeScope)
                     : await this._storeContext.GetCurrentStoreAsync();
-                webhookUrl = store.Url.Trim().TrimEnd('/') + "/Plugins/PayPalStandardPro/Webhook";
+                webhookUrl = store.Url.Trim().TrimEnd('/') + "/Plugins/paymentpaypalstandardpro/Webhook/";
 
                 CreateWebhookRequest request = new CreateWebhookRequest
                 {
@@ -259,6 +260,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             model.StoreUrl = await this._testDataPlugin.GetStoreUrlAsync();
 
             model.TrialPeriodEnd = this._testDataPlugin.GetTrialPeriodEnd();
+
+            model.IsRegisted = this._testDataPlugin.IsRegisted;
 
             if (storeScope > 0)
             {

@@ -8,6 +8,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Domain
         /// <summary>
         /// 表示在支付成功后创建订单
         /// </summary>
-        AfterPayment = 0
+        AfterPayment = 0,
+
+        /// <summary>
+        /// 表示在支付之前创建订单
+        /// </summary>
+        BeforePayment = 1
     }
 }

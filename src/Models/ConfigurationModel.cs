@@ -77,6 +77,12 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Models
         public string StoreUrl { get; set; }
 
         public bool IsRegisted { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.PayPalStandardPro.LicenseStatus")]
+        public LicenseStatus LicenseStatus { get; set; }
+
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.PayPalStandardPro.TrialPeriodEnd")]
+        public DateTime? TrialPeriodEnd { get; set; }
         #endregion
     }
 }

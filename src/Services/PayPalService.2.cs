@@ -38,17 +38,17 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
         {
             Exception exception = null;
-            var settings = await m.LoadSettingAsync<PayPalStandardProPaymentSettings>(refundPaymentRequest.Order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(refundPaymentRequest.Order.StoreId);
             var result = new RefundPaymentResult();
 
             if (string.IsNullOrWhiteSpace(refundPaymentRequest.Order.CaptureTransactionId))
             {
-                result.AddError(await ot.GetResourceAsync("plugins.payments.paypalexpress.orderwithnocapture"));
+                result.AddError(await _localizatonService.GetResourceAsync("plugins.payments.paypalexpress.orderwithnocapture"));
                 return result;
             }
             try
             {
-                var apiClient = PaypalHelper.GetApiClient(settings, z);
+                var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
 
                 var (amount, currency) = await GetOrderAmountAsync(refundPaymentRequest.Order, refundPaymentRequest.AmountToRefund);
                 var captureId = refundPaymentRequest.Order.CaptureTransactionId;
@@ -94,9 +94,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             if (exception != null)
             {
-                if (y)
+                if (showDebugInfo)
                 {
-                    await LogAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
+                    await LogDebugAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
                 }
                 result.AddError(exception.Message);
             }
@@ -114,11 +114,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             var result = new CapturePaymentResult();
             var order = capturePaymentRequest.Order;
 
-            var settings = await m.LoadSettingAsync<PayPalStandardProPaymentSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(order.StoreId);
 
             try
             {
-                var apiClient = PaypalHelper.GetApiClient(settings, z);
+                var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
 
                 var (total, currency) = await GetOrderAmountAsync(order, order.OrderTotal);
                 var data = new AuthorizationCaptureRequest
@@ -159,9 +159,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             if (exception != null)
             {
-                if (y)
+                if (showDebugInfo)
                 {
-                    await LogAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
+                    await LogDebugAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
                 }
                 result.AddError(exception.Message);
             }
@@ -174,21 +174,21 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// <param name="order">The order details</param>
         /// <param name="amount">The amount</param>
         /// <returns>amount, currency code</returns>
-        public async Task<(decimal amount, string currencyCode)> GetOrderAmountAsync(Order order, decimal amount)
+        public async Task<(decimal total, string currencyCode)> GetOrderAmountAsync(Order order, decimal amount)
         {
-            var paypalPaymentSettings = await m.LoadSettingAsync<PayPalStandardProPaymentSettings>(order.StoreId);
+            var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(order.StoreId);
 
-            var currency = await oo.GetCurrencyByIdAsync(ok.PrimaryStoreCurrencyId);
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
             if (paypalPaymentSettings.SupportMultiCurrency)
             {
-                currency = await oo.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
+                currency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
                 if (currency == null)
                 {
                     throw new NopException("Currency could not be loaded from code " + order.CustomerCurrencyCode);
                 }
 
                 amount *= order.CurrencyRate;
-                if (v.RoundPricesDuringCalculation)
+                if (_shoppingCartSettings.RoundPricesDuringCalculation)
                 {
                     amount = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amount, currency);
                 }
@@ -197,12 +197,43 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             return (PaypalHelper.RoundAmount(amount, currency?.CurrencyCode), currency?.CurrencyCode);
         }
 
+        /// <summary>
+        /// Converts an amount in the primary store currency to the payment currency
+        /// </summary>
+        /// <param name="amount">The amount in the primary store currency</param>
+        /// <param name="currency">The payment currency</param>
+        /// <param name="supportMultiCurrency">Whether the payment is made in the working currency</param>
+        /// <returns>The amount to use in API requests</returns>
+        protected async Task<decimal> ConvertAmountForPaymentAsync(decimal amount, Currency currency, bool supportMultiCurrency)
+        {
+            if (supportMultiCurrency)
+            {
+                amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
+                if (_shoppingCartSettings.RoundPricesDuringCalculation)
+                {
+                    amount = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amount, currency);
+                }
+            }
+
+            return PaypalHelper.RoundAmount(amount, currency?.CurrencyCode);
+        }
+
+        /// <summary>
+        /// Checks whether a PayPal authorization or capture status is a failed one
+        /// </summary>
+        /// <param name="status">PayPal status</param>
+        /// <returns>True if the transaction failed</returns>
+        private static bool IsTransactionFailure(string status)
+        {
+            return status?.ToUpperInvariant() is "DECLINED" or "DENIED" or "FAILED" or "EXPIRED" or "VOIDED";
+        }
+
         public async Task<bool> ReversePaymentAsync(int storeId, PayPalPaymentResult paymentResult)
         {
-            var settings = await m.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
+            var settings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
             try
             {
-                var apiClient = PaypalHelper.GetApiClient(settings, z);
+                var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
 
                 if (!string.IsNullOrEmpty(paymentResult.CaptureTransactionId))
                 {
@@ -228,7 +259,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             }
             catch (Exception ex)
             {
-                await LogAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(ex));
+                await LogDebugAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(ex));
                 return false;
             }
             return true;
@@ -243,16 +274,16 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         {
             Exception exception = null;
             var result = new CancelRecurringPaymentResult();
-            var paypalPaymentSettings = await m.LoadSettingAsync<PayPalStandardProPaymentSettings>(cancelPaymentRequest.Order.StoreId);
+            var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(cancelPaymentRequest.Order.StoreId);
 
-            if (y)
+            if (showDebugInfo)
             {
-                await LogAsync(string.Format("Cancel Subscription. OrderGUID: {0}; PayPalRegularSubscriptionID: {1}", cancelPaymentRequest.Order.Id, cancelPaymentRequest.Order.SubscriptionTransactionId));
+                await LogDebugAsync(string.Format("Cancel Subscription. OrderGUID: {0}; PayPalRegularSubscriptionID: {1}", cancelPaymentRequest.Order.Id, cancelPaymentRequest.Order.SubscriptionTransactionId));
             }
 
             try
             {
-                var apiClient = PaypalHelper.GetApiClient(paypalPaymentSettings, z);
+                var apiClient = PaypalHelper.GetApiClient(paypalPaymentSettings, zendatraLogger);
                 var subscriptionID = cancelPaymentRequest.Order.SubscriptionTransactionId;
 
                 await apiClient.PostNoResponseAsync("/v1/billing/subscriptions/" + subscriptionID + "/cancel", new { reason = $"Cancellation of order #{cancelPaymentRequest.Order.OrderGuid}" });
@@ -273,9 +304,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             if (exception != null)
             {
-                if (y)
+                if (showDebugInfo)
                 {
-                    await LogAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
+                    await LogDebugAsync("PayPal exception" + Environment.NewLine + GetFullExceptionMessage(exception));
                 }
                 result.AddError(exception.Message);
             }

@@ -41,7 +41,7 @@ public partial class PayPalService : IPayPalService
     /// </summary>
     /// <param name="processPaymentRequest">Payment info required for an order processing</param>
     /// <returns>The asynchronous task whose result contains the PayPal Standard process payment result</returns>
-    public async Task<PayPalPaymentResult> ProcessPaymentAsync(PayPalPaymentRequest processPaymentRequest)
+    public async Task<PayPalPaymentResult> CreatePaymentAsync(PayPalPaymentRequest processPaymentRequest)
     {
         var paymentResult = new PayPalPaymentResult { OrderGuid = processPaymentRequest.OrderGuid };
 
@@ -54,7 +54,7 @@ public partial class PayPalService : IPayPalService
         var primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
         var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, Nop.Core.Domain.Orders.ShoppingCartType.ShoppingCart, processPaymentRequest.StoreId);
-        if (!cartItems.Any())
+        if (!cartItems.Any() && processPaymentRequest.OrderId == 0)
             throw new Exception("Plugins.MelveVo.PayPalStandardPro.RetrieveCustomerCartError");
 
         var paypalSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(processPaymentRequest.StoreId);
@@ -65,7 +65,7 @@ public partial class PayPalService : IPayPalService
 
         try
         {
-            var apiClient = PaypalHelper.GetApiClient(paypalSettings, _httpClientFactory);
+            var apiClient = PaypalHelper.GetApiClient(paypalSettings, zendatraLogger);
 
             var productItems = new List<OrderItem>();
             if (!paypalSettings.IgnoreOrderItems && !paypalSettings.SupportMultiCurrency)
@@ -89,14 +89,14 @@ public partial class PayPalService : IPayPalService
             paymentResult.OrderTotal = processPaymentRequest.OrderTotal;
             paymentResult.CurrencyCode = currency?.CurrencyCode;
 
-            var shippingAddress = await GetAddressAsync(customer.ShippingAddressId, customer.BillingAddressId);
-            var billingAddress = await GetAddressAsync(customer.BillingAddressId, customer.ShippingAddressId);
+            var shippingAddress = await GetShipAddressAsync(customer.ShippingAddressId, customer.BillingAddressId);
+            var billingAddress = await GetShipAddressAsync(customer.BillingAddressId, customer.ShippingAddressId);
             if (!await _shoppingCartService.ShoppingCartRequiresShippingAsync(cartItems))
                 shippingAddress = billingAddress;
 
             if (billingAddress is not null)
             {
-                var billingCountryCode1 = await GetCountryCodeAsync(billingAddress);
+                var billingCountryCode1 = await GetShippingCountryCodeAsync(billingAddress);
                 if (string.IsNullOrWhiteSpace(billingCountryCode1) && shippingAddress is not null)
                     billingAddress = shippingAddress;
             }
@@ -119,26 +119,26 @@ public partial class PayPalService : IPayPalService
             if (string.IsNullOrWhiteSpace(payerLastName))
                 payerLastName = shippingAddress?.LastName;
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
                 await LogDebugAsync("Plugins.MelveVo.PayPalStandardPro.CreateOrderAddressLog");
 
             AddressPortable? shippingDetail = shippingAddress is null ? null : new()
             {
-                CountryCode = await GetCountryCodeAsync(shippingAddress),
-                AdminArea1 = await GetStateProvinceAbbreviationAsync(shippingAddress),
-                AdminArea2 = EnsureMaximumLength(shippingAddress.City, 100),
-                AddressLine1 = EnsureMaximumLength(shippingAddress.Address1, 100),
-                AddressLine2 = EnsureMaximumLength(shippingAddress.Address2, 100),
+                CountryCode = await GetShippingCountryCodeAsync(shippingAddress),
+                AdminArea1 = await GetStateProvinceCodeAsync(shippingAddress),
+                AdminArea2 = TruncateField(shippingAddress.City, 100),
+                AddressLine1 = TruncateField(shippingAddress.Address1, 100),
+                AddressLine2 = TruncateField(shippingAddress.Address2, 100),
                 PostalCode = (shippingAddress.ZipPostalCode ?? "").Trim()
             };
 
             AddressPortable? billingDetails = billingAddress is null ? null : new()
             {
-                CountryCode = await GetCountryCodeAsync(billingAddress),
-                AdminArea1 = await GetStateProvinceAbbreviationAsync(billingAddress),
-                AdminArea2 = EnsureMaximumLength(billingAddress.City, 100),
-                AddressLine1 = EnsureMaximumLength(billingAddress.Address1, 100),
-                AddressLine2 = EnsureMaximumLength(billingAddress.Address2, 100),
+                CountryCode = await GetShippingCountryCodeAsync(billingAddress),
+                AdminArea1 = await GetStateProvinceCodeAsync(billingAddress),
+                AdminArea2 = TruncateField(billingAddress.City, 100),
+                AddressLine1 = TruncateField(billingAddress.Address1, 100),
+                AddressLine2 = TruncateField(billingAddress.Address2, 100),
                 PostalCode = (billingAddress.ZipPostalCode ?? "").Trim()
             };
 
@@ -163,7 +163,7 @@ public partial class PayPalService : IPayPalService
 
             var orderData = new CreateOrderRequest
             {
-                Intent = paypalSettings.TransactMode == TransactionMode.Authorize ? "AUTHORIZE" : "CAPTURE",
+                Intent = paypalSettings.TransactMode == Domain.TransactMode.Authorize ? "AUTHORIZE" : "CAPTURE",
                 PurchaseUnits =
                 [
                     new PurchaseUnit
@@ -177,13 +177,13 @@ public partial class PayPalService : IPayPalService
                         Items = productItems.Any() ? productItems : null,
                         Shipping = shippingDetail is null ? null : new ShippingDetail
                             {
-                                Name = new ShippingName { FullName = EnsureMaximumLength(string.Format("{0} {1}", shippingAddress?.FirstName, shippingAddress?.LastName), 100) },
+                                Name = new ShippingName { FullName = TruncateField(string.Format("{0} {1}", shippingAddress?.FirstName, shippingAddress?.LastName), 100) },
                                 Address = shippingDetail
                             },
                         InvoiceId = invoiceId,
                         CustomId = paymentResult.OrderGuid.ToString(),
                         Description = !string.IsNullOrWhiteSpace(paypalSettings.DescriptionTransaction)
-                            ? EnsureMaximumLength(paypalSettings.DescriptionTransaction, 127)
+                            ? TruncateField(paypalSettings.DescriptionTransaction, 127)
                             : $"{store.Name} - {primaryStoreCurrency?.CurrencyCode}"
                     }
                 ],
@@ -198,35 +198,35 @@ public partial class PayPalService : IPayPalService
                     EmailAddress = payerEmail,
                     Name = payerFirstName is null && payerLastName is null ? null : new PayerName
                     {
-                        GivenName = EnsureMaximumLength(payerFirstName, 100),
-                        Surname = EnsureMaximumLength(payerLastName, 100)
+                        GivenName = TruncateField(payerFirstName, 100),
+                        Surname = TruncateField(payerLastName, 100)
                     },
                     Address = billingDetails
                 }
             };
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
                 await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderLog",
                     JsonConvert.SerializeObject(orderData, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })));
 
             var response = await apiClient.PostAsync<CreateOrderResponse>(PayPalStandardProDefaults.CheckoutOrdersPath, orderData);
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
                 await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderResponseLog",
                     response?.Id, response?.Status));
 
             paymentResult.ApprovalUrl = response?.Links?.FirstOrDefault(l => string.Equals(l.Rel, "approve", StringComparison.OrdinalIgnoreCase))?.Href;
             paymentResult.TransactionId = response?.Id;
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
                 await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderRedirect",
                     paymentResult.ApprovalUrl, paymentResult.TransactionId));
         }
         catch (PayPalV2Exception exception)
         {
-            HandlePayPalV2Exception(paymentResult, exception);
+            AddStatusMessages(paymentResult, exception);
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
             {
                 var errors = new StringBuilder();
                 errors.AppendLine("Plugins.MelveVo.PayPalStandardPro.ApiResponseErrorsLog");
@@ -241,8 +241,8 @@ public partial class PayPalService : IPayPalService
         }
         catch (Exception exception)
         {
-            if (_showDebugInfo)
-                await LogDebugAsync($"Plugins.MelveVo.PayPalStandardPro.CreateOrderServiceLog{Environment.NewLine}{GetException(exception)}");
+            if (showDebugInfo)
+                await LogDebugAsync($"Plugins.MelveVo.PayPalStandardPro.CreateOrderServiceLog{Environment.NewLine}{GetFullExceptionMessage(exception)}");
 
             paymentResult.AddError(exception.Message);
         }

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// </summary>
         /// <param name="processPaymentRequest">Payment info required for an order processing</param>
         /// <returns>Process payment result information</returns>
-        public async Task<PayPalPaymentResult> ProcessSubscriptionAsync(PayPalPaymentRequest processPaymentRequest)
+        public async Task<PayPalPaymentResult> CreateRecurringPaymentAsync(PayPalPaymentRequest processPaymentRequest)
         {
             var result = new PayPalPaymentResult
             {
@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             //get cart items
             var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
                 processPaymentRequest.StoreId);
-            if (!cart.Any())
+            if (!cart.Any() && processPaymentRequest.OrderId == 0)
                 throw new Exception("Shopping cart can't be empty");
 
             //validate settings
@@ -71,24 +71,24 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 return result;
             }
 
-            if (_showDebugInformation)
-                await LogInformationAsync("Using webhook for \"subscription\" payment mode. Using webhook will allow a recurring payment to function indefinitely in cases where the buyer's credit card expires after a subscription has been initiated which is the recommended implementation.");
+            if (showDebugInfo)
+                await LogDebugAsync("Using webhook for \"subscription\" payment mode. Using webhook will allow a recurring payment to function indefinitely in cases where the buyer's credit card expires after a subscription has been initiated which is the recommended implementation.");
 
             try
             {
                 //get API client
-                var apiClient = PaypalHelper.GetApiClient(settings, _workflowMessageService);
-                result.OrderTotal = await ConvertOrderTotalAsync(processPaymentRequest.OrderTotal, currency, settings.SupportMultiCurrency);
+                var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
+                result.OrderTotal = await ConvertAmountForPaymentAsync(processPaymentRequest.OrderTotal, currency, settings.SupportMultiCurrency);
 
                 result.CurrencyCode = currency?.CurrencyCode;
                 var orderTotalStr = PaypalHelper.FormatAmount(result.OrderTotal, result.CurrencyCode);
 
                 var webPath = _webHelper.GetStoreLocation(store.SslEnabled);
-                var returnUrl = webPath + "OrderDetails/" + result.OrderGuid;
-                var cancelUrl = webPath + "reorder/";
+                var returnUrl = webPath + PayPalStandardProDefaults.ConfirmRecurringPaymentPath + "?guid=" + result.OrderGuid;
+                var cancelUrl = webPath + PayPalStandardProDefaults.CancelRecurringPaymentPath;
 
-                if (_showDebugInformation)
-                    await LogInformationAsync($"return_url:{returnUrl}; cancel_url:{cancelUrl}");
+                if (showDebugInfo)
+                    await LogDebugAsync($"return_url:{returnUrl}; cancel_url:{cancelUrl}");
 
                 var product = new CreateProductRequest
                 {
@@ -98,9 +98,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     Category = "SOFTWARE"
                 };
 
-                var productResponse = await apiClient.PostAsync<CreateProductResponse>("catalogs/products", product);
-                if (_showDebugInformation)
-                    await LogInformationAsync($"productId: {productResponse?.Id}");
+                var productResponse = await apiClient.PostAsync<CreateProductResponse>("v1/catalogs/products", product);
+                if (showDebugInfo)
+                    await LogDebugAsync($"productId: {productResponse?.Id}");
 
                 var cyclePeriod = processPaymentRequest.RecurringCyclePeriod;
                 var intervalUnit = cyclePeriod.ToString().TrimEnd('s').ToUpperInvariant();
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                                 IntervalUnit = intervalUnit,
                                 IntervalCount = processPaymentRequest.RecurringCycleLength
                             },
-                            TenureType = "Regular",
+                            TenureType = "REGULAR",
                             Sequence = 1,
                             TotalCycles = processPaymentRequest.RecurringTotalCycles - 1,
                             PricingScheme = new PricingScheme
@@ -146,15 +146,15 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     }
                 };
 
-                var planResponse = await apiClient.PostAsync<CreatePlanResponse>("billing/plans", plan);
-                if (_showDebugInformation)
-                    await LogInformationAsync($"planId: {planResponse?.Id}");
+                var planResponse = await apiClient.PostAsync<CreatePlanResponse>("v1/billing/plans", plan);
+                if (showDebugInfo)
+                    await LogDebugAsync($"planId: {planResponse?.Id}");
 
-                var shippingAddress = await GetAddressAsync(customer.ShippingAddressId, customer.BillingAddressId);
+                var shippingAddress = await GetShipAddressAsync(customer.ShippingAddressId, customer.BillingAddressId);
 
                 //set billing address
-                var billingAddress = await GetAddressAsync(customer.BillingAddressId, customer.ShippingAddressId);
-                if (billingAddress != null && string.IsNullOrWhiteSpace(await GetCountryCodeAsync(billingAddress)))
+                var billingAddress = await GetShipAddressAsync(customer.BillingAddressId, customer.ShippingAddressId);
+                if (billingAddress != null && string.IsNullOrWhiteSpace(await GetShippingCountryCodeAsync(billingAddress)))
                     billingAddress = shippingAddress;
 
                 //use the billing address as shipping address when the shopping cart doesn't require shipping
@@ -171,11 +171,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 {
                     portableShippingAddress = new AddressPortable
                     {
-                        CountryCode = await GetCountryCodeAsync(shippingAddress),
-                        AdminArea1 = await GetStateAbbreviationAsync(shippingAddress),
-                        AdminArea2 = EnsureMaximumLength(shippingAddress.City, 100),
-                        AddressLine1 = EnsureMaximumLength(shippingAddress.Address1, 100),
-                        AddressLine2 = EnsureMaximumLength(shippingAddress.Address2, 100),
+                        CountryCode = await GetShippingCountryCodeAsync(shippingAddress),
+                        AdminArea1 = await GetStateProvinceCodeAsync(shippingAddress),
+                        AdminArea2 = TruncateField(shippingAddress.City, 100),
+                        AddressLine1 = TruncateField(shippingAddress.Address1, 100),
+                        AddressLine2 = TruncateField(shippingAddress.Address2, 100),
                         PostalCode = shippingAddress.ZipPostalCode
                     };
 
@@ -192,15 +192,15 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     {
                         Name = new PayerName
                         {
-                            GivenName = EnsureMaximumLength(firstName, 100),
-                            Surname = EnsureMaximumLength(lastName, 100)
+                            GivenName = TruncateField(firstName, 100),
+                            Surname = TruncateField(lastName, 100)
                         },
                         EmailAddress = email,
                         ShippingAddress = portableShippingAddress != null ? new SubscriberShippingAddress
                         {
                             Name = new ShippingName
                             {
-                                FullName = EnsureMaximumLength($"{shippingAddress?.FirstName} {shippingAddress?.LastName}", 100)
+                                FullName = TruncateField($"{shippingAddress?.FirstName} {shippingAddress?.LastName}", 100)
                             },
                             Address = portableShippingAddress
                         } : default
@@ -213,34 +213,35 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     }
                 };
 
-                var subscriptionResponse = await apiClient.PostAsync<CreateSubscriptionResponse>("billing/subscriptions", subscription);
-                if (_showDebugInformation)
-                    await LogInformationAsync($"subscriptionId: {subscriptionResponse?.Id}; status: {subscriptionResponse?.Status}");
+                var subscriptionResponse = await apiClient.PostAsync<CreateSubscriptionResponse>("v1/billing/subscriptions", subscription);
+                if (showDebugInfo)
+                    await LogDebugAsync($"subscriptionId: {subscriptionResponse?.Id}; status: {subscriptionResponse?.Status}");
 
                 result.ApprovalUrl = subscriptionResponse?.Links?.FirstOrDefault(
                     l => string.Equals(l.Rel, "approve", StringComparison.OrdinalIgnoreCase))?.Href;
                 //Saving the Subscription ID in Custom value later used to link with PayPal's PPI 
                 result.Token = subscriptionResponse?.Id;
+                result.SubscriptionTransactionId = result.Token;
 
-                if (_showDebugInformation)
-                    await LogInformationAsync($"result:\nresult.ApprovalUrl = {result.ApprovalUrl}\nresult.Token = {result.Token}");
+                if (showDebugInfo)
+                    await LogDebugAsync($"result:\nresult.ApprovalUrl = {result.ApprovalUrl}\nresult.Token = {result.Token}");
             }
             catch (PayPalV2Exception ex)
             {
-                AddErrors(result, ex);
-                if (_showDebugInformation)
+                AddStatusMessages(result, ex);
+                if (showDebugInfo)
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine("Error(s) in payment process:");
                     foreach (var error in result.Errors)
                         sb.AppendLine($"Error = {error}");
 
-                    await LogInformationAsync(sb.ToString());
+                    await LogDebugAsync(sb.ToString());
                 }
             }
             catch (Exception ex)
             {
-                await LogInformationAsync("PayPal Standard Pro error: " + Environment.NewLine + GetError(ex));
+                await LogDebugAsync("PayPal Standard Pro error: " + Environment.NewLine + GetFullExceptionMessage(ex));
                 result.AddError(ex.Message);
             }
 

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services;
 /// </summary>
 public partial class PayPalService : IPayPalService
 {
-    public async Task<PayPalPaymentResult> ProcessRecurringPaymentAsync(PayPalPaymentRequest processPaymentRequest)
+    public async Task<PayPalPaymentResult> ExecuteBillingAgreementAsync(PayPalPaymentRequest processPaymentRequest)
     {
         var result = new PayPalPaymentResult();
         if (string.IsNullOrWhiteSpace(processPaymentRequest.Token))
@@ -35,12 +35,12 @@ public partial class PayPalService : IPayPalService
 
         try
         {
-            var apiClient = PaypalHelper.GetApiClient(settings, _localizationService);
+            var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
 
             var subscriptionDetail = await apiClient.GetAsync<SubscriptionDetail>($"v1/billing/subscriptions/{processPaymentRequest.Token}");
-            if (_logHttpTransactions)
+            if (showDebugInfo)
             {
-                await LogAsync($"Id: {subscriptionDetail?.Id}" + Environment.NewLine +
+                await LogDebugAsync($"Id: {subscriptionDetail?.Id}" + Environment.NewLine +
                                       $"Status: {subscriptionDetail?.Status}" + Environment.NewLine +
                                       $"CustomId: {subscriptionDetail?.CustomId}");
             }
@@ -75,7 +75,7 @@ public partial class PayPalService : IPayPalService
                     }
                 }
             }
-            if (_logHttpTransactions)
+            if (showDebugInfo)
             {
                 var log = new StringBuilder();
                 log.AppendLine("OrderTotal");
@@ -83,20 +83,20 @@ public partial class PayPalService : IPayPalService
                 log.AppendLine($"Status: {subscriptionDetail?.Status}");
                 log.AppendLine($"OrderGuid: {result.OrderGuid}");
 
-                await LogAsync(log.ToString());
+                await LogDebugAsync(log.ToString());
             }
         }
         catch (PayPalV2Exception ppe)
         {
-            if (_logHttpTransactions)
+            if (showDebugInfo)
             {
-                await LogAsync($"PayPalV2Exception: {ppe.Message}");
+                await LogDebugAsync($"PayPalV2Exception: {ppe.Message}");
             }
-            PrepareErrorModel(result, ppe);
+            AddStatusMessages(result, ppe);
         }
         catch (Exception e)
         {
-            await LogAsync($"Exception:{Environment.NewLine}{ExceptionToString(e)}");
+            await LogDebugAsync($"Exception:{Environment.NewLine}{GetFullExceptionMessage(e)}");
             result.AddError(e.Message);
         }
         return result;

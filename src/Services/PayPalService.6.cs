@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.PayPalStandardPro.Domain;
 using MelveVo.Plugin.Payments.PayPalStandardPro.Models;
-using MelveVo.Plugin.Payments.PayPalStandardPro.Infrastructure;
 using MelveVo.Plugin.Payments.PayPalStandardPro.PayPal;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
@@ -36,7 +35,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services;
 
 public partial class PayPalService : IPayPalService
 {
-    public async Task<PayPalPaymentResult> PostProcessPaymentAsync(PayPalPaymentRequest processPaymentRequest)
+    public async Task<PayPalPaymentResult> ExecutePaymentAsync(PayPalPaymentRequest processPaymentRequest)
     {
         var result = new PayPalPaymentResult();
 
@@ -55,22 +54,22 @@ public partial class PayPalService : IPayPalService
 
         try
         {
-            var apiClient = PaypalHelper.GetApiClient(settings, _environment);
+            var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
             var isAuthorize = settings.TransactMode == MelveVo.Plugin.Payments.PayPalStandardPro.Domain.TransactMode.Authorize;
             var orderPath = isAuthorize
                 ? $"v2/checkout/orders/{processPaymentRequest.TransactionId}/authorize"
                 : $"v2/checkout/orders/{processPaymentRequest.TransactionId}/capture";
 
-            if (_isDebugPayPalPostProcessing)
+            if (showDebugInfo)
             {
-                await DebugAsync($"Debug PayPal Post Processing GET Order.{Environment.NewLine}Order Id: {orderPath}");
+                await LogDebugAsync($"Debug PayPal Post Processing GET Order.{Environment.NewLine}Order Id: {orderPath}");
             }
 
             var order = await apiClient.PostEmptyAsync<CaptureOrderResponse>(orderPath);
 
-            if (_isDebugPayPalPostProcessing)
+            if (showDebugInfo)
             {
-                await DebugAsync($"Debug PayPal PostProcessing Order.{Environment.NewLine}Order Status: {order?.Status}");
+                await LogDebugAsync($"Debug PayPal PostProcessing Order.{Environment.NewLine}Order Status: {order?.Status}");
             }
 
             result.OrderTotal = decimal.Zero;
@@ -102,7 +101,7 @@ public partial class PayPalService : IPayPalService
                     result.OrderGuid = await GetOrderGuidAsync(
                         !string.IsNullOrWhiteSpace(authorize.CustomId) ? authorize.CustomId! : authorize.InvoiceId!);
 
-                    if (ShouldLogStatus(authorize.Status))
+                    if (IsTransactionFailure(authorize.Status))
                     {
                         result.AddError(
                             string.Format(
@@ -135,7 +134,7 @@ public partial class PayPalService : IPayPalService
                     result.OrderGuid = await GetOrderGuidAsync(
                         !string.IsNullOrWhiteSpace(capture.CustomId) ? capture.CustomId! : capture.InvoiceId!);
 
-                    if (ShouldLogStatus(capture.Status))
+                    if (IsTransactionFailure(capture.Status))
                     {
                         result.AddError(
                             string.Format(
@@ -161,12 +160,12 @@ public partial class PayPalService : IPayPalService
             }
             catch (Exception ex)
             {
-                await DebugAsync(
+                await LogDebugAsync(
                     $"Error saving receipt details to order note.{Environment.NewLine}" +
-                    $"{FormatExceptionDetails(ex)}");
+                    $"{GetFullExceptionMessage(ex)}");
             }
 
-            if (_isDebugPayPalPostProcessing)
+            if (showDebugInfo)
             {
                 var sb = new StringBuilder();
                 sb.AppendLine("Debug PayPal Post Processing:");
@@ -178,17 +177,17 @@ public partial class PayPalService : IPayPalService
                 sb.AppendLine(string.Format("Authorize Transaction Id: {0}", result.AuthorizationTransactionId));
                 sb.AppendLine("Processor Response: " + PaymentDetailsHelper.FormatLogDetails(processorResponse, order?.PaymentSource));
 
-                await DebugAsync(sb.ToString());
+                await LogDebugAsync(sb.ToString());
             }
         }
         catch (PayPalV2Exception paypalEx)
         {
-            await DebugAsync($"Debug PayPal Post Processing API Error: {paypalEx.Message}");
-            AddPayPalErrors(result, paypalEx);
+            await LogDebugAsync($"Debug PayPal Post Processing API Error: {paypalEx.Message}");
+            AddStatusMessages(result, paypalEx);
         }
         catch (Exception ex)
         {
-            await DebugAsync($"Debug PayPal Post Processing Error.{Environment.NewLine}{FormatExceptionDetails(ex)}");
+            await LogDebugAsync($"Debug PayPal Post Processing Error.{Environment.NewLine}{GetFullExceptionMessage(ex)}");
             result.AddError(ex.Message);
         }
 

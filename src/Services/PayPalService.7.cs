@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// </summary>
         /// <param name="storeId">Store identifier</param>
         /// <returns>Currency code</returns>
-        async Task<string> GetPaypalCurrencyAsync(int storeId)
+        public async Task<string> GetCartCurrencyCodeAsync(int storeId)
         {
             var settings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
             var currency = settings.SupportMultiCurrency ? await _workContext.GetWorkingCurrencyAsync()
@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// </summary>
         /// <param name="invoice_number">Order identifier</param>
         /// <returns>The asynchronous task whose result contains an order</returns>
-        async Task<Order> AssignToPaypalInvoiceAsync(string invoice_number)
+        public async Task<Order> GetOrderByInvoiceNumberAsync(string invoice_number)
         {
             if (string.IsNullOrWhiteSpace(invoice_number))
                 return default;

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 {
   public partial class PayPalService : IPayPalService
   {
-    public async System.Threading.Tasks.Task<PayPalPaymentResult> ProcessPaymentWithPayPalAsync(string paymentId, int storeId)
+    public async System.Threading.Tasks.Task<PayPalPaymentResult> GetPaymentAsync(int storeId, string paymentId)
     {
       PayPalPaymentResult paypalPaymentResult1 = new PayPalPaymentResult();
       if (string.IsNullOrWhiteSpace(paymentId))
@@ -32,16 +32,16 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         paypalPaymentResult1.AddError("Invalid Order ID");
         return paypalPaymentResult1;
       }
-      PayPalStandardProPaymentSettings paymentSettings = await this.m.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
+      PayPalStandardProPaymentSettings paymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
       GetOrderResponse? orderResult = null;
       try
       {
-        orderResult = await PaypalHelper.GetApiClient(paymentSettings, this.z).GetAsync<GetOrderResponse>("/v2/checkout/orders/" + paymentId);
-        if (this.y)
+        orderResult = await PaypalHelper.GetApiClient(paymentSettings, this.zendatraLogger).GetAsync<GetOrderResponse>("/v2/checkout/orders/" + paymentId);
+        if (this.showDebugInfo)
           await this.LogDebugAsync($"Fetched Order ID {orderResult?.Id} (Status: {orderResult?.Status})");
         paypalPaymentResult1.OrderTotal = 0.0M;
         paypalPaymentResult1.OrderSubTotal = 0.0M;
-        if (!"COMPLETED".Equals(orderResult?.Status, StringComparison.OrdinalIgnoreCase))
+        if (!"COMPLETED".Equals(orderResult?.Status, StringComparison.OrdinalIgnoreCase) && !"APPROVED".Equals(orderResult?.Status, StringComparison.OrdinalIgnoreCase))
           paypalPaymentResult1.AddError(string.Format("PayPal Order ID not completed: {0}. Please check and try again!", (object)orderResult?.Status));
         GetOrderPurchaseUnit? orderPurchaseUnit = orderResult?.PurchaseUnits?.FirstOrDefault<GetOrderPurchaseUnit>();
         if (orderPurchaseUnit != null)
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
           paypalPaymentResult2 = (PayPalPaymentResult) null;
         }
         paypalPaymentResult1.Email = orderResult?.Payer?.EmailAddress;
-        if (this.y)
+        if (this.showDebugInfo)
         {
           StringBuilder sb = new StringBuilder();
           sb.AppendLine("Fetched Order detail:");
@@ -79,11 +79,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
       catch (PayPalV2Exception ex)
       {
         await this.LogDebugAsync("PayPal error: " + ex.Message);
-        this.j(paypalPaymentResult1, ex);
+        this.AddStatusMessages(paypalPaymentResult1, ex);
       }
       catch (Exception ex)
       {
-        await this.LogDebugAsync("Unexpected PayPal error: " + Environment.NewLine + PayPalService.l(ex));
+        await this.LogDebugAsync("Unexpected PayPal error: " + Environment.NewLine + PayPalService.GetFullExceptionMessage(ex));
         paypalPaymentResult1.AddError(ex.Message);
       }
       return paypalPaymentResult1;
@@ -91,8 +91,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
     private async System.Threading.Tasks.Task LogDebugAsync(string message)
     {
-      if (this.y && this.z != null)
-        await this.z.LogMessageAsync(message);
+      if (this.showDebugInfo && this.zendatraLogger != null)
+        await this.zendatraLogger.LogMessageAsync(message);
     }
 
     public async System.Threading.Tasks.Task<string?> SanitizePhoneNumberAsync(string? phoneNumber)
@@ -140,12 +140,12 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
       int? stateProvinceId = address.StateProvinceId;
       if (stateProvinceId.HasValue && stateProvinceId.Value != 0)
       {
-        Country country = await this.oq.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
+        Country country = await this._countryService.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
         if (country != null)
         {
           if (!country.TwoLetterIsoCode.Equals("US"))
           {
-            StateProvince address1 = await this.os.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
+            StateProvince address1 = await this._stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
             if (address1 != null)
             {
               if (!string.IsNullOrWhiteSpace(address1.Abbreviation))

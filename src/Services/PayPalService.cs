@@ -27,6 +27,7 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
+using OrderItem = MelveVo.Plugin.Payments.PayPalStandardPro.PayPal.OrderItem;
 
 namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 {
@@ -221,7 +222,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     break;
             }
 
-            return $"T{startDate:yyyy-MM-dd-HH:mm:ss}";
+            return startDate.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         }
 
         #endregion
@@ -293,7 +294,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             if (showDebugInfo)
             {
-                await LogDiagnosticAsync($"GetAmountDetails: paymentRequest.OrderTotal={paymentRequest.OrderTotal}, taxTotal={taxTotal}, shippingTotal={shippingTotal}");
+                await LogDebugAsync($"GetAmountDetails: paymentRequest.OrderTotal={paymentRequest.OrderTotal}, taxTotal={taxTotal}, shippingTotal={shippingTotal}");
             }
             var currencyCode = currency?.CurrencyCode;
 
