@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         {
             //webhook
             endpointRouteBuilder.MapControllerRoute("MelveVo.Plugin.Payments.PayPalStandardPro.Webhook",
-                 "Plugins/PayPalStandardPro/Webhook/",
+                 "Plugins/paymentpaypalstandardpro/Webhook/",
                  new { controller = "PayPalStandardProPayment", action = "Webhook" }
                 );
 
