@@ -77,6 +77,8 @@ namespace Example
 
             var data = _services.GetRequiredService<NopStandInData>();
             data.CurrentStoreId = data.Insert(new Store { Name = "Example store", Url = _setup.StoreUrl }).Id;
+            //a second store, so that the admin can configure per store (store scope)
+            data.Insert(new Store { Name = "Second store", Url = _setup.StoreUrl + "second/" });
 
             var usd = data.Insert(new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US" });
             data.Insert(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 0.92m, DisplayLocale = "de-DE" });

@@ -96,7 +96,17 @@ namespace Example.Controllers
                 installed ? $"<a href=\"{E(method.GetConfigurationPageUrl())}\">Configure</a>" : "",
                 installed ? Form("/admin/payment-methods/uninstall", "Uninstall") : Form("/admin/payment-methods/install", "Install")
             };
-            return Page("Payment methods", Table(new[] { row }));
+            var scopes = new[] { "<option value=\"0\">All stores</option>" }.Concat(_data.Stores.Select(store =>
+                $"<option value=\"{store.Id}\"{(store.Id == _data.ActiveStoreScopeConfiguration ? " selected" : "")}>{E(store.Name)}</option>"));
+            return Page("Payment methods", Table(new[] { row })
+                + "<p>Store scope of the settings: " + Form("/admin/store-scope", "Change", $"<select name=\"storeId\">{string.Concat(scopes)}</select>") + "</p>");
+        }
+
+        [HttpPost("admin/store-scope")]
+        public IActionResult ChangeStoreScope(int storeId)
+        {
+            _data.ActiveStoreScopeConfiguration = storeId;
+            return Redirect("/admin/payment-methods");
         }
 
         [HttpPost("admin/payment-methods/{operation:regex(^(install|uninstall)$)}")]

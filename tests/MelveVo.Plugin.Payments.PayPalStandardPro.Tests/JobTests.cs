@@ -58,6 +58,28 @@ public class JobTests(AppFixture app)
     }
 
     [Fact]
+    public async Task ConfigureInAStoreScopeOverridesOnlyTheTickedSettingsForThatStore()
+    {
+        var webhookId = await app.EnsureWebhookAsync();
+        await app.ConfigureAsync(s => s.ShowConfirmPage = false);
+        await app.PostAsync("/admin/store-scope", ("storeId", app.Data.CurrentStoreId.ToString()));
+        try
+        {
+            await app.PostAsync(SettingsPage + "Configure", ("save", "save"), ("ClientId", "example-client-id"), ("ClientSecret", "example-client-secret"),
+                ("ShowConfirmPage", "true"), ("ShowConfirmPage_OverrideForStore", "true"), ("WebhookId", webhookId));
+            var (store, all) = await app.InScopeAsync(async services => (
+                await services.GetRequiredService<ISettingService>().LoadSettingAsync<PayPalStandardProPaymentSettings>(app.Data.CurrentStoreId), await app.SettingsAsync()));
+            Assert.Equal((true, false, "example-client-id"), (store.ShowConfirmPage, all.ShowConfirmPage, store.ClientId));
+        }
+        finally
+        {
+            //no override left for the store
+            await app.PostAsync(SettingsPage + "Configure", ("save", "save"), ("WebhookId", webhookId));
+            await app.PostAsync("/admin/store-scope", ("storeId", "0"));
+        }
+    }
+
+    [Fact]
     public async Task CreateWebhookStoresTheIdOfTheWebhookRegisteredAtPayPal()
     {
         var id = await app.EnsureWebhookAsync();
