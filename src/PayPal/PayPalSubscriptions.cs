@@ -180,16 +180,8 @@ public class CreateSubscriptionRequest
 /// <summary>
 /// PayPal subscription created
 /// </summary>
-public class CreateSubscriptionResponse
+public class CreateSubscriptionResponse : CreateOrderResponse
 {
-    [JsonProperty("id")]
-    public string Id { get; set; }
-
-    [JsonProperty("status")]
-    public string Status { get; set; }
-
-    [JsonProperty("links")]
-    public List<LinkDescription> Links { get; set; }
 }
 
 /// <summary>
