@@ -157,8 +157,10 @@ public class JobTests(AppFixture app)
     public async Task PayInCaptureModeWithoutTheConfirmPage()
     {
         await app.PaymentModeAsync(TransactMode.AuthorizeAndCapture, showConfirmPage: false);
-        var order = await app.PayAsync("EBOOK-1");
-        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+        await app.ConfigureAsync(s => s.AdditionalFee = 1.5m);
+        var order = await app.PayAsync("BOOK-1", "BOOK-1", "MUG-1");
+        await app.ConfigureAsync(s => s.AdditionalFee = 0);
+        Assert.Equal((PaymentStatus.Paid, 69m), (order.PaymentStatus, order.OrderTotal));
         Assert.NotNull(order.CaptureTransactionId);
         Assert.Contains(Notes(order), n => n.Note.StartsWith("PayPal payment executed"));
     }
