@@ -210,7 +210,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             StoreId = store.Id,
             CustomerId = customer.Id,
             OrderGuid = Guid.NewGuid(),
-            OrderTotal = orderTotal.Value
+            OrderTotal = (await GetShoppingCartTotalAsync(cart)).Value
         };
 
         PaymentInfoModel model = new();

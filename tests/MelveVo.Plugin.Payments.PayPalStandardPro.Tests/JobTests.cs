@@ -5,6 +5,7 @@ using MelveVo.Plugin.Payments.PayPalStandardPro.Domain;
 using MelveVo.Plugin.Payments.PayPalStandardPro.PayPal;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
@@ -163,6 +164,27 @@ public class JobTests(AppFixture app)
         Assert.Equal((PaymentStatus.Paid, 69m), (order.PaymentStatus, order.OrderTotal));
         Assert.NotNull(order.CaptureTransactionId);
         Assert.Contains(Notes(order), n => n.Note.StartsWith("PayPal payment executed"));
+    }
+
+    [Fact]
+    public async Task PayInTheShoppersCurrencyWithMultiCurrency()
+    {
+        await app.PaymentModeAsync(TransactMode.AuthorizeAndCapture, showConfirmPage: false);
+        await app.ConfigureAsync(s => s.SupportMultiCurrency = true);
+        Task ChangeCurrencyAsync(string code) => app.PostAsync($"/changecurrency/{app.Data.FirstOrDefault<Currency>(c => c.CurrencyCode == code).Id}");
+        await ChangeCurrencyAsync("EUR");
+        try
+        {
+            var order = await app.PayAsync("BOOK-1");
+            var capture = await app.PayPalClient(await app.SettingsAsync()).GetAsync<JObject>("v2/payments/captures/" + order.CaptureTransactionId);
+            Assert.Equal((PaymentStatus.Paid, 30m, "EUR", "27.60"), (order.PaymentStatus, order.OrderTotal, (string)capture["amount"]["currency_code"], (string)capture["amount"]["value"]));
+            Assert.DoesNotContain(Notes(order), n => n.Note.Contains("does not match"));
+        }
+        finally
+        {
+            await ChangeCurrencyAsync("USD");
+            await app.ConfigureAsync(s => s.SupportMultiCurrency = false);
+        }
     }
 
     [Fact]
