@@ -4,6 +4,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Services.Common;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
@@ -145,11 +146,33 @@ namespace Example.Controllers
         }
 
         [HttpGet("order/history", Name = "OrderHistory")]
-        public IActionResult OrderHistory()
+        public async Task<IActionResult> OrderHistory([FromServices] IServiceProvider services)
         {
-            var rows = _data.Where<Order>(o => o.CustomerId == _data.CurrentCustomerId).Select(o => new object[]
-                { $"<a href=\"/admin/orders/{o.Id}\">{o.Id}</a>", o.CreatedOnUtc, o.OrderStatus, o.PaymentStatus, o.OrderTotal.ToString("0.00") });
+            var rows = new List<object[]>();
+            foreach (var o in _data.Where<Order>(o => o.CustomerId == _data.CurrentCustomerId))
+                rows.Add(new object[] { $"<a href=\"/admin/orders/{o.Id}\">{o.Id}</a>", o.CreatedOnUtc, o.OrderStatus, o.PaymentStatus, o.OrderTotal.ToString("0.00"),
+                    await CanCompletePaymentAsync(o, services) ? Form("/checkout/completepayment", "Complete payment", $"<input type=\"hidden\" name=\"orderId\" value=\"{o.Id}\">") : "" });
             return Page("My orders", Table(rows));
+        }
+
+        /// <summary>The host's re-post: a pending order of a redirection payment method that allows it</summary>
+        private async Task<bool> CanCompletePaymentAsync(Order order, IServiceProvider services) =>
+            order?.CustomerId == _data.CurrentCustomerId && order.PaymentStatus == PaymentStatus.Pending && order.OrderStatus != OrderStatus.Cancelled
+            && order.PaymentMethodSystemName == ExampleSetup.SystemName && _data.InstalledPlugins.Contains(ExampleSetup.SystemName)
+            && ExampleSetup.PaymentMethod(services) is { PaymentMethodType: PaymentMethodType.Redirection } method && await method.CanRePostProcessPaymentAsync(order);
+
+        [HttpPost("checkout/completepayment")]
+        public async Task<IActionResult> CompletePayment(int orderId, [FromServices] IServiceProvider services)
+        {
+            var order = _data.GetById<Order>(orderId);
+            if (!await CanCompletePaymentAsync(order, services))
+                return RedirectToRoute("OrderHistory");
+
+            await ExampleSetup.PaymentMethod(services).PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+            //the payment method has redirected the buyer itself
+            if (Response.Headers.Location.Count > 0)
+                return new EmptyResult();
+            return RedirectToRoute("OrderHistory");
         }
     }
 

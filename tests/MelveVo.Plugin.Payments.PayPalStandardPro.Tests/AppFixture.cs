@@ -5,13 +5,12 @@ using MelveVo.Plugin.Payments.PayPalStandardPro;
 using MelveVo.Plugin.Payments.PayPalStandardPro.Domain;
 using MelveVo.Plugin.Payments.PayPalStandardPro.PayPal;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
-using Nop.Services.Payments;
 using Nop.StandIn;
 
 namespace MelveVo.Plugin.Payments.PayPalStandardPro.Tests;
@@ -187,7 +186,7 @@ public sealed class AppFixture : IAsyncLifetime
         var order = Data.Insert(new Order
         {
             StoreId = Data.CurrentStoreId, CustomerId = Data.CurrentCustomerId, OrderGuid = Guid.NewGuid(), OrderTotal = total, CustomerCurrencyCode = "USD",
-            CurrencyRate = 1, PaymentMethodSystemName = PluginLog.SystemName, CreatedOnUtc = DateTime.UtcNow
+            CurrencyRate = 1, OrderStatus = OrderStatus.Pending, PaymentStatus = PaymentStatus.Pending, PaymentMethodSystemName = PluginLog.SystemName, CreatedOnUtc = DateTime.UtcNow
         });
         order.CustomOrderNumber = order.Id.ToString();
         foreach (var productId in productIds)
@@ -195,21 +194,12 @@ public sealed class AppFixture : IAsyncLifetime
         return order;
     }
 
-    /// <summary>The host's post-process step after placing the order; returns where the plug-in redirects the buyer</summary>
-    public Task<string> PostProcessAsync(Order order) => InScopeAsync(async services =>
+    /// <summary>"Complete payment" on My orders: the host's post-process step; returns where the plug-in redirects the buyer</summary>
+    public async Task<string> PostProcessAsync(Order order)
     {
-        var accessor = services.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = new DefaultHttpContext { RequestServices = services };
-        try
-        {
-            await Example.ExampleSetup.PaymentMethod(services).PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
-            return accessor.HttpContext.Response.Headers.Location.ToString();
-        }
-        finally
-        {
-            accessor.HttpContext = null;
-        }
-    });
+        using var response = await Client.PostAsync("/checkout/completepayment", new FormUrlEncodedContent(new[] { KeyValuePair.Create("orderId", order.Id.ToString()) }));
+        return response.Headers.Location?.OriginalString;
+    }
 
     #endregion
 }

@@ -273,7 +273,15 @@ public class JobTests(AppFixture app)
     {
         await app.PaymentModeAsync(TransactMode.Authorize, showConfirmPage: false);
         app.EmptyCart();
-        var location = await app.PostProcessAsync(app.NewOrder(12.5m));
+        var order = app.NewOrder(12.5m);
+        Assert.Contains($"name=\"orderId\" value=\"{order.Id}\"", (await app.GetAsync("/order/history")).body);
+        var location = await app.PostProcessAsync(order);
         Assert.StartsWith(AppFixture.PayPalUrl + "/checkoutnow?token=", location);
+        Assert.Contains("12.50 USD", (await app.GetAsync(location)).body);
+
+        await app.ConfigureAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
+        var (_, history) = await app.GetAsync("/order/history");
+        await app.ConfigureAsync(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
+        Assert.DoesNotContain("Complete payment", history);
     }
 }
