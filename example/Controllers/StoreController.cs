@@ -137,7 +137,8 @@ namespace Example.Controllers
             string AddressHtml(int? id) => _data.GetById<Address>(id ?? 0) is Address a
                 ? E($"{a.FirstName} {a.LastName}, {a.Address1}, {a.City} {a.ZipPostalCode}, {a.Email}, {a.PhoneNumber}") : "";
             var recurring = _data.Where<RecurringPayment>(r => !r.Deleted && _data.GetById<Order>(r.InitialOrderId)?.CustomerId == customer.Id)
-                .Select(r => new object[] { $"<a href=\"/admin/orders/{r.InitialOrderId}\">order {r.InitialOrderId}</a>", E($"every {r.CycleLength} {r.CyclePeriod}, {r.TotalCycles} cycles"), r.IsActive ? "active" : "cancelled" });
+                .Select(r => new object[] { $"<a href=\"/admin/orders/{r.InitialOrderId}\">order {r.InitialOrderId}</a>", E($"every {r.CycleLength} {r.CyclePeriod}, {r.TotalCycles} cycles"), r.IsActive ? "active" : "cancelled",
+                    $"payments: {_data.Where<RecurringPaymentHistory>(h => h.RecurringPaymentId == r.Id).Count}" });
             return Page("My account", Table(new[]
             {
                 new object[] { "Name", E($"{customer.FirstName} {customer.LastName}") }, new object[] { "E-mail", E(customer.Email) },

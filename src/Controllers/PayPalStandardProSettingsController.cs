@@ -181,7 +181,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                         new WebhookEventTypeItem { Name = "CHECKOUT.ORDER.COMPLETED" },
                         new WebhookEventTypeItem { Name = "PAYMENT.CAPTURE.COMPLETED" },
                         new WebhookEventTypeItem { Name = "PAYMENT.CAPTURE.REFUNDED" },
-                        new WebhookEventTypeItem { Name = "PAYMENT.CAPTURE.REVERSED" }
+                        new WebhookEventTypeItem { Name = "PAYMENT.CAPTURE.REVERSED" },
+                        new WebhookEventTypeItem { Name = "PAYMENT.SALE.COMPLETED" }
                     }
                 };
 

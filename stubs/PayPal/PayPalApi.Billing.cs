@@ -25,6 +25,9 @@ internal sealed partial class PayPalApi
         public string ReturnUrl, CancelUrl, BaToken, Token;
         public JObject Subscriber;
         public JObject LastPayment;
+        public bool SetupFeeUnreported;
+        public string NextBillingTime;
+        public readonly Dictionary<string, int> CyclesCompleted = new();
     }
 
     private readonly Dictionary<string, JObject> _products = new();
@@ -282,16 +285,16 @@ internal sealed partial class PayPalApi
                 {
                     ["tenure_type"] = cycle["tenure_type"],
                     ["sequence"] = cycle["sequence"],
-                    ["cycles_completed"] = 0,
-                    ["cycles_remaining"] = cycle["total_cycles"],
+                    ["cycles_completed"] = subscription.CyclesCompleted.GetValueOrDefault(cycle["sequence"].ToString()),
+                    ["cycles_remaining"] = (int)cycle["total_cycles"] == 0 ? 0 : (int)cycle["total_cycles"] - subscription.CyclesCompleted.GetValueOrDefault(cycle["sequence"].ToString()),
                     ["current_pricing_scheme_version"] = 1,
                     ["total_cycles"] = cycle["total_cycles"]
                 }))
             };
             if (subscription.LastPayment is not null)
                 billingInfo["last_payment"] = subscription.LastPayment.DeepClone();
-            if (subscription.Status == "ACTIVE")
-                billingInfo["next_billing_time"] = subscription.StartTime;
+            if (subscription.Status == "ACTIVE" && NextCycle(subscription) is not null)
+                billingInfo["next_billing_time"] = subscription.NextBillingTime ?? subscription.StartTime;
             billingInfo["failed_payments_count"] = 0;
             json["billing_info"] = billingInfo;
         }
@@ -318,6 +321,67 @@ internal sealed partial class PayPalApi
         json["links"] = links;
 
         return json;
+    }
+
+    /// <summary>
+    /// The plan's next cycle with executions left, in sequence order (total_cycles 0: without end); null when all are paid
+    /// </summary>
+    private JToken NextCycle(Subscription subscription) => _plans[subscription.PlanId]["billing_cycles"].OrderBy(cycle => (int)cycle["sequence"])
+        .FirstOrDefault(cycle => (int)cycle["total_cycles"] == 0 || subscription.CyclesCompleted.GetValueOrDefault(cycle["sequence"].ToString()) < (int)cycle["total_cycles"]);
+
+    /// <summary>
+    /// One payment of an active subscription, as the sale PayPal reports in PAYMENT.SALE.COMPLETED: first the setup fee taken at
+    /// approval; then each call charges the next cycle (its price), recorded in billing_info (cycle executions, last payment, next billing time)
+    /// </summary>
+    public JObject SubscriptionSale(string subscriptionId)
+    {
+        if (string.IsNullOrEmpty(subscriptionId))
+            throw ApiError.Invalid("subscription_id", "MISSING_REQUIRED_PARAMETER", "Give subscription_id.");
+        var subscription = FindSubscription(subscriptionId);
+        if (subscription.Status != "ACTIVE")
+            throw ApiError.Unprocessable("SUBSCRIPTION_STATUS_INVALID", $"The subscription is {subscription.Status}: only an active subscription is billed.", "subscription_id", subscriptionId);
+
+        JToken amount;
+        if (subscription.SetupFeeUnreported)
+        {
+            amount = subscription.LastPayment["amount"];
+            subscription.SetupFeeUnreported = false;
+        }
+        else
+        {
+            var cycle = NextCycle(subscription)
+                ?? throw ApiError.Unprocessable("SUBSCRIPTION_CYCLES_COMPLETED", "All billing cycles of the subscription are paid.", "subscription_id", subscriptionId);
+            var sequence = cycle["sequence"].ToString();
+            var price = cycle.SelectToken("pricing_scheme.fixed_price");
+            amount = price ?? Money(0, _plans[subscription.PlanId].SelectToken("payment_preferences.setup_fee.currency_code")?.ToString());
+            subscription.CyclesCompleted[sequence] = subscription.CyclesCompleted.GetValueOrDefault(sequence) + 1;
+            subscription.LastPayment = new JObject { ["amount"] = amount.DeepClone(), ["time"] = Now() };
+
+            var time = DateTimeOffset.Parse(subscription.NextBillingTime ?? subscription.StartTime, CultureInfo.InvariantCulture).UtcDateTime;
+            var count = (int)cycle["frequency"]["interval_count"];
+            time = cycle["frequency"]["interval_unit"].ToString() switch
+            {
+                "DAY" => time.AddDays(count),
+                "WEEK" => time.AddDays(7 * count),
+                "SEMI_MONTH" => time.AddDays(15 * count),
+                "MONTH" => time.AddMonths(count),
+                _ => time.AddYears(count)
+            };
+            subscription.NextBillingTime = time.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            subscription.UpdateTime = Now();
+        }
+
+        var now = Now();
+        return new JObject
+        {
+            ["id"] = NewId(17),
+            ["state"] = "completed",
+            ["amount"] = new JObject { ["total"] = amount["value"], ["currency"] = amount["currency_code"], ["details"] = new JObject { ["subtotal"] = amount["value"] } },
+            ["payment_mode"] = "INSTANT_TRANSFER",
+            ["billing_agreement_id"] = subscription.Id,
+            ["create_time"] = now,
+            ["update_time"] = now
+        };
     }
 
     #endregion
@@ -371,6 +435,7 @@ internal sealed partial class PayPalApi
             var setupFee = _plans[subscription.PlanId].SelectToken("payment_preferences.setup_fee");
             if (setupFee is not null)
                 subscription.LastPayment = new JObject { ["amount"] = setupFee.DeepClone(), ["time"] = Now() };
+            subscription.SetupFeeUnreported = setupFee is not null;
 
             subscription.Status = "ACTIVE";
             subscription.StatusUpdateTime = subscription.UpdateTime = Now();

@@ -18,6 +18,7 @@ internal sealed partial class PayPalApi
         ["PAYMENT.CAPTURE.COMPLETED"] = "Payment completed for an order.",
         ["PAYMENT.CAPTURE.REFUNDED"] = "A merchant refunds a payment capture.",
         ["PAYMENT.CAPTURE.REVERSED"] = "PayPal reverses a payment capture.",
+        ["PAYMENT.SALE.COMPLETED"] = "A sale completes.",
         ["*"] = "ALL"
     };
 
@@ -133,7 +134,8 @@ internal sealed partial class PayPalApi
 
     /// <summary>
     /// POST /standin/webhooks/send (tester's side): fields capture_id or order_id, event_type
-    /// (PAYMENT.CAPTURE.COMPLETED by default, PAYMENT.CAPTURE.REFUNDED, PAYMENT.CAPTURE.REVERSED).
+    /// (PAYMENT.CAPTURE.COMPLETED by default, PAYMENT.CAPTURE.REFUNDED, PAYMENT.CAPTURE.REVERSED);
+    /// or subscription_id with event_type PAYMENT.SALE.COMPLETED (one payment of the subscription a call).
     /// Builds the event as PayPal does, signs it per webhook, posts it to every webhook registered for the event type
     /// and answers with the target URLs and the HTTP status codes they answered.
     /// </summary>
@@ -218,10 +220,18 @@ internal sealed partial class PayPalApi
 
     /// <summary>
     /// The event PayPal sends: a capture for PAYMENT.CAPTURE.COMPLETED; the (last) refund for PAYMENT.CAPTURE.REFUNDED;
-    /// for PAYMENT.CAPTURE.REVERSED the capture is reversed (what is not yet refunded goes back) and the reversal is sent
+    /// for PAYMENT.CAPTURE.REVERSED the capture is reversed (what is not yet refunded goes back) and the reversal is sent;
+    /// for PAYMENT.SALE.COMPLETED the subscription's next payment
     /// </summary>
     private JObject BuildEvent(Dictionary<string, string> form, string eventType)
     {
+        if (eventType == "PAYMENT.SALE.COMPLETED")
+        {
+            RequireWebhookFor(eventType);
+            var sale = SubscriptionSale(form.GetValueOrDefault("subscription_id"));
+            return EventJson(eventType, "sale", "1.0", $"Payment completed for {sale["amount"]["total"]} {sale["amount"]["currency"]}", sale);
+        }
+
         Capture capture;
         var captureId = form.GetValueOrDefault("capture_id");
         var orderId = form.GetValueOrDefault("order_id");
@@ -240,8 +250,7 @@ internal sealed partial class PayPalApi
             throw ApiError.Invalid("capture_id", "MISSING_REQUIRED_PARAMETER", "Give capture_id or order_id.");
         }
 
-        if (_webhooks.All(w => !w.EventTypes.Contains(eventType) && !w.EventTypes.Contains("*")))
-            throw ApiError.Unprocessable("NO_WEBHOOK_FOR_EVENT", $"No webhook is registered for {eventType}.", "event_type", eventType);
+        RequireWebhookFor(eventType);
 
         string resourceType, summary;
         JObject resource;
@@ -269,9 +278,20 @@ internal sealed partial class PayPalApi
                 summary = $"A {Format(reversal.Amount, reversal.Currency)} {reversal.Currency} capture payment was reversed";
                 break;
             default:
-                throw ApiError.Invalid("event_type", "INVALID_PARAMETER_VALUE", "Use PAYMENT.CAPTURE.COMPLETED, PAYMENT.CAPTURE.REFUNDED or PAYMENT.CAPTURE.REVERSED.", eventType);
+                throw ApiError.Invalid("event_type", "INVALID_PARAMETER_VALUE", "Use PAYMENT.CAPTURE.COMPLETED, PAYMENT.CAPTURE.REFUNDED, PAYMENT.CAPTURE.REVERSED or PAYMENT.SALE.COMPLETED.", eventType);
         }
 
+        return EventJson(eventType, resourceType, "2.0", summary, resource);
+    }
+
+    private void RequireWebhookFor(string eventType)
+    {
+        if (_webhooks.All(w => !w.EventTypes.Contains(eventType) && !w.EventTypes.Contains("*")))
+            throw ApiError.Unprocessable("NO_WEBHOOK_FOR_EVENT", $"No webhook is registered for {eventType}.", "event_type", eventType);
+    }
+
+    private JObject EventJson(string eventType, string resourceType, string resourceVersion, string summary, JObject resource)
+    {
         var eventId = $"WH-{NewId(17)}-{NewId(17)}";
         return new JObject
         {
@@ -279,7 +299,7 @@ internal sealed partial class PayPalApi
             ["event_version"] = "1.0",
             ["create_time"] = Now(),
             ["resource_type"] = resourceType,
-            ["resource_version"] = "2.0",
+            ["resource_version"] = resourceVersion,
             ["event_type"] = eventType,
             ["summary"] = summary,
             ["resource"] = resource,

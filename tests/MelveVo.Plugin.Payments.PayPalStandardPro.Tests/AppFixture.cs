@@ -169,10 +169,13 @@ public sealed class AppFixture : IAsyncLifetime
             : await client.PostAsync<AuthorizationCaptureResponse>(path, new AuthorizationCaptureRequest { Amount = new Money { CurrencyCode = "USD", Value = amount }, IsFinalCapture = true });
     }
 
-    /// <summary>Has the PayPal stand-in sign and send PAYMENT.CAPTURE.COMPLETED for the capture; returns its deliveries</summary>
-    public async Task<JArray> SendWebhookAsync(string captureId)
+    /// <summary>
+    /// Has the PayPal stand-in sign and send an event: PAYMENT.CAPTURE.COMPLETED for a capture, or PAYMENT.SALE.COMPLETED (the next payment)
+    /// for a subscription; returns its deliveries, null when it refused
+    /// </summary>
+    public async Task<JArray> SendWebhookAsync(string id, string eventType = "PAYMENT.CAPTURE.COMPLETED")
     {
-        var (_, json) = await PostAsync(PayPalUrl + "/standin/webhooks/send", ("capture_id", captureId), ("event_type", "PAYMENT.CAPTURE.COMPLETED"));
+        var (_, json) = await PostAsync(PayPalUrl + "/standin/webhooks/send", (eventType == "PAYMENT.SALE.COMPLETED" ? "subscription_id" : "capture_id", id), ("event_type", eventType));
         return (JArray)JObject.Parse(json)["deliveries"];
     }
 

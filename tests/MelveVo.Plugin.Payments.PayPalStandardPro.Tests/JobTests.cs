@@ -207,10 +207,22 @@ public class JobTests(AppFixture app)
         Assert.True(recurring.IsActive);
         Assert.NotNull(order.SubscriptionTransactionId);
 
+        //PayPal reports the payment taken at approval, then the next cycle's
+        const string sale = "PAYMENT.SALE.COMPLETED";
+        await app.SendWebhookAsync(order.SubscriptionTransactionId, sale);
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+        await app.SendWebhookAsync(order.SubscriptionTransactionId, sale);
+        var history = app.Data.Where<RecurringPaymentHistory>(h => h.RecurringPaymentId == recurring.Id);
+        var next = app.Data.GetById<Order>(history.Last().OrderId);
+        Assert.Equal((2, PaymentStatus.Paid, order.CustomerId, order.OrderTotal), (history.Count, next.PaymentStatus, next.CustomerId, next.OrderTotal));
+        Assert.NotEqual(order.CaptureTransactionId, next.CaptureTransactionId);
+
         Assert.Empty(await AdminAsync(ops => ops.CancelRecurringPaymentAsync(recurring)));
         Assert.False(app.Data.GetById<RecurringPayment>(recurring.Id).IsActive);
         var subscription = await app.PayPalClient(await app.SettingsAsync()).GetAsync<SubscriptionDetail>("v1/billing/subscriptions/" + order.SubscriptionTransactionId);
         Assert.Equal("CANCELLED", subscription.Status);
+        Assert.Null(await app.SendWebhookAsync(order.SubscriptionTransactionId, sale));
+        Assert.Equal(2, app.Data.Where<RecurringPaymentHistory>(h => h.RecurringPaymentId == recurring.Id).Count);
     }
 
     [Fact]
