@@ -230,7 +230,7 @@ public static class PaymentDetailsHelper
                 account += $" {paypal.AccountStatus.Trim()}";
 
             return !string.IsNullOrWhiteSpace(paypal.EmailAddress)
-                ? $"{paypal.EmailAddress.Trim()} - {account} account"
+                ? $"{paypal.EmailAddress.Trim()} - {account}"
                 : !string.IsNullOrWhiteSpace(paypal.AccountId) ? account : null;
         }
 

@@ -17,6 +17,7 @@ public class ZENDATRALogger
 {
     #region Fields
 
+    private static readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
     private readonly INopFileProvider _fileProvider;
     private readonly bool _showDebugInfo;
     private string _systemName;
@@ -60,9 +61,17 @@ public class ZENDATRALogger
             {
             }
 
-            using var fs = new FileStream(_filePath, FileMode.Append, FileAccess.Write, FileShare.Read);
-            using var sw = new StreamWriter(fs);
-            await sw.WriteLineAsync(message);
+            await _lock.WaitAsync();
+            try
+            {
+                using var fs = new FileStream(_filePath, FileMode.Append, FileAccess.Write, FileShare.Read);
+                using var sw = new StreamWriter(fs);
+                await sw.WriteLineAsync(message);
+            }
+            finally
+            {
+                _lock.Release();
+            }
         }
         catch
         {

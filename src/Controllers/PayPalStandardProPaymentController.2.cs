@@ -123,7 +123,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         if (_addressSettings.CountyEnabled && _addressSettings.CountyRequired && string.IsNullOrWhiteSpace(billingAddress.County))
         {
-            var required = await _localizationService.GetResourceAsync("Account.Fields.CountryName.Required");
+            var required = await _localizationService.GetResourceAsync("Account.Fields.County.Required");
             return Json(new
             {
                 success = false,

@@ -74,7 +74,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
             var sb = new StringBuilder();
             sb.AppendLine(await _localizationService.GetResourceAsync("Payment.PDTStatus.StatusUnknown"));
-            sb.AppendLine(string.Format("Token: {0}", token));
+            sb.AppendLine(string.Format("Token: {0}", tx));
 
             foreach (var error in pdtResult.Errors)
             {

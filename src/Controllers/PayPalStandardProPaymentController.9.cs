@@ -266,6 +266,26 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
                         if (order != null && "completed".Equals(sale.State, StringComparison.OrdinalIgnoreCase) && _orderProcessingService.CanMarkOrderAsPaid(order))
                         {
+                            var (convertedAmount, currencyCode) = await _paypalService.GetOrderAmountAsync(order, order.OrderTotal);
+                            decimal.TryParse(sale.Amount?.Total, NumberStyles.Any, CultureInfo.InvariantCulture, out var amount);
+
+                            if (!PaypalHelper.RoundAmount(amount, currencyCode).Equals(convertedAmount) || !string.Equals(sale.Amount?.Currency, currencyCode, StringComparison.OrdinalIgnoreCase))
+                            {
+                                var message = $"WEBHOOK ALERT ORDER AMOUNT DOES NOT MATCH. PAYPAL={amount} {sale.Amount?.Currency}, ORDER={convertedAmount} {currencyCode} TRANSACTION AMOUNT DOES NOT MATCH ORDER #{order.Id}.";
+
+                                await _logger.ErrorAsync(message);
+
+                                await _orderService.InsertOrderNoteAsync(new OrderNote
+                                {
+                                    OrderId = order.Id,
+                                    Note = message,
+                                    DisplayToCustomer = false,
+                                    CreatedOnUtc = DateTime.UtcNow
+                                });
+
+                                return Ok();
+                            }
+
                             order.CaptureTransactionId = sale.Id;
                             order.CaptureTransactionResult = sale.State;
 

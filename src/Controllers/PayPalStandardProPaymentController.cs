@@ -131,7 +131,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         {
             var itemProduct = await _productService.GetProductByIdAsync(item.ProductId);
             decimal itemProductPrice;
-            itemProductPrice = itemProduct.OldPrice > (decimal)0.00 ? itemProduct.OldPrice : itemProduct.Price;
+            itemProductPrice = itemProduct.Price;
 
             productAmountCalculation = productAmountCalculation + (item.Quantity * itemProductPrice);
         }
@@ -146,7 +146,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         {
             var itemProduct = await _productService.GetProductByIdAsync(item.ProductId);
             decimal itemProductPrice;
-            itemProductPrice = itemProduct.OldPrice > (decimal)0.00 ? itemProduct.OldPrice : itemProduct.Price;
+            itemProductPrice = itemProduct.Price;
 
             if (itemProduct.IsTaxExempt)
             {

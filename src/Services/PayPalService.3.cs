@@ -206,20 +206,20 @@ public partial class PayPalService : IPayPalService
             };
 
             if (showDebugInfo)
-                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderLog",
+                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderLog: {0}",
                     JsonConvert.SerializeObject(orderData, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })));
 
             var response = await apiClient.PostAsync<CreateOrderResponse>(PayPalStandardProDefaults.CheckoutOrdersPath, orderData);
 
             if (showDebugInfo)
-                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderResponseLog",
+                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderResponseLog: {0}, {1}",
                     response?.Id, response?.Status));
 
             paymentResult.ApprovalUrl = response?.Links?.FirstOrDefault(l => string.Equals(l.Rel, "approve", StringComparison.OrdinalIgnoreCase))?.Href;
             paymentResult.TransactionId = response?.Id;
 
             if (showDebugInfo)
-                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderRedirect",
+                await LogDebugAsync(string.Format("Plugins.MelveVo.PayPalStandardPro.CreateOrderRedirect: {0}, {1}",
                     paymentResult.ApprovalUrl, paymentResult.TransactionId));
         }
         catch (PayPalV2Exception exception)
@@ -233,7 +233,7 @@ public partial class PayPalService : IPayPalService
 
                 foreach (var error in paymentResult.Errors)
                 {
-                    errors.AppendLine(string.Format("Plugins.MelveVo.PayPalStandardPro.ResponseDetailsLog", error));
+                    errors.AppendLine(string.Format("Plugins.MelveVo.PayPalStandardPro.ResponseDetailsLog: {0}", error));
                 }
 
                 await LogDebugAsync(errors.ToString());

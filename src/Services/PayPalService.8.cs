@@ -143,15 +143,12 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         Country country = await this._countryService.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
         if (country != null)
         {
-          if (!country.TwoLetterIsoCode.Equals("US"))
+          StateProvince address1 = await this._stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
+          if (address1 != null)
           {
-            StateProvince address1 = await this._stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
-            if (address1 != null)
-            {
-              if (!string.IsNullOrWhiteSpace(address1.Abbreviation))
-                return address1.Abbreviation;
-              return address1.Name;
-            }
+            if (!string.IsNullOrWhiteSpace(address1.Abbreviation))
+              return address1.Abbreviation;
+            return address1.Name;
           }
         }
       }

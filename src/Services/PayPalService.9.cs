@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 return text;
             }
 
-            var bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(text);
+            var bytes = Encoding.UTF8.GetBytes(text);
             return Encoding.UTF8.GetString(bytes);
         }
 
@@ -239,7 +239,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             }
 
             var country = await _countryService.GetCountryByIdAsync(address.CountryId ?? 0);
-            if (country == null || country.TwoLetterIsoCode.Equals("US"))
+            if (country == null)
             {
                 return null;
             }
@@ -369,7 +369,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 var unitPrice = (await _shoppingCartService.GetUnitPriceAsync(sci, true)).unitPrice;
                 var customer = await _customerService.GetCustomerByIdAsync(sci.CustomerId);
                 var (productPrice, _) = await _taxService.GetProductPriceAsync(product, unitPrice, false, customer);
-                item.price = productPrice.ToString("N", CultureInfo.InvariantCulture);
+                item.price = productPrice.ToString("F", CultureInfo.InvariantCulture);
 
                 // Quantity
                 item.quantity = sci.Quantity.ToString();
@@ -408,7 +408,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                             items.Add(new Item()
                             {
                                 name = string.Format("{0} - {1}", attribute.Name, attributeValue.Name),
-                                price = attributePrice.ToString("N", CultureInfo.InvariantCulture),
+                                price = attributePrice.ToString("F", CultureInfo.InvariantCulture),
                                 quantity = "1"
                             });
                         }
@@ -437,7 +437,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             return new Item
             {
                 name = string.Format("Payment method fee"),
-                price = paymentPrice.ToString("N", CultureInfo.InvariantCulture),
+                price = paymentPrice.ToString("F", CultureInfo.InvariantCulture),
                 quantity = "1"
             };
         }
@@ -459,7 +459,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             return new Item
             {
                 name = "Discounts",
-                price = (-subTotalDiscountAmount).ToString("N", CultureInfo.InvariantCulture),
+                price = (-subTotalDiscountAmount).ToString("F", CultureInfo.InvariantCulture),
                 quantity = "1"
             };
         }
@@ -482,7 +482,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     result.Add(new Item
                     {
                         name = "Gift Card",
-                        price = (-appliedGiftCard.AmountCanBeUsed).ToString("N", CultureInfo.InvariantCulture),
+                        price = (-appliedGiftCard.AmountCanBeUsed).ToString("F", CultureInfo.InvariantCulture),
                         quantity = "1"
                     });
                 }
@@ -493,7 +493,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 result.Add(new Item
                 {
                     name = "Total Discounts",
-                    price = (-discountAmount).ToString("N", CultureInfo.InvariantCulture),
+                    price = (-discountAmount).ToString("F", CultureInfo.InvariantCulture),
                     quantity = "1"
                 });
             }
@@ -503,7 +503,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 result.Add(new Item
                 {
                     name = "Reward Points",
-                    price = (-redeemedRewardPoints).ToString("N", CultureInfo.InvariantCulture),
+                    price = (-redeemedRewardPoints).ToString("F", CultureInfo.InvariantCulture),
                     quantity = "1"
                 });
             }
@@ -589,9 +589,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             var amountDetails = new PayPal.Api.Details()
             {
-                shipping = shippingTotal.ToString("N", CultureInfo.InvariantCulture),
-                subtotal = subtotal.ToString("N", CultureInfo.InvariantCulture),
-                tax = taxTotal.ToString("N", CultureInfo.InvariantCulture)
+                shipping = shippingTotal.ToString("F", CultureInfo.InvariantCulture),
+                subtotal = subtotal.ToString("F", CultureInfo.InvariantCulture),
+                tax = taxTotal.ToString("F", CultureInfo.InvariantCulture)
             };
 
             return amountDetails;
@@ -826,7 +826,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 var amount = new Amount()
                 {
                     currency = currency != null ? currency.CurrencyCode : null,
-                    total = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture),
+                    total = result.OrderTotal.ToString("F", CultureInfo.InvariantCulture),
                     details = amountDetails
                 };
 
@@ -1183,17 +1183,25 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 {
                     amount = new Amount()
                     {
-                        total = refundAmount.ToString("N", CultureInfo.InvariantCulture),
+                        total = refundAmount.ToString("F", CultureInfo.InvariantCulture),
                         currency = currency?.CurrencyCode
                     }
                 };
 
-                // Create refund for the sale
-                PayPal.Api.Capture.Refund(apiContext, refundPaymentRequest.Order.CaptureTransactionId, refund);
+                // Create refund for the sale (sale mode: the capture transaction id is the sale's id, as no authorization was made)
+                if (string.IsNullOrEmpty(refundPaymentRequest.Order.AuthorizationTransactionId))
+                {
+                    Sale.Refund(apiContext, refundPaymentRequest.Order.CaptureTransactionId, refund);
+                    result.NewPaymentStatus = GetPaymentStatus(Sale.Get(apiContext, refundPaymentRequest.Order.CaptureTransactionId).state);
+                }
+                else
+                {
+                    PayPal.Api.Capture.Refund(apiContext, refundPaymentRequest.Order.CaptureTransactionId, refund);
 
-                // Fetch the sale to get the status
-                var capture = PayPal.Api.Capture.Get(apiContext, refundPaymentRequest.Order.CaptureTransactionId);
-                result.NewPaymentStatus = GetPaymentStatus(capture.state);
+                    // Fetch the sale to get the status
+                    var capture = PayPal.Api.Capture.Get(apiContext, refundPaymentRequest.Order.CaptureTransactionId);
+                    result.NewPaymentStatus = GetPaymentStatus(capture.state);
+                }
             }
             catch (PayPal.PayPalException ex)
             {
@@ -1259,7 +1267,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                 {
                     amount = new Amount()
                     {
-                        total = orderTotal.ToString("N", CultureInfo.InvariantCulture),
+                        total = orderTotal.ToString("F", CultureInfo.InvariantCulture),
                         currency = currency?.CurrencyCode
                     },
                     is_final_capture = true
@@ -1520,7 +1528,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                     name = result.OrderGuid.ToString(),
                     description = string.Format(@"Recurring payment for order #{0}", result.OrderGuid),
                     //type:     The type of plan. Value allowed are : 1) FIXED: Set for a fixed billing cycle; 2) INFINITE: Set for an indefinite billing cycle.
-                    type = "INFINITE",
+                    type = "FIXED",
                     //Create the billing Plan
                     merchant_preferences = new MerchantPreferences()
                     {
@@ -1532,7 +1540,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                         setup_fee = new PayPal.Api.Currency()
                         {
                             currency = currency != null ? currency.CurrencyCode : null,
-                            value = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture)
+                            value = result.OrderTotal.ToString("F", CultureInfo.InvariantCulture)
                         }
                     },
                     payment_definitions = new List<PaymentDefinition>() { new PaymentDefinition()
@@ -1545,7 +1553,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
                         amount = new PayPal.Api.Currency()
                         {
                             currency = currency != null ? currency.CurrencyCode : null,
-                            value = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture)
+                            value = result.OrderTotal.ToString("F", CultureInfo.InvariantCulture)
                         }
                     }}
                 };

@@ -164,6 +164,12 @@ public class JobTests(AppFixture app)
         Assert.Equal((PaymentStatus.Paid, 69m), (order.PaymentStatus, order.OrderTotal));
         Assert.NotNull(order.CaptureTransactionId);
         Assert.Contains(Notes(order), n => n.Note.StartsWith("PayPal payment executed"));
+
+        //the US address goes with its state
+        var client = app.PayPalClient(await app.SettingsAsync());
+        var capture = await client.GetAsync<JObject>("v2/payments/captures/" + order.CaptureTransactionId);
+        var paypalOrder = await client.GetAsync<JObject>("v2/checkout/orders/" + capture.SelectToken("supplementary_data.related_ids.order_id"));
+        Assert.Equal("NY", (string)paypalOrder.SelectToken("purchase_units[0].shipping.address.admin_area_1"));
     }
 
     [Fact]
