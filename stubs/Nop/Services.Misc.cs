@@ -218,7 +218,7 @@ namespace Nop.Services.Security
 
 // namespaces the plug-in imports without using their types
 namespace Nop.Services.Discounts { public partial interface IDiscountService { } }
-namespace Nop.Services.Finance { internal static class NamespaceMarker { } } // not a host namespace, but imported by PayPalService.3.cs
+namespace Nop.Services.Finance { internal static class NamespaceMarker { } } // not a host namespace, but imported by PayPalService.CreatePayment.cs
 namespace Nop.Services.Helpers { public partial interface IDateTimeHelper { } }
 namespace Nop.Services.Html { public partial interface IHtmlFormatter { } }
 namespace Nop.Services.Shipping { public partial interface IShippingService { } }
