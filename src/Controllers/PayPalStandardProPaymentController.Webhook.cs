@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                     {
                         if (_showDebugInfo)
                         {
-                            await LogAsync($"WEBHOOK PROCESSING RECURRING PAYMENT FOR {sale!.BillingAgreementId}");
+                            await LogAsync($"WEBHOOK PROCESSING RECURRING PAYMENT FOR {sale.BillingAgreementId}");
                         }
 
                         Order order = null;
@@ -176,9 +176,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                                 await LogAsync($"WEBHOOK CUSTOMID: Order Was Found For Guid {order.Id}");
                             }
 
-                            var _payType = await _orderService.SearchRecurringPaymentsAsync(0, 0, order.Id, null, 0, int.MaxValue);
+                            var recurringPayments = await _orderService.SearchRecurringPaymentsAsync(0, 0, order.Id, null, 0, int.MaxValue);
 
-                            var recurringPayment = _payType.FirstOrDefault();
+                            var recurringPayment = recurringPayments.FirstOrDefault();
 
                             if (recurringPayment != null)
                             {

@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                 {
                     try
                     {
-                        WebhookResponse? existingWebhook = await client.GetAsync<WebhookResponse>(
+                        WebhookResponse existingWebhook = await client.GetAsync<WebhookResponse>(
                             "v1/notifications/webhooks/" + payPalStandardProPaymentSettings.WebhookId);
 
                         if (existingWebhook != null && !string.IsNullOrEmpty(existingWebhook.Id))
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                     }
                 };
 
-                WebhookResponse? response = await client.PostAsync<WebhookResponse>(
+                WebhookResponse response = await client.PostAsync<WebhookResponse>(
                     "v1/notifications/webhooks",
                     request);
 

@@ -96,8 +96,8 @@ public partial class PayPalService : IPayPalService
 
             if (billingAddress is not null)
             {
-                var billingCountryCode1 = await GetShippingCountryCodeAsync(billingAddress);
-                if (string.IsNullOrWhiteSpace(billingCountryCode1) && shippingAddress is not null)
+                var billingCountryCode = await GetShippingCountryCodeAsync(billingAddress);
+                if (string.IsNullOrWhiteSpace(billingCountryCode) && shippingAddress is not null)
                     billingAddress = shippingAddress;
             }
 
@@ -122,7 +122,7 @@ public partial class PayPalService : IPayPalService
             if (showDebugInfo)
                 await LogDebugAsync("Plugins.MelveVo.PayPalStandardPro.CreateOrderAddressLog");
 
-            AddressPortable? shippingDetail = shippingAddress is null ? null : new()
+            AddressPortable shippingDetail = shippingAddress is null ? null : new()
             {
                 CountryCode = await GetShippingCountryCodeAsync(shippingAddress),
                 AdminArea1 = await GetStateProvinceCodeAsync(shippingAddress),
@@ -132,7 +132,7 @@ public partial class PayPalService : IPayPalService
                 PostalCode = (shippingAddress.ZipPostalCode ?? "").Trim()
             };
 
-            AddressPortable? billingDetails = billingAddress is null ? null : new()
+            AddressPortable billingDetails = billingAddress is null ? null : new()
             {
                 CountryCode = await GetShippingCountryCodeAsync(billingAddress),
                 AdminArea1 = await GetStateProvinceCodeAsync(billingAddress),

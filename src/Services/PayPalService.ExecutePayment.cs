@@ -55,7 +55,7 @@ public partial class PayPalService : IPayPalService
         try
         {
             var apiClient = PaypalHelper.GetApiClient(settings, zendatraLogger);
-            var isAuthorize = settings.TransactMode == MelveVo.Plugin.Payments.PayPalStandardPro.Domain.TransactMode.Authorize;
+            var isAuthorize = settings.TransactMode == TransactMode.Authorize;
             var orderPath = isAuthorize
                 ? $"v2/checkout/orders/{processPaymentRequest.TransactionId}/authorize"
                 : $"v2/checkout/orders/{processPaymentRequest.TransactionId}/capture";
@@ -77,7 +77,7 @@ public partial class PayPalService : IPayPalService
             result.Email = order?.Payer?.EmailAddress;
 
             var purchaseUnit = order?.PurchaseUnits?.FirstOrDefault();
-            ProcessorResponse? processorResponse = null;
+            ProcessorResponse processorResponse = null;
 
             if (isAuthorize)
             {
@@ -99,7 +99,7 @@ public partial class PayPalService : IPayPalService
 
                     result.CurrencyCode = authorize.Amount?.CurrencyCode;
                     result.OrderGuid = await GetOrderGuidAsync(
-                        !string.IsNullOrWhiteSpace(authorize.CustomId) ? authorize.CustomId! : authorize.InvoiceId!);
+                        !string.IsNullOrWhiteSpace(authorize.CustomId) ? authorize.CustomId : authorize.InvoiceId);
 
                     if (IsTransactionFailure(authorize.Status))
                     {
@@ -132,7 +132,7 @@ public partial class PayPalService : IPayPalService
 
                     result.CurrencyCode = capture.Amount?.CurrencyCode;
                     result.OrderGuid = await GetOrderGuidAsync(
-                        !string.IsNullOrWhiteSpace(capture.CustomId) ? capture.CustomId! : capture.InvoiceId!);
+                        !string.IsNullOrWhiteSpace(capture.CustomId) ? capture.CustomId : capture.InvoiceId);
 
                     if (IsTransactionFailure(capture.Status))
                     {

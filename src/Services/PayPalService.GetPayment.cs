@@ -22,104 +22,97 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 {
   public partial class PayPalService : IPayPalService
   {
-    public async System.Threading.Tasks.Task<PayPalPaymentResult> GetPaymentAsync(int storeId, string paymentId)
+    public async Task<PayPalPaymentResult> GetPaymentAsync(int storeId, string paymentId)
     {
-      PayPalPaymentResult paypalPaymentResult1 = new PayPalPaymentResult();
+      var paymentResult = new PayPalPaymentResult();
       if (string.IsNullOrWhiteSpace(paymentId))
         throw new Exception("PayPal validation request is empty");
       if (!PaypalHelper.IsValidId(paymentId))
       {
-        paypalPaymentResult1.AddError("Invalid Order ID");
-        return paypalPaymentResult1;
+        paymentResult.AddError("Invalid Order ID");
+        return paymentResult;
       }
-      PayPalStandardProPaymentSettings paymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
-      GetOrderResponse? orderResult = null;
+      var paymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeId);
+      GetOrderResponse orderResult = null;
       try
       {
-        orderResult = await PaypalHelper.GetApiClient(paymentSettings, this.zendatraLogger).GetAsync<GetOrderResponse>("/v2/checkout/orders/" + paymentId);
-        if (this.showDebugInfo)
-          await this.LogDebugAsync($"Fetched Order ID {orderResult?.Id} (Status: {orderResult?.Status})");
-        paypalPaymentResult1.OrderTotal = 0.0M;
-        paypalPaymentResult1.OrderSubTotal = 0.0M;
+        orderResult = await PaypalHelper.GetApiClient(paymentSettings, zendatraLogger).GetAsync<GetOrderResponse>("/v2/checkout/orders/" + paymentId);
+        if (showDebugInfo)
+          await LogDebugAsync($"Fetched Order ID {orderResult?.Id} (Status: {orderResult?.Status})");
+        paymentResult.OrderTotal = decimal.Zero;
+        paymentResult.OrderSubTotal = decimal.Zero;
         if (!"COMPLETED".Equals(orderResult?.Status, StringComparison.OrdinalIgnoreCase) && !"APPROVED".Equals(orderResult?.Status, StringComparison.OrdinalIgnoreCase))
-          paypalPaymentResult1.AddError(string.Format("PayPal Order ID not completed: {0}. Please check and try again!", (object)orderResult?.Status));
-        GetOrderPurchaseUnit? orderPurchaseUnit = orderResult?.PurchaseUnits?.FirstOrDefault<GetOrderPurchaseUnit>();
+          paymentResult.AddError(string.Format("PayPal Order ID not completed: {0}. Please check and try again!", orderResult?.Status));
+        var orderPurchaseUnit = orderResult?.PurchaseUnits?.FirstOrDefault();
         if (orderPurchaseUnit != null)
         {
           if (orderPurchaseUnit.Amount != null)
           {
-            paypalPaymentResult1.CurrencyCode = orderPurchaseUnit.Amount.CurrencyCode;
-            decimal result2;
-            if (decimal.TryParse(orderPurchaseUnit.Amount.Value, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result2))
-              paypalPaymentResult1.OrderTotal = result2;
+            paymentResult.CurrencyCode = orderPurchaseUnit.Amount.CurrencyCode;
+            if (decimal.TryParse(orderPurchaseUnit.Amount.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var orderTotal))
+              paymentResult.OrderTotal = orderTotal;
             if (orderPurchaseUnit.Amount.Breakdown?.ItemTotal != null)
             {
-              decimal result3;
-              if (decimal.TryParse(orderPurchaseUnit.Amount.Breakdown.ItemTotal.Value, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result3))
-                paypalPaymentResult1.OrderSubTotal = result3;
+              if (decimal.TryParse(orderPurchaseUnit.Amount.Breakdown.ItemTotal.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var orderSubTotal))
+                paymentResult.OrderSubTotal = orderSubTotal;
             }
           }
-          PayPalPaymentResult paypalPaymentResult2 = paypalPaymentResult1;
-          string str = !string.IsNullOrWhiteSpace(orderPurchaseUnit.CustomId) ? orderPurchaseUnit.CustomId : orderPurchaseUnit.InvoiceId;
-          paypalPaymentResult2.OrderGuid = await this.GetOrderGuidAsync(str);
-          paypalPaymentResult2 = (PayPalPaymentResult) null;
+          var invoiceRef = !string.IsNullOrWhiteSpace(orderPurchaseUnit.CustomId) ? orderPurchaseUnit.CustomId : orderPurchaseUnit.InvoiceId;
+          paymentResult.OrderGuid = await GetOrderGuidAsync(invoiceRef);
         }
-        paypalPaymentResult1.Email = orderResult?.Payer?.EmailAddress;
-        if (this.showDebugInfo)
+        paymentResult.Email = orderResult?.Payer?.EmailAddress;
+        if (showDebugInfo)
         {
-          StringBuilder sb = new StringBuilder();
+          var sb = new StringBuilder();
           sb.AppendLine("Fetched Order detail:");
-          sb.AppendLine(string.Format("Status: {0}", (object) orderResult?.Status));
-          sb.AppendLine(string.Format("Order Total: {0}", (object) paypalPaymentResult1.OrderTotal));
-          sb.AppendLine(string.Format("Order Sub Total: {0}", (object) paypalPaymentResult1.OrderSubTotal));
-          sb.AppendLine(string.Format("Order Guid: {0}", (object) paypalPaymentResult1.OrderGuid));
-          await this.LogDebugAsync(sb.ToString());
+          sb.AppendLine(string.Format("Status: {0}", orderResult?.Status));
+          sb.AppendLine(string.Format("Order Total: {0}", paymentResult.OrderTotal));
+          sb.AppendLine(string.Format("Order Sub Total: {0}", paymentResult.OrderSubTotal));
+          sb.AppendLine(string.Format("Order Guid: {0}", paymentResult.OrderGuid));
+          await LogDebugAsync(sb.ToString());
         }
       }
       catch (PayPalV2Exception ex)
       {
-        await this.LogDebugAsync("PayPal error: " + ex.Message);
-        this.AddStatusMessages(paypalPaymentResult1, ex);
+        await LogDebugAsync("PayPal error: " + ex.Message);
+        AddStatusMessages(paymentResult, ex);
       }
       catch (Exception ex)
       {
-        await this.LogDebugAsync("Unexpected PayPal error: " + Environment.NewLine + PayPalService.GetFullExceptionMessage(ex));
-        paypalPaymentResult1.AddError(ex.Message);
+        await LogDebugAsync("Unexpected PayPal error: " + Environment.NewLine + GetFullExceptionMessage(ex));
+        paymentResult.AddError(ex.Message);
       }
-      return paypalPaymentResult1;
+      return paymentResult;
     }
 
-    private async System.Threading.Tasks.Task LogDebugAsync(string message)
+    private async Task LogDebugAsync(string message)
     {
-      if (this.showDebugInfo && this.zendatraLogger != null)
-        await this.zendatraLogger.LogMessageAsync(message);
+      if (showDebugInfo && zendatraLogger != null)
+        await zendatraLogger.LogMessageAsync(message);
     }
 
-    public async System.Threading.Tasks.Task<string?> SanitizePhoneNumberAsync(string? phoneNumber)
+    public async Task<string> SanitizePhoneNumberAsync(string phoneNumber)
     {
       if (string.IsNullOrWhiteSpace(phoneNumber))
-        return (string) null;
+        return null;
       string result;
       try
       {
-        Regex regex = new Regex(@"[^\d]");
-        string input = phoneNumber;
-        string replacement = "";
-        result = regex.Replace(input, replacement);
+        result = new Regex(@"[^\d]").Replace(phoneNumber, "");
       }
       catch (ArgumentException ex)
       {
-        await this.LogDebugAsync(string.Format("Could not sanitize phone number - {0}", (object) ex.Message));
-        result = (string) null;
+        await LogDebugAsync(string.Format("Could not sanitize phone number - {0}", ex.Message));
+        result = null;
       }
       return result;
     }
 
-    public async System.Threading.Tasks.Task<Guid> GetOrderGuidAsync(string? invoiceRef)
+    public async Task<Guid> GetOrderGuidAsync(string invoiceRef)
     {
       if (string.IsNullOrWhiteSpace(invoiceRef))
         return Guid.Empty;
-      Order order = await this.GetOrderByInvoiceNumberAsync(invoiceRef);
+      var order = await GetOrderByInvoiceNumberAsync(invoiceRef);
       Guid orderGuid;
       if (order != null)
       {
@@ -127,32 +120,31 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
       }
       else
       {
-        Guid result;
-        orderGuid = System.Guid.TryParse(invoiceRef, out result) ? result : Guid.Empty;
+        orderGuid = Guid.TryParse(invoiceRef, out var result) ? result : Guid.Empty;
       }
       return orderGuid;
     }
 
-    public async System.Threading.Tasks.Task<string?> GetStateProvinceCodeAsync(Nop.Core.Domain.Common.Address? address)
+    public async Task<string> GetStateProvinceCodeAsync(Address address)
     {
       if (address == null)
-        return (string) null;
+        return null;
       int? stateProvinceId = address.StateProvinceId;
       if (stateProvinceId.HasValue && stateProvinceId.Value != 0)
       {
-        Country country = await this._countryService.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
+        var country = await _countryService.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
         if (country != null)
         {
-          StateProvince address1 = await this._stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
-          if (address1 != null)
+          var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
+          if (stateProvince != null)
           {
-            if (!string.IsNullOrWhiteSpace(address1.Abbreviation))
-              return address1.Abbreviation;
-            return address1.Name;
+            if (!string.IsNullOrWhiteSpace(stateProvince.Abbreviation))
+              return stateProvince.Abbreviation;
+            return stateProvince.Name;
           }
         }
       }
-      return (string) null;
+      return null;
     }
   }
 }

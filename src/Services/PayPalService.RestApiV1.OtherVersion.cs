@@ -426,7 +426,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// <param name="shoppingCart">the shopping cart.</param>
         protected async Task<Item> CreateItemForPaymentAdditionalFeeAsync(IList<ShoppingCartItem> shoppingCart, Customer customer)
         {
-            var paymentAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(shoppingCart, PluginLog.SystemName);
+            var paymentAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(shoppingCart, PayPalStandardProDefaults.SystemName);
             var (paymentPrice, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(paymentAdditionalFee, false, customer);
 
             if (paymentPrice <= decimal.Zero)

@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
             if (string.IsNullOrWhiteSpace(refundPaymentRequest.Order.CaptureTransactionId))
             {
-                result.AddError(await _localizatonService.GetResourceAsync("plugins.payments.paypalexpress.orderwithnocapture"));
+                result.AddError(await _localizationService.GetResourceAsync("plugins.payments.paypalexpress.orderwithnocapture"));
                 return result;
             }
             try

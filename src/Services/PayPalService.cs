@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         private readonly ICustomerService _customerService;
         private readonly ICountryService _countryService;
         private readonly IStateProvinceService _stateProvinceService;
-        private readonly ILocalizationService _localizatonService;
+        private readonly ILocalizationService _localizationService;
         private readonly IOrderTotalCalculationService _orderTotalCalculationService;
         private readonly IPaymentService _paymentService;
         private readonly IProductAttributeParser _productAttributeParser;
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
             _customerService = customerService;
             _countryService = countryService;
             _stateProvinceService = stateProvinceService;
-            _localizatonService = localizationService;
+            _localizationService = localizationService;
             _orderTotalCalculationService = orderTotalCalculationService;
             _paymentService = paymentService;
             _productAttributeParser = productAttributeParser;
@@ -463,7 +463,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
 
         protected async Task<OrderItem> CreateItemForPaymentAdditionalFeeAsync(IList<ShoppingCartItem> shoppingCart, Customer customer, string currencyCode)
         {
-            var fee = await _paymentService.GetAdditionalHandlingFeeAsync(shoppingCart, PluginLog.SystemName);
+            var fee = await _paymentService.GetAdditionalHandlingFeeAsync(shoppingCart, PayPalStandardProDefaults.SystemName);
             var (feePrice, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(fee, false, customer);
             if (feePrice <= 0)
             {
