@@ -6,6 +6,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
     public static class PayPalStandardProDefaults
     {
         /// <summary>
+        /// The plugin's system name, as in plugin.json
+        /// </summary>
+        public const string SystemName = "Payments.PayPalStandardPro";
+
+        /// <summary>
         /// PayPal API path of the checkout orders
         /// </summary>
         public const string CheckoutOrdersPath = "v2/checkout/orders";

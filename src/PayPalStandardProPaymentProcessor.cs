@@ -108,10 +108,10 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                 }
                 if (product.IsRecurring)
                 {
-                    var m = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Pay.Pro.RecurringPayment.Currency.Error");
+                    var error = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Pay.Pro.RecurringPayment.Currency.Error");
                     if (cycleLength.HasValue && cycleLength.Value != product.RecurringCycleLength)
                     {
-                        return (m, 0, default, 0);
+                        return (error, 0, default, 0);
                     }
                     else
                     {
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                     }
                     if (cyclePeriod.HasValue && cyclePeriod.Value != product.RecurringCyclePeriod)
                     {
-                        return (m, 0, default, 0);
+                        return (error, 0, default, 0);
                     }
                     else
                     {
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                     }
                     if (totalCycles.HasValue && totalCycles.Value != product.RecurringTotalCycles)
                     {
-                        return (m, 0, default, 0);
+                        return (error, 0, default, 0);
                     }
                     else
                     {
@@ -147,9 +147,9 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         async Task ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest, ProcessPaymentResult result)
         {
             var session = _httpContextAccessor.HttpContext.Session;
-            var payPalResult = await session.GetAsync<PayPalPaymentResult>("PayPalResult");
+            var payPalResult = await session.GetAsync<PayPalPaymentResult>(PayPalStandardProDefaults.PayPalPaymentResultSessionValue);
 
-            session.Remove("PayPalResult");
+            session.Remove(PayPalStandardProDefaults.PayPalPaymentResultSessionValue);
 
             if (payPalResult == null || payPalResult.OrderGuid != processPaymentRequest.OrderGuid)
                 result.AddError(await PaypalHelper.GetResourceAsync(_localizationService, "Plugins.ZENDATRA.Pay.Pro.PaymentMethodDescription.Error", "The customer has either changed their payment choice or attempted to complete payment without approving at PayPal."));
@@ -191,7 +191,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
 
             var order = postProcessPaymentRequest.Order;
 
-            var payer = new PayPalPaymentRequest { OrderId = order.Id, CustomerId = order.CustomerId, StoreId = order.StoreId, OrderGuid = order.OrderGuid, OrderTotal = order.OrderTotal };
+            var paymentRequest = new PayPalPaymentRequest { OrderId = order.Id, CustomerId = order.CustomerId, StoreId = order.StoreId, OrderGuid = order.OrderGuid, OrderTotal = order.OrderTotal };
                //payment request
 
             if (_showDebugInfo)
@@ -230,15 +230,15 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                     if (!string.IsNullOrEmpty(errorMsg))
                         throw new NopException(errorMsg);
 
-                    payer.RecurringCycleLength = cycleLength;
-                    payer.RecurringCyclePeriod = cyclePeriod;
-                    payer.RecurringTotalCycles = totalCycles;
+                    paymentRequest.RecurringCycleLength = cycleLength;
+                    paymentRequest.RecurringCyclePeriod = cyclePeriod;
+                    paymentRequest.RecurringTotalCycles = totalCycles;
 
-                    paypalPaymentResult = await _payPalService.CreateRecurringPaymentAsync(payer);
+                    paypalPaymentResult = await _payPalService.CreateRecurringPaymentAsync(paymentRequest);
                 }
                 else
                 {
-                    paypalPaymentResult = await _payPalService.CreatePaymentAsync(payer);
+                    paypalPaymentResult = await _payPalService.CreatePaymentAsync(paymentRequest);
                 }
 
                 if (paypalPaymentResult != null)
@@ -376,7 +376,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         {
             if (processPaymentRequest.InitialOrder != null)
             {
-                var payer = new PayPalPaymentRequest
+                var paymentRequest = new PayPalPaymentRequest
                 {
                     InitialOrderId = processPaymentRequest.InitialOrder.Id,
                     CustomerId = processPaymentRequest.CustomerId,
@@ -388,7 +388,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
                     OrderGuid = processPaymentRequest.OrderGuid //custom orderNumber.
                 };
 
-                var result = await _payPalService.CreateRecurringPaymentAsync(payer);
+                var result = await _payPalService.CreateRecurringPaymentAsync(paymentRequest);
 
                 var recurringResult = new ProcessPaymentResult
                 {

@@ -44,7 +44,7 @@ public class SystemWarningCreatedEventConsumer : Nop.Services.Events.IConsumer<S
         eventMessage.SystemWarnings.Add(new SystemWarningModel
         {
             Level = SystemWarningLevel.Warning,
-            Text = $"{PluginLog.SystemName}: {expWarn}",
+            Text = $"{PayPalStandardProDefaults.SystemName}: {expWarn}",
             DontEncode = true
         });
     }

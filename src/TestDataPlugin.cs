@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
             {
                 serialNumber = serialNumber,
                 storeUrl = await GetStoreUrlAsync(),
-                systemName = PluginLog.SystemName
+                systemName = PayPalStandardProDefaults.SystemName
             });
 
             _debug.AppendLine($"POST {url} {body}");

@@ -31,7 +31,7 @@ public class ZENDATRALogger
     {
         _showDebugInfo = showDebugInfo;
 
-        _systemName = PluginLog.SystemName;
+        _systemName = PayPalStandardProDefaults.SystemName;
 
         _systemName = _systemName.Replace(".", "_");
         if (_systemName.Length == 0) _systemName = "";

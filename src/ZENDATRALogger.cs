@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
             if (_logFolderPath == null)
             {
                 //remove underscores from the system name and fall back to a default name when nothing is left
-                var safeSystemName = PluginLog.SystemName.Replace("_", "");
+                var safeSystemName = PayPalStandardProDefaults.SystemName.Replace("_", "");
                 if (safeSystemName.Length == 0)
                     safeSystemName = "PayPalStandardPro";
 

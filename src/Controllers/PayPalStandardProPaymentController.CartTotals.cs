@@ -100,7 +100,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         // Messages are written only when debug info is enabled and a logger is present; otherwise
         // they are dropped silently.
         if (_showDebugInfo && _logger != null)
-            await _fnslogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     #endregion

@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             #region Save to session
 
-            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PayPalStandardProDefaults.SystemName, store.Id);
             var orderTotal = await CalculateOrderTotalAsync(cart);
             if (orderTotal == null)
             {
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             var paypalInfo = new PayPalStandardProInfo
             {
-                PaymentMethodSystemName = PluginLog.SystemName,
+                PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
                 PaymentID = paymentID,
                 PayerID = payerID,
                 Token = token,

@@ -44,14 +44,14 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         var orderId = string.IsNullOrWhiteSpace(paymentID) ? token : paymentID;
         if (string.IsNullOrWhiteSpace(orderId))
         {
-            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.Token.Tag");
-            return await ErrorMessage(txtResX2, null);
+            var message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.Token.Tag");
+            return await ErrorMessage(message, null);
         }
 
         if (string.IsNullOrWhiteSpace(payerID))
         {
-            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.PayerID.Tag");
-            return await ErrorMessage(txtResX2, null);
+            var message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Errors.PayerID.Tag");
+            return await ErrorMessage(message, null);
         }
 
         var customer = await _workContext.GetCurrentCustomerAsync();
@@ -91,19 +91,19 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
         await _genericAttributeService.SaveAttributeAsync(customer,
             NopCustomerDefaults.SelectedPaymentMethodAttribute,
-            PluginLog.SystemName, store.Id);
+            PayPalStandardProDefaults.SystemName, store.Id);
 
         var orderTotal = await GetTotalAsync(cart);
         if (!orderTotal.HasValue)
         {
-            var txtResX3 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Controller.Exception");
-            return await ErrorMessage(string.Format(txtResX3), null);
+            var message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Controller.Exception");
+            return await ErrorMessage(string.Format(message), null);
         }
 
         if (!result.OrderTotal.Equals(orderTotal.Value))
         {
-            var txtResX2 = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Exception.Error7");
-            return await ErrorMessage(string.Format(txtResX2, result.OrderTotal, orderTotal.Value), null);
+            var message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PayPalStandardPro.Exception.Error7");
+            return await ErrorMessage(string.Format(message, result.OrderTotal, orderTotal.Value), null);
         }
 
         var returnCurrencyCode = result.CurrencyCode;
@@ -115,7 +115,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
         var payPalStandardProInfo = new PayPalStandardProInfo
         {
-            PaymentMethodSystemName = PluginLog.SystemName,
+            PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
             PaymentID = orderId,
             PayerID = payerID,
             Token = token,

@@ -70,9 +70,9 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 return await ErrorMessage(string.Format(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalOrderAmountMatch"),
                     payPalPaymentInfo.OrderTotal, orderTotal.Value), null);
 
-            var isPaymentVerificationRequired = await IsOrderGuidValidAsync(customer, store.Id, payPalPaymentInfo.OrderGuid);
+            var isOrderGuidValid = await IsOrderGuidValidAsync(customer, store.Id, payPalPaymentInfo.OrderGuid);
 
-            if (!isPaymentVerificationRequired ||
+            if (!isOrderGuidValid ||
                 !string.Equals(payPalPaymentInfo.CurrencyCode, await _paypalService.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
                 return await ConfirmOrderRedirectToPaymentInfoPage();
 
@@ -119,13 +119,13 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             paymentInfo = paymentResult;
 
             await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
-                PluginLog.SystemName, store.Id);
+                PayPalStandardProDefaults.SystemName, store.Id);
 
             var orderPaymentRequest = new ProcessPaymentRequest
             {
                 StoreId = store.Id,
                 CustomerId = customer.Id,
-                PaymentMethodSystemName = PluginLog.SystemName,
+                PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
                 OrderGuid = paymentResult.OrderGuid
             };
 
@@ -232,7 +232,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             }
 
             if (paymentInfo != null)
-                return await RedirectOnSuccessAsync(store.Id, paymentInfo, placeOrderResult.Errors, customer);
+                return await ReversePaymentAndShowErrorAsync(store.Id, paymentInfo, placeOrderResult.Errors, customer);
 
             var errorModel = new ErrorMessageModel();
             errorModel.Warnings.Add(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalPlaceOrderError"));
@@ -263,7 +263,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         catch (Exception exc)
         {
             if (paymentInfo != null)
-                return await RedirectOnSuccessAsync(store.Id, paymentInfo, new[] { exc.Message }, customer);
+                return await ReversePaymentAndShowErrorAsync(store.Id, paymentInfo, new[] { exc.Message }, customer);
 
             return await ErrorMessage(await _localizationService.GetResourceAsync("PayPalStandardPro.PayPalPlaceOrderError"), exc);
         }

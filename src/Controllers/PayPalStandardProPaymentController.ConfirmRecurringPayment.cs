@@ -39,14 +39,14 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             return RedirectToRoute("Homepage");
 
 
-        var shoppingCartRequiresShipping = await _shoppingCartService.ShoppingCartIsRecurringAsync(cart);
-        if (!shoppingCartRequiresShipping)
+        var isRecurringCart = await _shoppingCartService.ShoppingCartIsRecurringAsync(cart);
+        if (!isRecurringCart)
         {
             return RedirectToRoute("Homepage");
         }
 
-        var pagesCustomer = await _customerService.IsGuestAsync(customer, true);
-        if (pagesCustomer)
+        var isGuest = await _customerService.IsGuestAsync(customer, true);
+        if (isGuest)
         {
             if (!_orderSettings.AnonymousCheckoutAllowed)
             {
@@ -58,12 +58,12 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             string errorMessage = await _localizationService.GetResourceAsync("Payment.PDTStatus.StatusUnknown");
             return await ErrorMessage(errorMessage, null);
         }
-        Guid.TryParse(guid, out var oGuid);
+        Guid.TryParse(guid, out var orderGuid);
         var pdtRequest = new PayPalPaymentRequest()
         {
             StoreId = store.Id,
             CustomerId = customer.Id,
-            OrderGuid = oGuid,
+            OrderGuid = orderGuid,
             Token = tx
         };
         
@@ -90,7 +90,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
             return ErrorMessage(errorMessage);
         }
 
-        if (pdtResult.OrderGuid != oGuid || !await IsOrderGuidValidAsync(customer, store.Id, pdtResult.OrderGuid))
+        if (pdtResult.OrderGuid != orderGuid || !await IsOrderGuidValidAsync(customer, store.Id, pdtResult.OrderGuid))
         {
             return await ConfirmOrderRedirectToPaymentInfoPage();
         }
@@ -99,21 +99,21 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         if (!cartTotal.HasValue || pdtResult.OrderTotal != cartTotal.Value
             || !string.Equals(pdtResult.CurrencyCode, await _paypalService.GetCartCurrencyCodeAsync(store.Id), StringComparison.OrdinalIgnoreCase))
         {
-            return await RedirectOnSuccessAsync(store.Id, pdtResult,
+            return await ReversePaymentAndShowErrorAsync(store.Id, pdtResult,
                 new[] { string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalStandardPro.Errors.TotalOrCurrencyDoesntMatch"), pdtResult.OrderTotal, cartTotal) }, customer);
         }
 
         var cartErrors = await GetCartWarningsAsync(customer, store.Id, cart);
         if (cartErrors.Any())
-            return await RedirectOnSuccessAsync(store.Id, pdtResult, cartErrors, customer);
+            return await ReversePaymentAndShowErrorAsync(store.Id, pdtResult, cartErrors, customer);
 
-        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PayPalStandardProDefaults.SystemName, store.Id);
 
         var paymentRequest = new ProcessPaymentRequest
         {
             StoreId = store.Id,
             CustomerId = customer.Id,
-            PaymentMethodSystemName = PluginLog.SystemName,
+            PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
             OrderGuid = pdtResult.OrderGuid
         };
 
@@ -149,16 +149,16 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         }
         catch (Exception ex)
         {
-            return await RedirectOnSuccessAsync(store.Id, pdtResult, new[] { ex.Message }, customer);
+            return await ReversePaymentAndShowErrorAsync(store.Id, pdtResult, new[] { ex.Message }, customer);
         }
 
         if (result.PlacedOrder == null)
-            return await RedirectOnSuccessAsync(store.Id, pdtResult, result.Errors, customer);
+            return await ReversePaymentAndShowErrorAsync(store.Id, pdtResult, result.Errors, customer);
 
         if (result.Success)
         {
-            await HttpContext.Session.SetAsync<ProcessPaymentRequest>("OrderPaymentInfo", null);
-            await _genericAttributeService.SaveAttributeAsync<string>(customer, "SelectedPaymentMethod", null, store.Id);
+            await HttpContext.Session.SetAsync<ProcessPaymentRequest>(PayPalStandardProDefaults.PaymentRequestSessionValue, null);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, null, store.Id);
 
             //add order note
             await _orderService.InsertOrderNoteAsync(new OrderNote

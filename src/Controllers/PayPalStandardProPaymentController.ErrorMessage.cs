@@ -49,28 +49,28 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         }
 
         /// <summary>
-        /// Gets the shipping fee for a customer.
+        /// Gets the first address found of two.
         /// </summary>
         /// <param name="addressId1">The ID of the first address.</param>
         /// <param name="addressId2">The ID of the second address.</param>
-        /// <returns>The shipping fee address.</returns>
-        private async Task<Address> GetShippingFeeAsync(int? addressId1, int? addressId2)
+        /// <returns>The address.</returns>
+        private async Task<Address> GetFirstAddressAsync(int? addressId1, int? addressId2)
         {
-            var ddlAddresses = await _addressService.GetAddressesByIdsAsync(new[] { (int)addressId1, (int)addressId2 });
-            return ddlAddresses.FirstOrDefault();
+            var addresses = await _addressService.GetAddressesByIdsAsync(new[] { (int)addressId1, (int)addressId2 });
+            return addresses.FirstOrDefault();
         }
 
         /// <summary>
-        /// Gets the total price of the shopping cart items.
+        /// Gets the subtotal of the shopping cart items, without discount.
         /// </summary>
         /// <param name="shoppingCart">The list of shopping cart items.</param>
         /// <returns>The total price of the shopping cart items.</returns>
-        private async Task<decimal?> GetShoppingCartItemsAsync(IList<ShoppingCartItem> shoppingCart)
+        private async Task<decimal?> GetShoppingCartSubTotalAsync(IList<ShoppingCartItem> shoppingCart)
         {
             var cultureInfo = CultureInfo.InvariantCulture;
-            var cartItems = (await _orderTotalCalculationService
+            var subTotal = (await _orderTotalCalculationService
                    .GetShoppingCartSubTotalAsync(shoppingCart, true)).subTotalWithoutDiscount.ToString("0.00", cultureInfo);
-            return decimal.TryParse(cartItems, out decimal value) ? value : (decimal?)null;
+            return decimal.TryParse(subTotal, out decimal value) ? value : (decimal?)null;
         }
 
         private PayPalConfirmModel PreparePayPalConfirmModel(IList<ShoppingCartItem> shoppingCart)

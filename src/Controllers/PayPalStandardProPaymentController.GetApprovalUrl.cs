@@ -250,7 +250,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
                 }
                 else
                 {
-                    await _genericAttributeService.SaveAttributeAsync(customer, "PayPalStandardPro.OrderGuid", req.OrderGuid.ToString(), store.Id);
+                    await _genericAttributeService.SaveAttributeAsync(customer, PaypalHelper.OrderGuidAttribute, req.OrderGuid.ToString(), store.Id);
                 }
             }
 

@@ -99,13 +99,13 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
                     return View(GetViewName("Error"), errorMessageModel);
                 }
 
-                await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+                await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PayPalStandardProDefaults.SystemName, store.Id);
 
                 var processPaymentRequest = new ProcessPaymentRequest()
                 {
                     StoreId = store.Id,
                     CustomerId = customer.Id,
-                    PaymentMethodSystemName = PluginLog.SystemName,
+                    PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
                     OrderGuid = response.OrderGuid,
                 };
 

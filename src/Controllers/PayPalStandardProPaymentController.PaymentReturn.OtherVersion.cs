@@ -81,14 +81,14 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             //set the selected payment name
             await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
-                PluginLog.SystemName, store.Id);
+                PayPalStandardProDefaults.SystemName, store.Id);
 
             //execute the first transaction (zero dollars)
             var placeOrderParam = new ProcessPaymentRequest
             {
                 StoreId = store.Id,
                 CustomerId = customer.Id,
-                PaymentMethodSystemName = PluginLog.SystemName,
+                PaymentMethodSystemName = PayPalStandardProDefaults.SystemName,
                 OrderGuid = result.OrderGuid
             };
 

@@ -40,11 +40,11 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
     {
         #region Methods
 
-        private async Task<IActionResult> RedirectOnSuccessAsync(int storeId, PayPalPaymentResult payment, IEnumerable<string> errors, Customer customer) 
+        private async Task<IActionResult> ReversePaymentAndShowErrorAsync(int storeId, PayPalPaymentResult payment, IEnumerable<string> errors, Customer customer) 
         {
             var paid = await _paypalService.ReversePaymentAsync(storeId, payment);
             await _logger.ErrorAsync(
-                $@"{nameof(PayPalStandardProPaymentController)} - {nameof(RedirectOnSuccessAsync)}. " +
+                $@"{nameof(PayPalStandardProPaymentController)} - {nameof(ReversePaymentAndShowErrorAsync)}. " +
                 $@"{(paid ? "Paid" : "Not paid")}, {nameof(PayPalPaymentResult.CaptureTransactionId)}: {payment.CaptureTransactionId}, " +
                 $@"{nameof(PayPalPaymentResult.AuthorizationTransactionId)}: {payment.AuthorizationTransactionId}, " +
                 $@"{nameof(PayPalPaymentResult.SubscriptionTransactionId)}: {payment.SubscriptionTransactionId} {nameof(PayPalPaymentResult.OrderGuid)}: {payment.OrderGuid}. {string.Join(";", errors)}" );

@@ -64,8 +64,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             try
             {
-                var payPalHelper = PaypalHelper.GetApiClient(_paypalPaymentSettings);
-                var paypalVerificationResponse = await payPalHelper.PostAsync<VerifyWebhookSignatureResponse>("v1/notifications/verify-webhook-signature", paypalVerificationRequest);
+                var apiClient = PaypalHelper.GetApiClient(_paypalPaymentSettings);
+                var paypalVerificationResponse = await apiClient.PostAsync<VerifyWebhookSignatureResponse>("v1/notifications/verify-webhook-signature", paypalVerificationRequest);
                 if (VerificationStatuses.Success.Equals(paypalVerificationResponse?.VerificationStatus, StringComparison.OrdinalIgnoreCase))
                     return true;
 

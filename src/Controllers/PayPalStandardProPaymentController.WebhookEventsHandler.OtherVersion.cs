@@ -30,7 +30,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
     private async Task ExtrLog(string message)
     {
-        await _fnslogger.Info($"[{PayPalHelper.GetClassAndMethodName()}] " + message);
+        await _zendatraLogger.Info($"[{PayPalHelper.GetClassAndMethodName()}] " + message);
     }
 
     private async Task<string> PreparePaymentDataToForm(IList<ShoppingCartItem> cart)

@@ -54,7 +54,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
     private readonly TestDataPlugin _testDataPlugin;
 
     private bool _showDebugInfo = false;
-    private readonly ZENDATRALogger _fnslogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
 
@@ -116,7 +116,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
 
         _showDebugInfo = _paypalPaymentSettings.showDebugInfo;
 
-        _fnslogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
     #endregion
 
@@ -130,8 +130,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         foreach (var item in shoppingCart)
         {
             var itemProduct = await _productService.GetProductByIdAsync(item.ProductId);
-            decimal itemProductPrice;
-            itemProductPrice = itemProduct.Price;
+            var itemProductPrice = itemProduct.Price;
 
             productAmountCalculation = productAmountCalculation + (item.Quantity * itemProductPrice);
         }
@@ -145,8 +144,7 @@ public partial class PayPalStandardProPaymentController : BasePaymentController
         foreach (var item in shoppingCart)
         {
             var itemProduct = await _productService.GetProductByIdAsync(item.ProductId);
-            decimal itemProductPrice;
-            itemProductPrice = itemProduct.Price;
+            var itemProductPrice = itemProduct.Price;
 
             if (itemProduct.IsTaxExempt)
             {

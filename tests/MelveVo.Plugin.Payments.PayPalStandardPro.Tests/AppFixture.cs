@@ -189,7 +189,7 @@ public sealed class AppFixture : IAsyncLifetime
         var order = Data.Insert(new Order
         {
             StoreId = Data.CurrentStoreId, CustomerId = Data.CurrentCustomerId, OrderGuid = Guid.NewGuid(), OrderTotal = total, CustomerCurrencyCode = "USD",
-            CurrencyRate = 1, OrderStatus = OrderStatus.Pending, PaymentStatus = PaymentStatus.Pending, PaymentMethodSystemName = PluginLog.SystemName, CreatedOnUtc = DateTime.UtcNow
+            CurrencyRate = 1, OrderStatus = OrderStatus.Pending, PaymentStatus = PaymentStatus.Pending, PaymentMethodSystemName = PayPalStandardProDefaults.SystemName, CreatedOnUtc = DateTime.UtcNow
         });
         order.CustomOrderNumber = order.Id.ToString();
         foreach (var productId in productIds)

@@ -28,7 +28,7 @@ public class JobTests(AppFixture app)
     public async Task UninstallThenInstall()
     {
         async Task<(bool active, string description)> StateAsync() => await app.InScopeAsync(async services => (
-            (await services.GetRequiredService<ISettingService>().LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames.Contains(PluginLog.SystemName),
+            (await services.GetRequiredService<ISettingService>().LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames.Contains(PayPalStandardProDefaults.SystemName),
             await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.ZENDATRA.Pay.Pro.PaymentMethodDescription")));
 
         await app.PostAsync("/admin/payment-methods/uninstall");
@@ -122,7 +122,7 @@ public class JobTests(AppFixture app)
             Assert.Contains("The trial period was not extended: No trial is granted.", page);
 
             (_, page) = await app.GetAsync("/admin/system-warnings");
-            Assert.Contains(PluginLog.SystemName + ": The plugin is not registered.", page);
+            Assert.Contains(PayPalStandardProDefaults.SystemName + ": The plugin is not registered.", page);
         }
         finally
         {
