@@ -49,7 +49,7 @@ public static class PaymentDetailsHelper
     };
 
     //Brand-specific AVS code descriptions, checked before the general ones
-    private static readonly Dictionary<string, string> AvsDescriptionsWesternSuffix = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> VisaAvsDescriptions = new(StringComparer.OrdinalIgnoreCase)
     {
         ["A"] = "Address match",
         ["E"] = "N/A",
@@ -94,7 +94,7 @@ public static class PaymentDetailsHelper
 
         code = code.Trim();
         var description = (string.Equals(cardBrand, "VISA", StringComparison.OrdinalIgnoreCase)
-                ? AvsDescriptionsWesternSuffix.GetValueOrDefault(code)
+                ? VisaAvsDescriptions.GetValueOrDefault(code)
                 : null)
             ?? AvsDescriptions.GetValueOrDefault(code);
 

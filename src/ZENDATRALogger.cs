@@ -39,22 +39,22 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
 
         #region Utilities
 
-        private static string _logFolderPath;
+        private static string _logFilePath;
 
         private static string ResolveLogFilePath()
         {
             //defer the path lookup (and therefore the dependency on the web host environment) until the first time this method is actually called
-            if (_logFolderPath == null)
+            if (_logFilePath == null)
             {
                 //remove underscores from the system name and fall back to a default name when nothing is left
                 var safeSystemName = PayPalStandardProDefaults.SystemName.Replace("_", "");
                 if (safeSystemName.Length == 0)
                     safeSystemName = "PayPalStandardPro";
 
-                _logFolderPath = EngineContext.Current.Resolve<INopFileProvider>().MapPath($"~/Plugins/{safeSystemName}/{safeSystemName}.txt");
+                _logFilePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath($"~/Plugins/{safeSystemName}/{safeSystemName}.txt");
             }
 
-            return _logFolderPath;
+            return _logFilePath;
         }
 
         #endregion

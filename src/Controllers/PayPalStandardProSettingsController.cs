@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             _webHelper = webHelper;
             _logger = logger;
             _testDataPlugin = testDataPlugin;
-            this._isDebugMode = false;
+            _isDebugMode = false;
             _zendatraLogger = zendatraLogger;
         }
 
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         /// </summary>
         /// <param name="viewName">Name of the view, without extension</param>
         /// <returns>Path of the view</returns>
-        private string GetCshtmPath(string viewName)
+        private string GetCshtmlPath(string viewName)
         {
             return "~/Plugins/Payments.PayPalStandardPro/Views/" + viewName + ".cshtml";
         }
@@ -138,8 +138,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         /// <returns>An empty string if there is a problem</returns>
         protected async Task<string> CreateWebHookAsync()
         {
-            int storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            PayPalStandardProPaymentSettings payPalStandardProPaymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
+            int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            PayPalStandardProPaymentSettings payPalStandardProPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
 
             string webhookUrl = "";
             try
@@ -169,8 +169,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
                 // Create a new WebHook.
                 Nop.Core.Domain.Stores.Store store = storeScope > 0
-                    ? await this._storeService.GetStoreByIdAsync(storeScope)
-                    : await this._storeContext.GetCurrentStoreAsync();
+                    ? await _storeService.GetStoreByIdAsync(storeScope)
+                    : await _storeContext.GetCurrentStoreAsync();
                 webhookUrl = store.Url.Trim().TrimEnd('/') + "/Plugins/paymentpaypalstandardpro/Webhook/";
 
                 CreateWebhookRequest request = new CreateWebhookRequest
@@ -194,18 +194,18 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             }
             catch (PayPalV2Exception exc)
             {
-                await this._logger.ErrorAsync("PayPal error: " + exc.Message + " Error: " + exc.ErrorName + " Creating Webhook: " + webhookUrl + ".");
+                await _logger.ErrorAsync("PayPal error: " + exc.Message + " Error: " + exc.ErrorName + " Creating Webhook: " + webhookUrl + ".");
 
                 foreach (PayPalErrorDetail detail in exc.Details)
                 {
-                    await this._logger.ErrorAsync(detail.Field + ": " + detail.Issue);
+                    await _logger.ErrorAsync(detail.Field + ": " + detail.Issue);
                 }
 
                 return string.Empty;
             }
             catch (Exception exc)
             {
-                await this._logger.ErrorAsync(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
+                await _logger.ErrorAsync(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
                 return string.Empty;
             }
         }
@@ -219,15 +219,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         {
             await InstallLocaleResources.UpdateAsync();
             
-            var storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            var payPalStandardProPaymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
-
-            string storeLocation = this._webHelper.GetStoreLocation();
-            if (storeScope > 0)
-            {
-                var store = await this._storeService.GetStoreByIdAsync(storeScope);
-                string tmpvar = store.Url.Trim();
-            }
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            var payPalStandardProPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
 
             // Clear model values, and safely copy the ones that we want.
             ConfigurationModel model = new ConfigurationModel();
@@ -266,24 +259,24 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
 
             if (storeScope > 0)
             {
-                model.ClientId_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ClientId, storeScope);
-                model.ClientSecret_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ClientSecret, storeScope);
-                model.TransactModeId_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.TransactMode, storeScope);
-                model.UseSandbox_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.UseSandbox, storeScope);
-                model.SupportMultiCurrency_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.SupportMultiCurrency, storeScope);
-                model.AdditionalFee_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.AdditionalFee, storeScope);
-                model.AdditionalFeePercentage_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.AdditionalFeePercentage, storeScope);
-                model.ShowConfirmPage_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ShowConfirmPage, storeScope);
-                model.IgnoreOrderItems_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.IgnoreOrderItems, storeScope);
-                model.DescriptionTransaction_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.DescriptionTransaction, storeScope);
-                model.SkipPaymentInfo_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.SkipPaymentInfo, storeScope);
-                model.CreateOrderModeId_OverrideForStore = await this._settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.CreateOrderMode, storeScope);
+                model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ClientId, storeScope);
+                model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ClientSecret, storeScope);
+                model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.TransactMode, storeScope);
+                model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.UseSandbox, storeScope);
+                model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.SupportMultiCurrency, storeScope);
+                model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.AdditionalFee, storeScope);
+                model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.AdditionalFeePercentage, storeScope);
+                model.ShowConfirmPage_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.ShowConfirmPage, storeScope);
+                model.IgnoreOrderItems_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.IgnoreOrderItems, storeScope);
+                model.DescriptionTransaction_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.DescriptionTransaction, storeScope);
+                model.SkipPaymentInfo_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.SkipPaymentInfo, storeScope);
+                model.CreateOrderModeId_OverrideForStore = await _settingService.SettingExistsAsync(payPalStandardProPaymentSettings, x => x.CreateOrderMode, storeScope);
 
             }
 
             await this.UpdateTestDataFromServer();
 
-            return View(this.GetCshtmPath("SettingsStd"), model);
+            return View(GetCshtmlPath("SettingsStd"), model);
         }
 
         [HttpPost]
@@ -294,15 +287,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             if (!ModelState.IsValid)
                 return await Configure();
 
-            int storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            var payPalStandardProPaymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
-
-            string storeLocation = this._webHelper.GetStoreLocation();
-            if (storeScope > 0)
-            {
-                var store = await this._storeService.GetStoreByIdAsync(storeScope);
-                string tmpvar = store.Url.Trim();
-            }
+            int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            var payPalStandardProPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
 
             // save settings
             payPalStandardProPaymentSettings.ClientId = model.ClientId;
@@ -320,35 +306,35 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             payPalStandardProPaymentSettings.SkipPaymentInfo = model.SkipPaymentInfo;
             payPalStandardProPaymentSettings.CreateOrderMode = (CreateOrderMode)model.CreateOrderModeId;
             payPalStandardProPaymentSettings.showDebugInfo = model.showDebugInfo;
-            payPalStandardProPaymentSettings.SerialNumber = String.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim(); ;
+            payPalStandardProPaymentSettings.SerialNumber = String.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
 
 
-            await this._settingService.SaveSettingAsync(payPalStandardProPaymentSettings, x => x.showDebugInfo, 0, false);
+            await _settingService.SaveSettingAsync(payPalStandardProPaymentSettings, x => x.showDebugInfo, 0, false);
 
             // When the plugin is installed, 'SerialNumber' doesn't exist. When the Save button is pressed, the setting gets newly created.
-            await this._settingService.SaveSettingAsync(payPalStandardProPaymentSettings, x => x.SerialNumber, 0, false);
+            await _settingService.SaveSettingAsync(payPalStandardProPaymentSettings, x => x.SerialNumber, 0, false);
 
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.TransactMode, model.TransactModeId_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.WebhookId, model.ClientId_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.UseSandbox, model.UseSandbox_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ShowConfirmPage, model.ShowConfirmPage_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.IgnoreOrderItems, model.IgnoreOrderItems_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.DescriptionTransaction, model.DescriptionTransaction_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.SkipPaymentInfo, model.SkipPaymentInfo_OverrideForStore, storeScope, false);
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.CreateOrderMode, model.CreateOrderModeId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.TransactMode, model.TransactModeId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.WebhookId, model.ClientId_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.UseSandbox, model.UseSandbox_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.ShowConfirmPage, model.ShowConfirmPage_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.IgnoreOrderItems, model.IgnoreOrderItems_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.DescriptionTransaction, model.DescriptionTransaction_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.SkipPaymentInfo, model.SkipPaymentInfo_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.CreateOrderMode, model.CreateOrderModeId_OverrideForStore, storeScope, false);
 
-            await this._settingService.ClearCacheAsync();
-            await this._staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _settingService.ClearCacheAsync();
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             await this._testDataPlugin.RefreshRegisterAsync();
 
             string msg = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.LovePA-STD-PRO.Settings.UpdatedSuccess");
-            this.SuccessNotification(msg, true);
+            SuccessNotification(msg, true);
 
             return await Configure();
         }
@@ -358,28 +344,28 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> GetWebhookId(ConfigurationModel model)
         {
-            int storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            var payPalStandardProPaymentSettings = await this._settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
+            int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            var payPalStandardProPaymentSettings = await _settingService.LoadSettingAsync<PayPalStandardProPaymentSettings>(storeScope);
 
-            string webhookId = await this.CreateWebHookAsync();
+            string webhookId = await CreateWebHookAsync();
 
             if (String.IsNullOrEmpty(webhookId))
             {
                 string msg = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.LovePA-STD-PRO.Settings.CreateWebhookFailure");
-                this.ErrorNotification(msg, true);
+                ErrorNotification(msg, true);
                 return await Configure();
             }
 
             payPalStandardProPaymentSettings.WebhookId = webhookId;
 
-            await this._settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.WebhookId, true, storeScope, true);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalStandardProPaymentSettings, x => x.WebhookId, true, storeScope, true);
 
-            await this._staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             await Configure();
 
             string msg2 = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.LovePA-STD-PRO.Settings.WebHookCreated");
-            this.SuccessNotification(msg2, true);
+            SuccessNotification(msg2, true);
 
             return await Configure();
         }
@@ -391,17 +377,17 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public IActionResult ClearLogFile()
         {
-            this._zendatraLogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
             return RedirectToAction("Configure", "PayPalStandardProSettings", new { area = AreaNames.ADMIN });
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> GetLogFile()
         {
-            byte[] bytes = await this._zendatraLogger.ReadAllBytesAsync();
+            byte[] bytes = await _zendatraLogger.ReadAllBytesAsync();
             if (bytes != null)
             {
-                return File(bytes, "text/plain", Path.GetFileName(this._zendatraLogger.GetLogFilePath()));
+                return File(bytes, "text/plain", Path.GetFileName(_zendatraLogger.GetLogFilePath()));
             }
             return RedirectToAction("Configure", "PayPalStandardProSettings", new { area = AreaNames.ADMIN });
         }
@@ -423,7 +409,7 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Controllers
             }
             else {
 
-                this.SuccessNotification("The trial period has been extended.", true);
+                SuccessNotification("The trial period has been extended.", true);
             }
 
             return RedirectToAction("Configure", "PayPalStandardProSettings", new { area = AreaNames.ADMIN });
