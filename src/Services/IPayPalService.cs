@@ -100,8 +100,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         /// <summary>
         /// 按发票编号获取订单异步
         /// </summary>
-        /// <param name="invoice_number">发票号码</param>
+        /// <param name="invoiceNumber">发票号码</param>
         /// <returns>异步任务结果</returns>
-        Task<Order> GetOrderByInvoiceNumberAsync(string invoice_number);
+        Task<Order> GetOrderByInvoiceNumberAsync(string invoiceNumber);
     }
 }

@@ -77,26 +77,26 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro.Services
         }
 
         /// <summary>
-        /// Assign an order to paypal invoice
+        /// Gets the order of a PayPal invoice number
         /// </summary>
-        /// <param name="invoice_number">Order identifier</param>
+        /// <param name="invoiceNumber">PayPal invoice number</param>
         /// <returns>The asynchronous task whose result contains an order</returns>
-        public async Task<Order> GetOrderByInvoiceNumberAsync(string invoice_number)
+        public async Task<Order> GetOrderByInvoiceNumberAsync(string invoiceNumber)
         {
-            if (string.IsNullOrWhiteSpace(invoice_number))
+            if (string.IsNullOrWhiteSpace(invoiceNumber))
                 return default;
 
-            if (Guid.TryParse(invoice_number, out var guid))
+            if (Guid.TryParse(invoiceNumber, out var guid))
                 return await _orderService.GetOrderByGuidAsync(guid);
 
-            if (invoice_number.StartsWith(Constants.CustomOrderNumberPrefix))
+            if (invoiceNumber.StartsWith(Constants.CustomOrderNumberPrefix))
             {
-                invoice_number = invoice_number[Constants.CustomOrderNumberPrefix.Length..];
-                var customerOrderId = await _orderService.GetOrderByCustomOrderNumberAsync(invoice_number);
-                if (customerOrderId != null)
-                    return customerOrderId;
+                invoiceNumber = invoiceNumber[Constants.CustomOrderNumberPrefix.Length..];
+                var order = await _orderService.GetOrderByCustomOrderNumberAsync(invoiceNumber);
+                if (order != null)
+                    return order;
 
-                if (int.TryParse(invoice_number, out var id))
+                if (int.TryParse(invoiceNumber, out var id))
                     return await _orderService.GetOrderByIdAsync(id);
             }
 
